@@ -1,0 +1,36 @@
+// Stand-in for the nopCommerce host: message templates, e-mail accounts and their settings, written from the plug-in's calls.
+using Nop.Core.Configuration;
+
+namespace Nop.Core.Domain.Messages;
+
+public partial class MessageTemplate : BaseEntity
+{
+    public string Name { get; set; }
+    public string BccEmailAddresses { get; set; }
+    public string Subject { get; set; }
+    public string Body { get; set; }
+    public bool IsActive { get; set; }
+    public int? DelayBeforeSend { get; set; }
+    public int DelayPeriodId { get; set; }
+    public int AttachedDownloadId { get; set; }
+    public int EmailAccountId { get; set; }
+    public bool LimitedToStores { get; set; }
+}
+
+public partial class EmailAccount : BaseEntity
+{
+    public string Email { get; set; }
+    public string DisplayName { get; set; }
+    public string Host { get; set; }
+    public int Port { get; set; }
+}
+
+public partial class EmailAccountSettings : ISettings
+{
+    public int DefaultEmailAccountId { get; set; }
+}
+
+public static partial class MessageTemplateSystemNames
+{
+    public const string OrderCompletedCustomerNotification = "OrderCompleted.CustomerNotification";
+}

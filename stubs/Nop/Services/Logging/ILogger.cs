@@ -1,0 +1,14 @@
+// Stand-in for the nopCommerce host: the host's log, written from the plug-in's calls.
+namespace Nop.Services.Logging;
+
+/// <summary>
+/// Writes to the host's log
+/// </summary>
+public partial interface ILogger
+{
+    Task InformationAsync(string message, Exception exception = null);
+
+    Task WarningAsync(string message, Exception exception = null);
+
+    Task ErrorAsync(string message, Exception exception = null);
+}

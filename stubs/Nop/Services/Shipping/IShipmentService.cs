@@ -1,0 +1,9 @@
+// Stand-in for the nopCommerce host: the shipment service, written from the plug-in's calls.
+using Nop.Core.Domain.Shipping;
+
+namespace Nop.Services.Shipping;
+
+public partial interface IShipmentService
+{
+    Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null, int vendorId = 0);
+}
