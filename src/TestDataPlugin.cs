@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using MelveVo.Plugin.Misc.EConomicIntegration.Components;
+using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
 using MelveVo.Plugin.Misc.EConomicIntegration.Infrastructure;
 using Nop.Core;
 using Nop.Core.Domain.Messages;
@@ -90,7 +91,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             SkipZeroTotalOrders = true,
             MaxUploadAttempts = 5,
             BookInvoices = true,
-            CustomerMode = Domain.CustomerMode.PerCustomer,
+            CustomerMode = CustomerMode.PerCustomer,
             ProductNumberGoods = EConomicDefaults.DefaultProductNumberGoods,
             ProductNumberGoodsNoVat = EConomicDefaults.DefaultProductNumberGoodsNoVat,
             ProductNumberShipping = EConomicDefaults.DefaultProductNumberShipping,
@@ -100,7 +101,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             UseCountryVatZones = true,
             SyncRefunds = true,
             BookCreditNotes = true,
-            LogMode = Domain.IntegrationLogMode.All,
+            LogMode = IntegrationLogMode.All,
             LogRetentionDays = 30,
             SerialNumber = string.Empty,
             Version = PluginLog.ReleaseVersion

@@ -11,7 +11,7 @@ public partial class EConomicSettingsController : BaseAdminController
     #region Helpers
 
     [NonAction]
-    protected virtual async Task<IList<SelectListItem>> PrepareOptionsAsync<TEnum>(TEnum value) where TEnum : struct, Enum
+    protected virtual async Task<IList<SelectListItem>> GetEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum
     {
         var result = (await value.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
 
@@ -25,7 +25,7 @@ public partial class EConomicSettingsController : BaseAdminController
 
         async Task AddWarningAsync(string key, params object[] args)
         {
-            warnings.Add(string.Format(await localizationService.GetResourceAsync("MelveVo.EConomicIntegration.Warnings." + key), args));
+            warnings.Add(string.Format(await _localizationService.GetResourceAsync("MelveVo.EConomicIntegration.Warnings." + key), args));
         }
 
         if (!isConnected)
@@ -34,7 +34,7 @@ public partial class EConomicSettingsController : BaseAdminController
         if (settings.UseDemoAgreement)
             await AddWarningAsync("SandboxAgreement");
 
-        var primaryCurrency = await currencyCodeService.GetPrimaryCurrencyCodeAsync();
+        var primaryCurrency = await _invoiceBuilder.GetPrimaryCurrencyCodeAsync();
         var baseCurrency = string.IsNullOrWhiteSpace(lists.BaseCurrency) ? settings.BaseCurrency : lists.BaseCurrency;
 
         if (!string.IsNullOrWhiteSpace(baseCurrency) && !string.IsNullOrWhiteSpace(primaryCurrency) && !string.Equals(baseCurrency, primaryCurrency, StringComparison.InvariantCultureIgnoreCase))
@@ -54,7 +54,7 @@ public partial class EConomicSettingsController : BaseAdminController
         if (settings.LayoutNumber <= 0)
             await AddWarningAsync("NoLayout");
 
-        var missingProducts = await productSyncService.GetMissingProductsAsync(settings, storeScope);
+        var missingProducts = await _economicService.GetMissingProductsAsync(settings, storeScope);
 
         if (missingProducts.Any())
             await AddWarningAsync("MissingProducts", string.Join(", ", missingProducts));
@@ -71,10 +71,10 @@ public partial class EConomicSettingsController : BaseAdminController
     [NonAction]
     protected virtual async Task NotifyAboutLicenceAsync()
     {
-        var message = await licenceService.GetMessageAboutLicenceAsync();
+        var message = await _testDataPlugin.GetMessageAboutLicenceAsync();
 
         if (!string.IsNullOrEmpty(message))
-            notificationService.ErrorNotification(message);
+            _notificationService.ErrorNotification(message);
     }
 
     #endregion

@@ -36,10 +36,10 @@ public partial class EConomicSettingsController : BaseAdminController
             : settings;
 
         var notConnectedWarning = await _localizationService.GetResourceAsync("Plugins.Misc.EConomicIntegration.Configuration.Overview.NotConnectedWarning");
-        var isConnected = _connectionClient.IsConnected(settings);
+        var isConnected = _economicService.IsConnected(settings);
 
         var lists = isConnected ?
-            await _connectionClient.GetListsAsync(settings, storeScope) :
+            await _economicService.GetListsAsync(settings, storeScope) :
             new EConomicAgreementLists();
 
         var model = new ConfigurationModel
@@ -57,7 +57,7 @@ public partial class EConomicSettingsController : BaseAdminController
             ConnectionCreatedOn = settings.ConnectionCreatedOnUtc.HasValue
                     ? await _dateTimeHelper.ConvertToUserTimeAsync(settings.ConnectionCreatedOnUtc.Value, DateTimeKind.Utc)
                     : (DateTime?) null,
-            SetupWarnings = await GetSetupWarningsAsync(settings, storeScope, lists, isConnected),
+            SetupWarnings = await PrepareWarningsAsync(isConnected, settings, lists, storeScope),
             ExportTriggerId = (int)settings.ExportTrigger,
             ExportFromDateUtc = settings.ExportFromDateUtc,
             SelectedExcludedPaymentMethods = (settings.ExcludedPaymentMethods ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
@@ -106,9 +106,9 @@ public partial class EConomicSettingsController : BaseAdminController
             showDebugInfo = mainSettings.showDebugInfo,
             SerialNumber = mainSettings.SerialNumber,
             LogModeId = (int)settings.LogMode,
-            LicenseStatus = await _licenseApiChecker.GetLicenseStatusAsync(),
-            StoreUrl = await _licenseApiChecker.GetStoreUrlAsync(),
-            TrialPeriodEnd = _licenseApiChecker.GetTrialPeriodEnd(),
+            LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync(),
+            StoreUrl = await _testDataPlugin.GetStoreUrlAsync(),
+            TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd(),
         };
 
         model.AvailableExportTriggers = await GetEnumSelectListAsync<ExportTrigger>(settings.ExportTrigger);

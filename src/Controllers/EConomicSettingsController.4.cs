@@ -196,7 +196,7 @@ public partial class EConomicSettingsController : BaseAdminController
                 storeScope,
                 false);
 
-            await eConomicService.ClearCacheAsync();
+            await _economicService.ClearCacheAsync();
         }
 
         await settingService.SaveSettingOverridablePerStoreAsync(
@@ -329,7 +329,7 @@ public partial class EConomicSettingsController : BaseAdminController
             settings, x => x.LogMode, model.LogModeId_OverrideForStore, storeScope, false);
 
         await settingService.ClearCacheAsync();
-        await staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
         return (agreementChanged, agreementNumber);
     }

@@ -31,9 +31,9 @@ public partial class EConomicSettingsController : BaseAdminController
     /// <param name="storeScope">Store scope</param>
     /// <param name="previousAgreementNumber">Previous agreement number</param>
     /// <returns>A task that represents the asynchronous operation</returns>
-    private async Task TestConnectionAsync(int storeScope, int previousAgreementNumber)
+    private async Task CleanupPreviousAgreementAsync(int storeScope, int previousAgreementNumber)
     {
-        var (self, error) = await _eConomicService.TestConnectionAsync(storeScope, previousAgreementNumber);
+        var (self, error) = await _economicService.TestConnectionAsync(storeScope, previousAgreementNumber);
 
         if (self != null)
             _notificationService.SuccessNotification(string.Format(

@@ -136,7 +136,7 @@ public record ConfigurationModel : BaseNopModel
     public bool ExportFromDateUtc_OverrideForStore { get; set; }
 
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.EConomicIntegration.Fields.ExcludedPaymentMethods")]
-    public IList<string> SelectedExcludedPaymentMethods { get; set; }
+    public List<string> SelectedExcludedPaymentMethods { get; set; }
     public bool ExcludedPaymentMethods_OverrideForStore { get; set; }
     public IList<SelectListItem> AvailablePaymentMethods { get; set; }
 

@@ -11,7 +11,62 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services;
 /// </summary>
 public partial class EConomicService : IEConomicService
 {
+    #region Constants
+
+    protected const string FailedToReadTheDraftsErrorText = "The draft invoices could not be read from e-conomic";
+    protected const string FailedToReadTheBookedInvoicesErrorText = "The booked invoices could not be read from e-conomic";
+    protected const string FailedToReadTheCreditNoteDraftsErrorText = "The credit note drafts could not be read from e-conomic";
+    protected const string FailedToReadTheBookedCreditNotesErrorText = "The booked credit notes could not be read from e-conomic";
+
+    #endregion
+
     #region Utilities
+
+    /// <summary>
+    /// Reads one cursor of the stored status check: the last record identifier checked, or 0 to start over
+    /// </summary>
+    /// <param name="parts">The stored value split at '|': the date of the check, then the cursors</param>
+    /// <param name="index">The position of the cursor</param>
+    protected static int ParseCursor(string[] parts, int index)
+    {
+        return parts.Length > index && int.TryParse(parts[index], NumberStyles.Integer, CultureInfo.InvariantCulture, out var cursor) && cursor > 0
+            ? cursor
+            : 0;
+    }
+
+    /// <summary>
+    /// Loads the settings of a store once per status check
+    /// </summary>
+    /// <param name="settingsByStore">The settings loaded so far, by store</param>
+    /// <param name="storeId">Store identifier</param>
+    protected virtual async Task<EConomicIntegrationSettings> GetSettingsAsync(Dictionary<int, EConomicIntegrationSettings> settingsByStore, int storeId)
+    {
+        if (!settingsByStore.TryGetValue(storeId, out var settings))
+        {
+            settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeId);
+            settingsByStore[storeId] = settings;
+        }
+
+        return settings;
+    }
+
+    /// <summary>
+    /// Logs a failed status request; the status check stops with the returned error
+    /// </summary>
+    /// <param name="response">The failed response</param>
+    /// <param name="text">What could not be read</param>
+    /// <returns>The error detail</returns>
+    protected virtual async Task<string> LogErrorAsync<T>(EConomicResponse<T> response, string text)
+    {
+        var error = $"{text}: {response.Error}";
+        var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>();
+
+        await _logService.LogAsync(settings, 0, EConomicLogType.PaymentStatus,
+            response.IsConnectionProblem ? EConomicLogLevel.Warning : EConomicLogLevel.Error,
+            error, response.FormatDetails());
+
+        return error;
+    }
 
     /// <summary>
     /// Checks whether mirrored drafts still exist on e-conomic, and detects bookings
@@ -22,7 +77,7 @@ public partial class EConomicService : IEConomicService
     protected virtual async Task<string> CheckDocumentStatusAsync(EConomicConnection connection, EConomicRunResult runResult)
     {
         var source = connection.AgreementNumber;
-        var settingKey = $"{EConomicPluginDefaults.LastStatusCheckKey}{source.ToString(CultureInfo.InvariantCulture)}";
+        var settingKey = $"{EConomicDefaults.StatusCheckSettingPrefix}{source.ToString(CultureInfo.InvariantCulture)}";
         var lastCheck = ((await _settingService.GetSettingByKeyAsync<string>(settingKey)) ?? string.Empty).Split('|');
 
         var cursors = new[] { ParseCursor(lastCheck, 1), ParseCursor(lastCheck, 2), ParseCursor(lastCheck, 3) };
@@ -32,7 +87,7 @@ public partial class EConomicService : IEConomicService
         var batch = 0;
         while (batch++ < 20)
         {
-            var records = await _syncRecordService.GetDraftsAsync(source, cursors[0], 200);
+            var records = await _orderSyncService.GetDraftsAsync(source, cursors[0], 200);
             if (!records.Any())
             {
                 cursors[0] = 0;
@@ -62,7 +117,7 @@ public partial class EConomicService : IEConomicService
                     {
                         //the mirrored draft was changed on e-conomic; keep the local total in agreement with it
                         record.InvoiceTotal = invoice.GrossAmount.Value;
-                        await _syncRecordService.UpdateAsync(record);
+                        await _orderSyncService.UpdateAsync(record);
                     }
                 }
                 else
@@ -87,7 +142,7 @@ public partial class EConomicService : IEConomicService
         batch = 0;
         while (batch++ < 20)
         {
-            var records = await _syncRecordService.GetOpenBookedAsync(source, cursors[1], 200);
+            var records = await _orderSyncService.GetOpenBookedAsync(source, cursors[1], 200);
             if (!records.Any())
             {
                 cursors[1] = 0;
@@ -120,7 +175,7 @@ public partial class EConomicService : IEConomicService
                     if (!string.Equals(record.LastError, message, StringComparison.InvariantCulture))
                     {
                         record.LastError = message;
-                        await _syncRecordService.UpdateAsync(record);
+                        await _orderSyncService.UpdateAsync(record);
                         await _logService.LogAsync(settings, record.StoreId, EConomicLogType.PaymentStatus, EConomicLogLevel.Warning,
                             message, orderId: record.OrderId);
                     }
@@ -139,7 +194,7 @@ public partial class EConomicService : IEConomicService
         batch = 0;
         while (batch++ < 20)
         {
-            var refunds = await _syncRecordService.GetOpenCreditNotesAsync(source, cursors[2], 200);
+            var refunds = await _orderSyncService.GetOpenCreditNotesAsync(source, cursors[2], 200);
             if (!refunds.Any())
             {
                 cursors[2] = 0;
@@ -168,7 +223,7 @@ public partial class EConomicService : IEConomicService
                         continue;
 
                     //the order can be refunded several times, so each credit note has its own reference
-                    var orderRefunds = await _syncRecordService.GetRefundsByOrderIdAsync(order.Id);
+                    var orderRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                     var reference = EConomicInvoiceBuilder.GetCreditNoteReference(order, GetRefundSequence(refund, orderRefunds));
                     var result = await FindCreatedCreditNoteAsync(refund, connection, reference, -Math.Abs(refund.Amount));
 
@@ -183,9 +238,9 @@ public partial class EConomicService : IEConomicService
                     if (result.Booked is null)
                     {
                         refund.CreditNoteStatus = "Deleted";
-                        await _syncRecordService.UpdateRefundAsync(refund);
+                        await _orderSyncService.UpdateRefundAsync(refund);
 
-                        await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.Export, EConomicLogLevel.Warning,
+                        await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Warning,
                             $"The credit note {refund.CreditNoteDraftNumber}, of Order {order.CustomOrderNumber}, " +
                             "could not be found on e-conomic",
                             orderId: refund.OrderId);
@@ -193,9 +248,9 @@ public partial class EConomicService : IEConomicService
                     }
 
                     ApplyBookedCreditNote(refund, result.Booked);
-                    await _syncRecordService.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
 
-                    await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.Export, EConomicLogLevel.Information,
+                    await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Success,
                         $"The credit note {refund.CreditNoteDraftNumber}, of Order {order.CustomOrderNumber}, " +
                         $"has been booked with number {refund.CreditNoteBookedNumber}",
                         orderId: refund.OrderId);
@@ -223,7 +278,7 @@ public partial class EConomicService : IEConomicService
                         var status = refund.CreditNoteStatus;
                         ApplyBookedCreditNote(refund, invoice);
                         if (!string.Equals(status, refund.CreditNoteStatus, StringComparison.InvariantCultureIgnoreCase))
-                            await _syncRecordService.UpdateRefundAsync(refund);
+                            await _orderSyncService.UpdateRefundAsync(refund);
                     }
                 }
             }

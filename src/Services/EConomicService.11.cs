@@ -62,51 +62,9 @@ public partial class EConomicService : IEConomicService
         }
     }
 
-    private static void AddIfError<T>(EConomicResponse<T> response, CustomerLayoutResult lists)
+    private static void AddIfError<T>(EConomicResponse<T> response, EConomicAgreementLists lists)
     {
         if (response != null && !response.IsSuccess && !string.IsNullOrWhiteSpace(response.Error))
             lists.Errors.Add(response.Error);
-    }
-
-    public virtual async Task<(EConomicOrderSync Sync, string Error)> RefreshStatusManuallyAsync(int orderId)
-    {
-        var order = await _orderService.GetOrderByIdAsync(orderId);
-        if (order == null)
-            return (null, "Order not found.");
-
-        if (order.Deleted)
-            return (null, "Order is deleted.");
-
-        var sync = await _syncService.GetByOrderIdAsync(orderId);
-        if (sync == null)
-            return (null, "This order has no eConomic sync row (not exported yet).");
-
-        var storeId = order.StoreId;
-        var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeId);
-        if (!settings.Enabled)
-            return (null, "eConomic integration is disabled for this store.");
-
-        var connection = await _connectionService.GetByStoreIdAsync(storeId);
-        if (connection == null)
-            return (null, "eConomic API keys are not configured for this store.");
-
-        var client = _clientFactory.Create(connection);
-
-        var serialLock = _orderSyncLocks.GetOrAdd(orderId, _ => new SemaphoreSlim(1, 1));
-        await serialLock.WaitAsync();
-
-        try
-        {
-            await ReFindDocumentAsync(sync, order, settings, client, connection);
-
-            if (sync.EConomicBookedInvoiceNumber > 0)
-                await UpdatePaymentStatusAsync(sync, order, settings, client);
-
-            return (sync, null);
-        }
-        finally
-        {
-            serialLock.Release();
-        }
     }
 }

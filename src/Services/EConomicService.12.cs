@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 {
 	public partial class EConomicService : IEConomicService
 	{
-		private async Task<string> ConfirmBookedDraftInvoiceAsync(EConomicOrderSync @record, Order order, EConomicConnection connection, EConomicIntegrationSettings settings, EConomicRunResult runResult)
+		private async Task<string> ApplyMissingDraftAsync(EConomicOrderSync @record, Order order, EConomicIntegrationSettings settings, EConomicConnection connection, EConomicRunResult runResult)
 		{
 			var lookup = await FindCreatedInvoiceAsync(@record, order, connection, order?.CustomOrderNumber, @record.InvoiceTotal);
 			if (lookup.StopRun)
@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 
 			if (!string.IsNullOrEmpty(lookup.Error))
 			{
-				await _logService.LogAsync(settings, @record.StoreId, EConomicLogType.Api, EConomicLogLevel.Warning,
+				await _logService.LogAsync(settings, @record.StoreId, EConomicLogType.Booking, EConomicLogLevel.Warning,
 					$"eConomic faktura {@record.DraftInvoiceNumber} for ordre {@record.OrderId}.\n{lookup.Error}",
 					lookup.Details, @record.OrderId, null);
 				return null;
@@ -30,9 +30,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 			var draftInvoiceNumber = @record.DraftInvoiceNumber;
 			ApplyBookedInvoice(@record, lookup.Booked, settings);
 			@record.LastError = lookup.Warning;
-			await _orderSyncRepository.UpdateAsync(@record);
+			await _orderSyncService.UpdateAsync(@record);
 
-			await _logService.LogAsync(settings, @record.StoreId, EConomicLogType.Invoice, EConomicLogLevel.Info,
+			await _logService.LogAsync(settings, @record.StoreId, EConomicLogType.Booking, EConomicLogLevel.Success,
 				$"eConomic faktura {draftInvoiceNumber}, ordre {GetOrderNumber(order, @record)} bogført som definitiv faktura {@record.BookedInvoiceNumber}."
 				+ (string.IsNullOrEmpty(lookup.Warning) ? string.Empty : " " + lookup.Warning),
 				null, @record.OrderId, null);

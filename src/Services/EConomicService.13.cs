@@ -39,11 +39,11 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             else
             {
                 refund.UncertainSinceUtc = DateTime.UtcNow;
-                await _repository.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
 
                 // Book the draft credit note
                 string idempotencyKey = Nop.Core.CommonHelper.EnsureMaximumLength($"{refund.IdempotencyKey ?? $"nop-ecc-created-{refund.Id}"}-{refund.Attempts}", 100);
-                var response = await _httpClient.BookDraftInvoiceAsync(connection, refund.CreditNoteDraftNumber.Value, idempotencyKey);
+                var response = await _apiClient.BookDraftInvoiceAsync(connection, refund.CreditNoteDraftNumber.Value, idempotencyKey);
 
                 details.Add(response.FormatDetails());
 

@@ -25,8 +25,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 {
     public partial class EConomicService : IEConomicService
     {
-        private async Task<EConomicUploadResult> UploadAsync(EConomicOrderSync record, Order order, EConomicIntegrationSettings settings,
-            EConomicConnection connection, EConomicDraftInvoice draftInvoice, IList<string> warnings = null, IList<string> details = null)
+        private async Task<EConomicUploadResult> BookDraftAsync(EConomicOrderSync record, Order order, EConomicIntegrationSettings settings,
+            EConomicConnection connection, EConomicDraftInvoice draftInvoice = null, IList<string> warnings = null, IList<string> details = null)
         {
             var draftInvoiceNumber = record.DraftInvoiceNumber!.Value;
             warnings ??= new List<string>();
@@ -34,11 +34,11 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 
             //an uncertain attempt may have reached e-conomic, so the document search must not be bypassed
             record.UncertainSinceUtc = DateTime.UtcNow;
-            await _repository.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             //an unchanged source state must not create a second document, so the same identity is used for retries
             var idempotencyKey = CommonHelper.EnsureMaximumLength($"{record.IdempotencyKey ?? $"booking-key-{record.OrderId}"}:{record.Attempts}", 100);
-            var bookResponse = await _api.BookDraftInvoiceAsync(connection, draftInvoiceNumber, idempotencyKey);
+            var bookResponse = await _apiClient.BookDraftInvoiceAsync(connection, draftInvoiceNumber, idempotencyKey);
             var bResp = bookResponse;
             details.Add(bResp.FormatDetails());
 
@@ -47,10 +47,10 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 if (bookResponse.IsResultFromCache)
                     warnings.Add("de e-conomic returnerede et tidligere cached booking-svar; kontroller faktura under booket revnr.");
 
-                await _logService.LogAsync(settings, order.StoreId, EConomicLogType.Booking, EConomicLogLevel.Info,
+                await _logService.LogAsync(settings, order.StoreId, EConomicLogType.Booking, EConomicLogLevel.Success,
                     $"Draft invoice {draftInvoiceNumber} for order {order.CustomOrderNumber} was booked as {bookResponse.Data.BookedInvoiceNumber}.", orderId: order.Id);
                 return await LinkUploadedAsync(record, order, settings, connection, draftInvoice, bookResponse.Data, warnings,
-                    details, uncertainRecovery: false);
+                    details, alreadyExisted: false);
             }
             else if (bResp.IsNotFound)
             {
@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 
                 if (documentLookup.Booked != null)
                     return await LinkUploadedAsync(record, order, settings, connection, draftInvoice,
-                        documentLookup.Booked, warnings, details, uncertainRecovery: true);
+                        documentLookup.Booked, warnings, details, alreadyExisted: true);
 
                 return await MarkDraftDeletedAsync(record, order, settings);
             }

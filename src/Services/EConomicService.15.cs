@@ -18,13 +18,13 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         /// </summary>
         /// <returns>Created shared customer number (the invoices end up here)</returns>
         private async Task<(int, EConomicResponse<EConomicCustomer>)> CreateSharedCustomerAsync(
-            EConomicIntegrationSettings settings, EConomicAgreementLists lists,
-            EConomicConnection connection, int storeId, int keyId)
+            EConomicIntegrationSettings settings, int storeId,
+            EConomicConnection connection, EConomicAgreementLists lists, int keyId)
         {
-            var currency = await _payloads.GetPrimaryCurrencyCodeAsync();
-            var customer = _payloads.BuildSharedCustomer(settings, lists, currency);
+            var currency = await _documentBuilder.GetPrimaryCurrencyCodeAsync();
+            var customer = _documentBuilder.BuildSharedCustomer(settings, lists, currency);
 
-            var res = await _http.CreateCustomerAsync(
+            var res = await _apiClient.CreateCustomerAsync(
                 connection, customer, NewIdempotencyKey("shared-customer", keyId));
 
             if (!res.IsSuccess || res.Data?.CustomerNumber is not > 0)
@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 connStoreId, false);
             await _settingService.ClearCacheAsync();
 
-            await _log.LogAsync(settings, storeId, EConomicLogType.Other, EConomicLogLevel.Info,
+            await _logService.LogAsync(settings, storeId, EConomicLogType.Customer, EConomicLogLevel.Success,
                 $"Created e-conomic shared customer #{customerNumber} ({customer.Name}) in agreement {connection.AgreementNumber}",
                 res.FormatDetails(), 0, null);
 
@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         /// draft is updated.
         /// </summary>
         /// <returns>Whether the totals match, the resulting gross total, a message and response details</returns>
-        private async Task<(bool, decimal, string, string)> EnsureTotalMatchAsync(
+        private async Task<(bool Match, decimal Gross, string Warning, string Missing)> EnsureTotalMatchAsync(
             EConomicConnection connection, EConomicInvoiceDraft draft, EConomicDraftInvoice created,
             int unitNumber, EConomicIntegrationSettings settings)
         {
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     Product = new EConomicProductReference
                     {
                         ProductNumber = string.IsNullOrWhiteSpace(settings.ProductNumberRounding)
-                            ? EConomicLimits.ProductNumberRounding
+                            ? EConomicDefaults.DefaultProductNumberRounding
                             : settings.ProductNumberRounding.Trim()
                     }
                 };
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 EConomicInvoiceBuilder.NumberLines(draft.Invoice.Lines);
             }
 
-            var upd = await _http.UpdateDraftInvoiceAsync(connection, created.DraftInvoiceNumber!.Value,
+            var upd = await _apiClient.UpdateDraftInvoiceAsync(connection, created.DraftInvoiceNumber!.Value,
                 draft.Invoice);
 
             if (!upd.IsSuccess)

@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services;
 /// </summary>
 public partial class EConomicService : IEConomicService
 {
-    public async Task<(bool success, string? errorMessage)> ConnectAsync(int agreementNumber, string appSecretToken, string agreementGrantToken, bool useDemoAgreement = false, int storeScope = 0)
+    public async Task<(bool Success, string Message)> DisconnectAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeScope);
         var id = await GetConnectionStoreAsync(settings, storeScope);
@@ -41,6 +41,7 @@ public partial class EConomicService : IEConomicService
             await _settingService.SaveSettingAsync(settings, x => x.AgreementGrantToken, 0, false);
             await _settingService.SaveSettingAsync(settings, x => x.UseDemoAgreement, 0, false);
 
+            await _settingService.ClearCacheAsync();
             await SaveProfileAsync();
         }
         else
@@ -60,7 +61,7 @@ public partial class EConomicService : IEConomicService
         await _settingService.ClearCacheAsync();
         await ClearCacheAsync();
 
-        await _logService.LogAsync(settings, storeScope, EConomicLogType.Connection, EConomicLogLevel.Success, storeScope == 0 ? "Default connection established" : "Connection established");
+        await _logService.LogAsync(settings, storeScope, EConomicLogType.Connection, EConomicLogLevel.Success, storeScope == 0 ? "Default connection removed" : "Connection removed");
 
         return (true, null);
     }

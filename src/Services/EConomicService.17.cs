@@ -41,10 +41,10 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 record.Status = EConomicSyncStatus.Uploaded;
                 record.LastError = null;
                 record.NextAttemptOnUtc = null;
-                await _syncHistoryService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return GetExistingResult(record);
             }
-            var hasDraftStep = record.DraftInvoiceNumber != null && record.InvoiceStatus != "Booked";
+            var hasDraftStep = record.DraftInvoiceNumber != null && record.InvoiceStatus != EConomicDefaults.StatusBooked;
             var blocker = GetExportBlocker(order, settings, source);
             if (blocker != null && (order == null || (record.UncertainSinceUtc == null && !hasDraftStep)))
                 return await SkipRecordAsync(record, order, settings, blocker);
@@ -64,7 +64,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 var mayBook = blocker == null && settings.BookInvoices;
                 if (mayBook && record.UncertainSinceUtc == null)
                     return await BookDraftAsync(record, order, settings, connection);
-                var check = await _client.GetDraftInvoiceAsync(connection, record.DraftInvoiceNumber.Value);
+                var check = await _apiClient.GetDraftInvoiceAsync(connection, record.DraftInvoiceNumber.Value);
                 if (check.IsConnectionProblem)
                     return await PostponeAsync(record, order, settings, check.Error, check.RetryAtUtc);
                 if (check.IsSuccess && check.Data != null)
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 var message = $"Could not load the agreement I use: {string.Join(" | ", lists.Errors.Distinct())}";
                 return await PostponeAsync(record, order, settings, message);
             }
-            var prepared = await _invoiceBuilder.BuildAsync(order, settings, store, lists);
+            var prepared = await _documentBuilder.BuildAsync(order, settings, store, lists);
             if (!string.IsNullOrEmpty(prepared.Error))
                 return await FailUploadAsync(record, order, settings, prepared.Error,
                     failedStep: prepared.FailedStep, retryable: prepared.Retryable, sku: prepared.Sku);
@@ -121,19 +121,19 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 {
                     // The request reached eConomic, so the number gets kept.
                     record.DraftInvoiceNumber = existing.Draft.DraftInvoiceNumber;
-                    record.InvoiceStatus = Drafts;
+                    record.InvoiceStatus = EConomicDefaults.StatusDraft;
                     record.InvoiceTotal = existing.Draft.GrossAmount ?? prepared.ExpectedTotal;
                     record.AgreementNumber = connection.AgreementNumber;
                     record.UncertainSinceUtc = null;
-                    await _syncHistoryService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                     if (settings.BookInvoices && string.IsNullOrEmpty(existing.Warning))
                         return await BookDraftAsync(record, order, settings, connection, existing.Draft, warnings);
                     return await LinkUploadedAsync(record, order, settings, connection, existing.Draft,
-                        warnings: warnings, isFinal: !settings.BookInvoices || !string.IsNullOrEmpty(existing.Warning),
-                        messageNote: existing.Warning);
+                        warnings: warnings, alreadyExisted: !settings.BookInvoices || !string.IsNullOrEmpty(existing.Warning),
+                        error: existing.Warning);
                 }
             }
-            var customer = await ResolveCustomerAsync(order, settings, connection, prepared, lists);
+            var customer = await GetOrCreateCustomerAsync(settings, order, connection, lists, prepared);
             if (customer.StopRun)
                 return await PostponeAsync(record, order, settings, customer.Error, customer.RetryAtUtc);
             if (customer.CustomerNumber <= 0)
@@ -157,8 +157,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             record.IdempotencyKey ??= NewIdempotencyKey("order", order.Id);
             record.UncertainSinceUtc = DateTime.UtcNow;
             record.AgreementNumber = connection.AgreementNumber;
-            await _syncHistoryService.UpdateAsync(record);
-            var response = await _client.CreateDraftInvoiceAsync(connection, prepared.Invoice, record.IdempotencyKey);
+            await _orderSyncService.UpdateAsync(record);
+            var response = await _apiClient.CreateDraftInvoiceAsync(connection, prepared.Invoice, record.IdempotencyKey);
             if (response.IsSuccess && response.Data?.DraftInvoiceNumber > 0)
             {
                 var success = new List<string>(prepared.Warnings);
@@ -166,16 +166,16 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 if (response.IsResultFromCache)
                     success.Add("eConomic returned a result that was already computed for this request");
                 record.DraftInvoiceNumber = response.Data.DraftInvoiceNumber;
-                record.InvoiceStatus = Drafts;
+                record.InvoiceStatus = EConomicDefaults.StatusDraft;
                 record.InvoiceTotal = response.Data.GrossAmount ?? prepared.ExpectedTotal;
                 record.VatZoneNumber = prepared.VatZoneNumber;
                 record.CustomerNumber = customer.CustomerNumber;
                 record.CurrencyCode = prepared.Invoice.Currency;
                 record.UploadedOnUtc ??= DateTime.UtcNow;
                 record.UncertainSinceUtc = null;
-                await _syncHistoryService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 var unitNumber = EConomicInvoiceBuilder.ResolveUnitNumber(settings, lists);
-                var check = await CheckDraftTotalAsync(prepared, response.Data, connection, settings, unitNumber);
+                var check = await EnsureTotalMatchAsync(connection, prepared, response.Data, unitNumber, settings);
                 if (!string.IsNullOrEmpty(check.Warning))
                     success.Add(check.Warning);
                 if (!string.IsNullOrEmpty(check.Missing))
@@ -203,7 +203,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             if (response.IsConnectionProblem)
                 return await PostponeAsync(record, order, settings, response.Error, response.RetryAtUtc);
             if (!string.IsNullOrEmpty(customer.CacheKey))
-                await _cacheManager.RemoveAsync(
+                await _staticCacheManager.RemoveAsync(
                     EConomicCacheKeys.CustomerNumberCacheKey,
                     EConomicHttpClient.GetAgreementKey(connection),
                     customer.CacheKey);

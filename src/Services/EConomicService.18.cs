@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         /// <param name="settings">Plugin settings</param>
         /// <param name="storeId">Store identifier, 0 for the shared connection</param>
         /// <returns>The reference data; base currency falls back to the settings value and payment terms to 0 when the self request fails</returns>
-        public async Task<EConomicAgreementLists> GetAgreementListsAsync(EConomicIntegrationSettings settings, int storeId)
+        public async Task<EConomicAgreementLists> GetListsAsync(EConomicIntegrationSettings settings, int storeId)
         {
             var lists = new EConomicAgreementLists
             {
@@ -67,33 +67,40 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     NumberStyles.Integer, CultureInfo.InvariantCulture, out var defaultPaymentTerms) ? defaultPaymentTerms : 0;
             }
 
+            AddIfError(selfResponse, lists);
             if (selfResponse?.IsConnectionProblem == true)
                 return lists;
 
             var (vatZones, vatZonesResponse) = await GetCachedListAsync(connection,
                 EConomicCacheKeys.VatZonesCacheKey, _apiClient.GetVatZonesAsync);
             lists.VatZones = vatZones;
+            AddIfError(vatZonesResponse, lists);
 
             var (layouts, layoutsResponse) = await GetCachedListAsync(connection,
                 EConomicCacheKeys.LayoutsCacheKey, _apiClient.GetLayoutsAsync);
             lists.Layouts = layouts;
+            AddIfError(layoutsResponse, lists);
 
             var (paymentTerms, paymentTermsResponse) = await GetCachedListAsync(connection,
                 EConomicCacheKeys.PaymentTermsCacheKey, _apiClient.GetPaymentTermsAsync);
             lists.PaymentTerms = paymentTerms;
+            AddIfError(paymentTermsResponse, lists);
 
             var (units, unitsResponse) = await GetCachedListAsync(connection,
                 EConomicCacheKeys.UnitsCacheKey, _apiClient.GetUnitsAsync);
             lists.Units = units;
+            AddIfError(unitsResponse, lists);
 
             //load the product groups and customer groups feeding the entity mapping pickers, cached per connection
             var (productGroups, productGroupsResponse) = await GetCachedListAsync(connection,
                 EConomicCacheKeys.ProductGroupsCacheKey, _apiClient.GetProductGroupsAsync);
             lists.ProductGroups = productGroups;
+            AddIfError(productGroupsResponse, lists);
 
             var (customerGroups, customerGroupsResponse) = await GetCachedListAsync(connection,
                 EConomicCacheKeys.CustomerGroupsCacheKey, _apiClient.GetCustomerGroupsAsync);
             lists.CustomerGroups = customerGroups;
+            AddIfError(customerGroupsResponse, lists);
 
             return lists;
         }

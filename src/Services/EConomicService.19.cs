@@ -23,7 +23,7 @@ public partial class EConomicService : IEConomicService
     /// A task that represents the asynchronous operation.
     /// The task result contains the list of the missing product numbers
     /// </returns>
-    public async Task<IList<string>> GetMissingGenericProductsAsync(EConomicIntegrationSettings settings, int storeId)
+    public async Task<IList<string>> GetMissingProductsAsync(EConomicIntegrationSettings settings, int storeId)
     {
         var result = new List<string>();
         if (!IsConnected(settings))
@@ -60,9 +60,9 @@ public partial class EConomicService : IEConomicService
     /// A task that represents the asynchronous operation.
     /// The task result contains the result of the operation
     /// </returns>
-    protected async Task<EConomicUploadResult> CompleteUploadAsync(EConomicIntegrationSettings settings, Order order,
-        EConomicOrderSync record, EConomicConnection connection, EConomicDraftInvoice draftInvoice, EConomicBookedInvoice bookedInvoice,
-        bool alreadyExisted, string error, IList<string> warnings = null, IList<string> details = null)
+    protected async Task<EConomicUploadResult> LinkUploadedAsync(EConomicOrderSync record, Order order,
+        EConomicIntegrationSettings settings, EConomicConnection connection, EConomicDraftInvoice draftInvoice = null, EConomicBookedInvoice booked = null,
+        IList<string> warnings = null, IList<string> details = null, bool alreadyExisted = false, string error = null)
     {
         warnings ??= new List<string>();
         details ??= new List<string>();
@@ -75,12 +75,12 @@ public partial class EConomicService : IEConomicService
         record.NextAttemptOnUtc = null;
         record.UncertainSinceUtc = null;
 
-        if (bookedInvoice != null)
-            ApplyBookedInvoice(record, bookedInvoice, settings);
+        if (booked != null)
+            ApplyBookedInvoice(record, booked, settings);
         else if (draftInvoice != null)
         {
             record.DraftInvoiceNumber = draftInvoice.DraftInvoiceNumber ?? record.DraftInvoiceNumber;
-            record.InvoiceStatus = "Draft";
+            record.InvoiceStatus = EConomicDefaults.StatusDraft;
             record.InvoiceTotal = draftInvoice.GrossAmount ?? record.InvoiceTotal;
             record.CurrencyCode = draftInvoice.Currency ?? record.CurrencyCode;
             record.CustomerNumber = draftInvoice.Customer?.CustomerNumber ?? record.CustomerNumber;
@@ -89,7 +89,7 @@ public partial class EConomicService : IEConomicService
             record.DocumentStatus = EConomicDocumentStatus.None;
         }
 
-        await _eConomicOrderSyncService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         var documentName = GetDocumentName(record);
         var result = new EConomicUploadResult
@@ -101,7 +101,7 @@ public partial class EConomicService : IEConomicService
             InvoiceStatus = record.InvoiceStatus,
             InvoiceTotal = record.InvoiceTotal,
             ErrorMessage = error,
-            FailedStep = string.IsNullOrEmpty(error) ? EConomicLogType.UploadConfirm : EConomicLogType.UploadError,
+            FailedStep = EConomicLogType.OrderUpload,
             Warnings = warnings.Any() ? string.Join(Environment.NewLine, warnings) : null,
         };
 
@@ -112,9 +112,9 @@ public partial class EConomicService : IEConomicService
             message = $"{message}{Environment.NewLine}{error}";
         message = message.TrimEnd('.');
 
-        await _eConomicLogService.LogAsync(settings, order.StoreId,
-            string.IsNullOrEmpty(error) ? EConomicLogType.UploadConfirm : EConomicLogType.UploadError,
-            !string.IsNullOrEmpty(error) ? EConomicLogLevel.Error : (warnings.Any() || alreadyExisted) ? EConomicLogLevel.Warning : EConomicLogLevel.Information,
+        await _logService.LogAsync(settings, order.StoreId,
+            EConomicLogType.OrderUpload,
+            !string.IsNullOrEmpty(error) ? EConomicLogLevel.Error : (warnings.Any() || alreadyExisted) ? EConomicLogLevel.Warning : EConomicLogLevel.Success,
             $"{message}{(warnings.Any() ? $"{Environment.NewLine}{string.Join(", ", warnings)}" : "Successfully uploaded.")}",
             string.Join($"{Environment.NewLine}{Environment.NewLine}", details.Where(item => !string.IsNullOrEmpty(item))), order.Id, null);
 
@@ -147,7 +147,7 @@ public partial class EConomicService : IEConomicService
         if (await _staticCacheManager.GetAsync(cacheKey, default(string)) == "exists")
             return (true, null);
 
-        var response = await _eConomicHttpClient.GetProductAsync(connection, productNumber);
+        var response = await _apiClient.GetProductAsync(connection, productNumber);
         if (response.IsSuccess && response.Data != null)
         {
             await _staticCacheManager.SetAsync(cacheKey, "exists");

@@ -72,12 +72,12 @@ public partial class EConomicService : IEConomicService
                 Unit = unitNumber <= 0 ? null : new EConomicUnitReference { UnitNumber = unitNumber }
             };
 
-            var createResponse = await _httpClient.CreateProductAsync(connection, product, NewIdempotencyKey("", storeScope));
+            var createResponse = await _apiClient.CreateProductAsync(connection, product, NewIdempotencyKey("", storeScope));
             if (createResponse.IsSuccess)
             {
                 created++;
                 await SetProductExistsAsync(connection, productNumber);
-                await _logService.LogAsync(settings, storeScope, EConomicLogType.Product, EConomicLogLevel.Information,
+                await _logService.LogAsync(settings, storeScope, EConomicLogType.Product, EConomicLogLevel.Success,
                     "" + productNumber + "" + product.Name + "" + group.ToString(CultureInfo.InvariantCulture) + "",
                     createResponse.FormatDetails(), 0, productNumber);
             }
@@ -101,7 +101,7 @@ public partial class EConomicService : IEConomicService
                     ? "" + customerResponse?.Error
                     : "" + customerNumber.ToString(CultureInfo.InvariantCulture) + "");
             }
-            else if ((await _httpClient.GetCustomerAsync(connection, settings.SharedCustomerNumber)).IsNotFound)
+            else if ((await _apiClient.GetCustomerAsync(connection, settings.SharedCustomerNumber)).IsNotFound)
             {
                 details.Add("" + settings.SharedCustomerNumber.ToString(CultureInfo.InvariantCulture) + "");
             }
@@ -115,7 +115,7 @@ public partial class EConomicService : IEConomicService
     /// </summary>
     public virtual async Task ClearCacheAsync()
     {
-        await _cacheManager.RemoveByPrefixAsync("");
+        await _staticCacheManager.RemoveByPrefixAsync("");
     }
 
     #endregion
@@ -137,7 +137,7 @@ public partial class EConomicService : IEConomicService
     /// </summary>
     protected virtual string GetPdfPath(int agreementNumber, int number, string fileName)
     {
-        var folder = _fileProvider.MapPath($"~/{EConomicIntegrationDefaults.DocumentDirectoryPath}");
+        var folder = _fileProvider.MapPath(EConomicDefaults.DocumentsFolder);
         if (!_fileProvider.DirectoryExists(folder))
             _fileProvider.CreateDirectory(folder);
 
@@ -149,11 +149,11 @@ public partial class EConomicService : IEConomicService
     /// Returns the PDF bytes for the booked invoice saved on a sync row. A local copy is read when it
     /// exists; otherwise the PDF is downloaded from e-conomic and saved locally.
     /// </summary>
-    protected virtual async Task<(byte[] Content, string Path, string FileName, string Error, bool RetryLater, DateTime? RetryAtUtc)> GetBookedInvoicePdfAsync(
+    protected virtual async Task<(byte[] Content, string Path, string FileName, string Error, bool Temporary, DateTime? RetryAtUtc)> GetBookedInvoicePdfAsync(
         EConomicOrderSync record, EConomicConnection connection)
     {
         var number = record.BookedInvoiceNumber!.Value;
-        var fileName = GetPdfFileName(EConomicIntegrationDefaults.BookedInvoicePdfPrefix, number);
+        var fileName = GetPdfFileName("Invoice", number);
         var path = GetPdfPath(record.AgreementNumber, number, fileName);
 
         if (_fileProvider.FileExists(path))
@@ -162,7 +162,7 @@ public partial class EConomicService : IEConomicService
             return (cached, path, fileName, null, false, null);
         }
 
-        var download = await _httpClient.DownloadBookedInvoicePdfAsync(connection, number);
+        var download = await _apiClient.DownloadBookedInvoicePdfAsync(connection, number);
         var result = download.Item1;
         var content = download.Item2;
 
@@ -178,7 +178,7 @@ public partial class EConomicService : IEConomicService
     /// or back to Pending otherwise, and logs the failure.
     /// </summary>
     protected virtual async Task FailDocumentAsync(EConomicOrderSync record, Order order, EConomicIntegrationSettings settings,
-        string error, string details, bool retryable = true)
+        string error, string details = null, bool retryable = true)
     {
         if (string.IsNullOrWhiteSpace(error))
             error = "Unknown error.";
@@ -186,9 +186,9 @@ public partial class EConomicService : IEConomicService
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var permanent = RegisterFailedAttempt(record, settings, error, retryable);
 
-        record.DocumentStatus = permanent ? EConomicDocumentStatus.Error : EConomicDocumentStatus.Pending;
+        record.DocumentStatus = permanent ? EConomicDocumentStatus.Abandoned : EConomicDocumentStatus.Pending;
         await _orderSyncService.UpdateAsync(record);
-        await _logService.LogAsync(settings, record.StoreId, EConomicLogType.Invoice, EConomicLogLevel.Warning,
+        await _logService.LogAsync(settings, record.StoreId, EConomicLogType.Document, EConomicLogLevel.Warning,
             $"Booked invoice {record.BookedInvoiceNumber} for order {GetOrderNumber(order, record)} failed, attempt {record.Attempts} of {maxAttempts}: {error}",
             details, record.OrderId, null);
     }

@@ -19,17 +19,17 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services;
 
 public partial class EConomicService : IEConomicService
 {
-    public async Task<(string error, bool success)> SendInvoicePdfMail(Order order, EConomicOrderSync record, string pdfPath, string fileName)
+    public async Task<(string Error, bool Retryable)> QueueInvoiceEmailAsync(Order order, EConomicOrderSync record, string pdfPath, string fileName)
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
-        var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync("Order.Invoice", order.StoreId);
+        var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(EConomicDefaults.InvoiceEmailTemplateName, order.StoreId);
         var template = templates.FirstOrDefault();
 
         if (template == null)
-            return ("No matching message template found: 'Order.Invoice'.", true);
+            return ($"No matching message template found: '{EConomicDefaults.InvoiceEmailTemplateName}'.", true);
 
         if (template.IsActive == false)
-            return ("Message template 'Order.Invoice' is not active.", true);
+            return ($"Message template '{EConomicDefaults.InvoiceEmailTemplateName}' is not active.", true);
 
         var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         var to = billingAddress?.Email;

@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Misc.EConomicIntegration.Api;
 using MelveVo.Plugin.Misc.EConomicIntegration.Data;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
-using MelveVo.Plugin.Misc.EConomicIntegration.E_conomic;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -20,9 +19,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services;
 
 public partial class EConomicService : IEConomicService
 {
-	public async Task<(EConomicOrderSync row, string error)> SyncStatusAsync(int orderId)
+	public async Task<(EConomicOrderSync Record, string Message)> RefreshStatusManuallyAsync(int orderId)
     {
-        var row = await _repo.GetByOrderIdAsync(orderId);
+        var row = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (row == null || !row.HasDocument)
             return (row, "");
 
@@ -37,7 +36,7 @@ public partial class EConomicService : IEConomicService
 
         if (row.BookedInvoiceNumber.HasValue)
         {
-            var book = await _http.GetBookedInvoiceAsync(conn, row.BookedInvoiceNumber.Value);
+            var book = await _apiClient.GetBookedInvoiceAsync(conn, row.BookedInvoiceNumber.Value);
             if (!book.IsSuccess || book.Data == null)
                 return (row, book.Error ?? "Re-adding failed.");
 
@@ -45,14 +44,14 @@ public partial class EConomicService : IEConomicService
             return (row, null);
         }
 
-        if (row.InvoiceStatus == "Voided")
+        if (row.InvoiceStatus == EConomicDefaults.StatusDeleted)
             return (row, "Invoice already voided.");
 
-        var res = await _http.GetDraftInvoiceAsync(conn, row.DraftInvoiceNumber!.Value);
+        var res = await _apiClient.GetDraftInvoiceAsync(conn, row.DraftInvoiceNumber!.Value);
         if (res.IsSuccess && res.Data != null)
         {
             row.InvoiceTotal = res.Data.GrossAmount ?? row.InvoiceTotal;
-            await _repo.UpdateAsync(row);
+            await _orderSyncService.UpdateAsync(row);
             return (row, null);
         }
 

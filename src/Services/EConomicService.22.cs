@@ -19,7 +19,7 @@ public partial class EConomicService : IEConomicService
     private async Task<(bool? Result, bool Skip)> CreateCreditNoteAsync(EConomicRefundSync refund, EConomicOrderSync record, Order order,
         IList<EConomicRefundSync> orderRefunds, EConomicIntegrationSettings settings, EConomicConnection connection)
     {
-        var invoiceResult = await _httpClient.GetBookedInvoiceAsync(connection, record.BookedInvoiceNumber!.Value);
+        var invoiceResult = await _apiClient.GetBookedInvoiceAsync(connection, record.BookedInvoiceNumber!.Value);
         var bookedInvoice = invoiceResult.Data;
 
         if (!invoiceResult.IsSuccess || bookedInvoice == null)
@@ -35,14 +35,14 @@ public partial class EConomicService : IEConomicService
         }
 
         record.Remainder = bookedInvoice.Remainder ?? record.Remainder;
-        await _syncRecordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         decimal? creditAmount = null;
         if (refund.RefundType == EConomicRefundType.Void)
         {
             var invoiceTotal = bookedInvoice.GrossAmount ?? record.InvoiceTotal;
             var refundedBefore = orderRefunds
-                .Where(item => item.Id != refund.Id && item.CreditNoteNumber.HasValue)
+                .Where(item => item.Id != refund.Id && item.HasCreditNote)
                 .Sum(item => item.Amount);
 
             if (refundedBefore > 0)
@@ -114,17 +114,17 @@ public partial class EConomicService : IEConomicService
                 refund.CreditNoteDraftNumber = lookup.Draft.DraftInvoiceNumber;
                 refund.CreditNoteStatus = "";
                 refund.UncertainSinceUtc = null;
-                await _syncRecordService.UpdateRefundAsync(refund);
-                return await BookCreditNoteAsync(refund, record, order, settings, connection, reference, logs, warning);
+                await _orderSyncService.UpdateRefundAsync(refund);
+                return await ProcessRefundAsync(refund, order, settings, record, logs, warning, connection, reference);
             }
         }
 
         refund.IdempotencyKey ??= NewIdempotencyKey("", refund.Id);
         refund.UncertainSinceUtc = DateTime.UtcNow;
         refund.AgreementNumber = connection.AgreementNumber;
-        await _syncRecordService.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        var createResult = await _httpClient.CreateDraftInvoiceAsync(connection, creditNote, refund.IdempotencyKey);
+        var createResult = await _apiClient.CreateDraftInvoiceAsync(connection, creditNote, refund.IdempotencyKey);
         logs.Add(createResult.FormatDetails());
 
         if (!createResult.IsSuccess || createResult.Data?.DraftInvoiceNumber is not > 0)
@@ -150,7 +150,7 @@ public partial class EConomicService : IEConomicService
         refund.CreditNoteDraftNumber = createResult.Data.DraftInvoiceNumber;
         refund.CreditNoteStatus = "";
         refund.UncertainSinceUtc = null;
-        await _syncRecordService.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         var draftGross = createResult.Data.GrossAmount.GetValueOrDefault();
         var difference = expectedGross - draftGross;
@@ -177,7 +177,7 @@ public partial class EConomicService : IEConomicService
                 creditNote.Lines.Add(roundingLine);
                 EConomicInvoiceBuilder.NumberLines(creditNote.Lines);
 
-                var updateResult = await _httpClient.UpdateDraftInvoiceAsync(connection, refund.CreditNoteDraftNumber.Value, creditNote);
+                var updateResult = await _apiClient.UpdateDraftInvoiceAsync(connection, refund.CreditNoteDraftNumber.Value, creditNote);
                 logs.Add(updateResult.FormatDetails());
 
                 if (updateResult.IsSuccess && Math.Abs(expectedGross - (updateResult.Data?.GrossAmount ?? draftGross)) <= 0.05m)
@@ -196,7 +196,7 @@ public partial class EConomicService : IEConomicService
             }
         }
 
-        return await BookCreditNoteAsync(refund, record, order, settings, connection, reference, logs, warning);
+        return await ProcessRefundAsync(refund, order, settings, record, logs, warning, connection, reference);
     }
     #endregion
 }

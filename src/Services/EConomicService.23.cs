@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Misc.EConomicIntegration.Client;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
 using Microsoft.Extensions.Logging;
 using Nop.Core.Domain.Common;
@@ -43,9 +42,9 @@ public partial class EConomicService : IEConomicService
     /// A tuple of the refreshed <see cref="EConomicOrderSync"/> (or <c>null</c> when the input
     /// was not found) and a human-readable status message suitable for display in the admin UI.
     /// </returns>
-    public async Task<(EConomicOrderSync Sync, string Message)> ManualSyncOrderAsync(int orderId)
+    public async Task<(EConomicOrderSync Record, string Message)> SendDocumentManuallyAsync(int orderId)
     {
-        var sync = await _syncRepo.GetByOrderIdAsync(orderId);
+        var sync = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (sync is null || sync.Status != EConomicSyncStatus.Uploaded || !sync.HasDocument)
             return (sync, "Order is not in a synchronizable state.");
 
@@ -66,7 +65,7 @@ public partial class EConomicService : IEConomicService
 
         try
         {
-            sync = await _syncRepo.GetByOrderIdAsync(orderId);
+            sync = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (sync is null || sync.Status != EConomicSyncStatus.Uploaded || !sync.BookedInvoiceNumber.HasValue)
                 return (sync, "Accounting record changed while waiting - please check the order again.");
 
@@ -91,9 +90,9 @@ public partial class EConomicService : IEConomicService
     /// A tuple of the refreshed <see cref="EConomicRefundSync"/> (or <c>null</c> when the input
     /// was not found) and a human-readable status message suitable for display in the admin UI.
     /// </returns>
-    public async Task<(EConomicRefundSync Sync, string Message)> ManualSyncRefundAsync(int refundId)
+    public async Task<(EConomicRefundSync Record, string Message)> SendRefundManuallyAsync(int refundId)
     {
-        var refund = await _syncRepo.GetRefundByIdAsync(refundId);
+        var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
         if (refund is null)
             return (null, "Refund record not found.");
 
@@ -117,7 +116,7 @@ public partial class EConomicService : IEConomicService
 
         try
         {
-            refund = await _syncRepo.GetRefundByIdAsync(refundId);
+            refund = await _orderSyncService.GetRefundByIdAsync(refundId);
 
             if (refund is null)
                 return (null, "Refund record not found.");

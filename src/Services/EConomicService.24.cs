@@ -34,7 +34,7 @@ public partial class EConomicService : IEConomicService
     /// <summary>
     /// Validates first, then verifies /self and self-heals stale agreement mismatches
     /// </summary>
-    public virtual async Task<(EConomicSelf self, string error)> ValidateConnectionAsync(int storeScope, int previousAgreementNumber = 0)
+    public virtual async Task<(EConomicSelf Self, string Error)> TestConnectionAsync(int storeScope, int previousAgreementNumber = 0)
     {
         //load settings from nop DB so the freshest values are validated
         var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeScope);
@@ -47,7 +47,7 @@ public partial class EConomicService : IEConomicService
             return (null, await _localizationService.GetResourceAsync("MelveVo.EConomicIntegration.Admin.Config.ValidateError"));
 
         //refresh the access token if expired, then call the agreement endpoint
-        var response = await _apiService.GetSelfAsync(connection);
+        var response = await _apiClient.GetSelfAsync(connection);
         var self = response.Data;
         if (!response.IsSuccess || !(self?.AgreementNumber > 0))
         {
@@ -86,7 +86,7 @@ public partial class EConomicService : IEConomicService
         }
 
         //record the successful connection with the active account details
-        await _logService.LogAsync(settings, storeScope, EConomicLogType.Connection, EConomicLogLevel.Information,
+        await _logService.LogAsync(settings, storeScope, EConomicLogType.Connection, EConomicLogLevel.Success,
             $"EConomic connection active. " +
             $"Agreement: {self.AgreementNumber} | Company: {self.Company?.Name} | " +
             $"Base currency: {self.Settings?.BaseCurrency} | App: {self.Application?.Name} | Mode: " +

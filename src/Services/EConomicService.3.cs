@@ -44,14 +44,14 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             if (order == null || order.Deleted)
             {
                 record.DocumentStatus = EConomicDocumentStatus.Skipped;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (false, false, "Order does not exist anymore.");
             }
 
             if (!record.BookedInvoiceNumber.HasValue)
             {
                 record.DocumentStatus = EConomicDocumentStatus.Pending;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (false, false, "Invoice is not booked yet.");
             }
 
@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             {
                 record.DocumentStatus = EConomicDocumentStatus.Skipped;
                 record.NextAttemptOnUtc = null;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 await _logService.LogAsync(settings, record.StoreId, EConomicLogType.Document, EConomicLogLevel.Warning,
                     $"Invoice #{record.BookedInvoiceNumber} for order #{order.CustomOrderNumber} skipped because the order is no longer active.",
                     orderId: order.Id);
@@ -74,7 +74,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             if (!sendEmail && !addNote)
             {
                 record.DocumentStatus = EConomicDocumentStatus.None;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (false, false, null);
             }
 
@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 if (pdf.Temporary)
                 {
                     record.NextAttemptOnUtc = GetPostponeUntilUtc(pdf.RetryAtUtc);
-                    await _syncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                     return (false, true, pdf.Error);
                 }
 
@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 var noteLanguage = isDk ? "da" : "dk";
 
                 record.OrderNoteId = await AddOrderNoteAsync(order.Id, EConomicDocumentTexts.Format(noteLanguage, "AttachedToOrder", record.BookedInvoiceNumber), true, download.Id);
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 messages.Add("attached to order");
             }
 
@@ -131,7 +131,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             if (messages.Any())
             {
                 record.DocumentSentOnUtc = DateTime.UtcNow;
-                await _logService.LogAsync(settings, record.StoreId, EConomicLogType.Document, EConomicLogLevel.Information,
+                await _logService.LogAsync(settings, record.StoreId, EConomicLogType.Document, EConomicLogLevel.Success,
                     $"Invoice #{record.BookedInvoiceNumber} for order #{order.CustomOrderNumber} was {string.Join(" and ", messages)}.", orderId: order.Id);
                 await AddOrderNoteAsync(order.Id, $"Invoice #{record.BookedInvoiceNumber} was {string.Join(" and ", messages)}.");
             }
@@ -145,15 +145,15 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             record.DocumentStatus = EConomicDocumentStatus.Sent;
             record.Attempts = 0;
             record.NextAttemptOnUtc = null;
-            await _syncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             return (messages.Any(), false, null);
         }
 
-        public virtual async Task<(byte[] Content, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
+        public virtual async Task<(byte[] Pdf, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
         {
-            var record = await _syncService.GetByOrderIdAsync(orderId);
+            var record = await _orderSyncService.GetByOrderIdAsync(orderId);
 
-            if (record == null || !record.HasDocument || (!record.BookedInvoiceNumber.HasValue && record.InvoiceStatus == "Booked"))
+            if (record == null || !record.HasDocument || (!record.BookedInvoiceNumber.HasValue && record.InvoiceStatus == EConomicDefaults.StatusBooked))
                 return (null, null, "Invoice is not available in e-conomic.");
 
             var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(record.StoreId);
@@ -171,16 +171,16 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 return (booked.Content, booked.FileName, booked.Error);
             }
 
-            var (apiResult, content, _) = await _eConomicHttpClient.DownloadDraftInvoicePdfAsync(connection, record.DraftInvoiceNumber.Value);
+            var (apiResult, content, _) = await _apiClient.DownloadDraftInvoicePdfAsync(connection, record.DraftInvoiceNumber.Value);
             if (!apiResult.IsSuccess || content == null || content.Length == 0)
                 return (null, null, apiResult.Error ?? "e-conomic did not return a PDF document.");
 
             return (content, GetPdfFileName("Invoice", record.DraftInvoiceNumber.Value), null);
         }
 
-        public virtual async Task<(byte[] Content, string FileName, string Error)> GetCreditNotePdfAsync(int refundId)
+        public virtual async Task<(byte[] Pdf, string FileName, string Error)> GetCreditNotePdfAsync(int refundId)
         {
-            var refund = await _syncService.GetRefundByIdAsync(refundId);
+            var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
 
             if (refund == null || !refund.HasCreditNote)
                 return (null, null, "Credit note is not available in e-conomic.");
@@ -203,7 +203,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     return (fileContent, fileName, null);
                 }
 
-                var (bookedResult, content, _) = await _eConomicHttpClient.DownloadBookedInvoicePdfAsync(connection, bookedNumber);
+                var (bookedResult, content, _) = await _apiClient.DownloadBookedInvoicePdfAsync(connection, bookedNumber);
                 if (!bookedResult.IsSuccess || content == null || content.Length == 0)
                     return (null, null, bookedResult.Error ?? "e-conomic did not return a credit note PDF document.");
 
@@ -211,7 +211,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 return (content, fileName, null);
             }
 
-            var (draftResult, draftContent, _) = await _eConomicHttpClient.DownloadDraftInvoicePdfAsync(connection, refund.CreditNoteDraftNumber.Value);
+            var (draftResult, draftContent, _) = await _apiClient.DownloadDraftInvoicePdfAsync(connection, refund.CreditNoteDraftNumber.Value);
             if (!draftResult.IsSuccess || draftContent == null || draftContent.Length == 0)
                 return (null, null, draftResult.Error ?? "e-conomic did not return a credit note PDF document.");
 

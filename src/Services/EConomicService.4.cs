@@ -113,7 +113,7 @@ public partial class EConomicService : IEConomicService
         if (int.TryParse(cachedLayout, out var layoutNumber))
             return layoutNumber;
 
-        var response = await _economicHttpClient.GetCustomerAsync(connection, customerNumber);
+        var response = await _apiClient.GetCustomerAsync(connection, customerNumber);
         if (!response.IsSuccess)
             return 0;
 
@@ -146,7 +146,7 @@ public partial class EConomicService : IEConomicService
             {
                 if (create && candidate.ProductGroupNumber > 0)
                 {
-                    var createResponse = await _economicHttpClient.CreateProductAsync(connection, new EConomicProduct
+                    var createResponse = await _apiClient.CreateProductAsync(connection, new EConomicProduct
                     {
                         ProductNumber = candidate.ProductNumber,
                         Name = string.IsNullOrWhiteSpace(candidate.Name) ? candidate.ProductNumber : candidate.Name,
@@ -160,14 +160,14 @@ public partial class EConomicService : IEConomicService
                     if (createResponse.IsSuccess)
                     {
                         await SetProductExistsAsync(connection, candidate.ProductNumber);
-                        await _economicLogService.LogAsync(settings, order.StoreId, EConomicLogType.ExportProduct, EConomicLogLevel.Information,
+                        await _logService.LogAsync(settings, order.StoreId, EConomicLogType.Product, EConomicLogLevel.Success,
                             $"Product {candidate.ProductNumber} was created in eCONOMIC automatically. Order: {order.CustomOrderNumber}, product group: {candidate.ProductGroupNumber}.", createResponse.FormatDetails(),
                             order.Id, candidate.ProductNumber);
                     }
                     else
                     {
                         draft.Warnings.Add($"The plugin could not create eCONOMIC product {candidate.ProductNumber}; using product {candidate.FallbackProductNumber} instead. Error: {createResponse.Error}");
-                        await _economicLogService.LogAsync(settings, order.StoreId, EConomicLogType.ExportProduct, EConomicLogLevel.Warning,
+                        await _logService.LogAsync(settings, order.StoreId, EConomicLogType.Product, EConomicLogLevel.Warning,
                             $"Product {candidate.ProductNumber} could not be created in eCONOMIC. Order: {order.CustomOrderNumber}. Error: {createResponse.Error}", createResponse.FormatDetails(),
                             order.Id, candidate.ProductNumber);
                         sku = candidate.FallbackProductNumber;

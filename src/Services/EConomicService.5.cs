@@ -27,7 +27,7 @@ public partial class EConomicService
     /// Re-queues a record without spending its upload attempts, e.g. because an API limit was reached.
     /// </summary>
     protected virtual async Task<EConomicUploadResult> PostponeAsync(EConomicOrderSync record, Order order,
-        EConomicIntegrationSettings settings, string error, DateTime? retryAtUtc)
+        EConomicIntegrationSettings settings, string error, DateTime? retryAtUtc = null)
     {
         record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         record.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
@@ -50,8 +50,8 @@ public partial class EConomicService
     /// Records a failed order upload and adds an order note.
     /// </summary>
     protected virtual async Task<EConomicUploadResult> FailUploadAsync(EConomicOrderSync record, Order order,
-        EConomicIntegrationSettings settings, string error, string details,
-        EConomicLogType logType, bool retryable, string sku = null)
+        EConomicIntegrationSettings settings, string error, string details = null,
+        EConomicLogType failedStep = EConomicLogType.OrderUpload, bool retryable = true, string sku = null)
     {
         error = string.IsNullOrWhiteSpace(error) ? EConomicDefaults.UnknownErrorMessage : error;
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
@@ -59,12 +59,12 @@ public partial class EConomicService
         var abandoned = RegisterFailedAttempt(record, settings, error, retryable);
 
         record.Status = abandoned
-            ? EConomicSyncStatus.Failed
-            : EConomicSyncStatus.Retrying;
+            ? EConomicSyncStatus.Abandoned
+            : EConomicSyncStatus.Failed;
 
         await _orderSyncService.UpdateAsync(record);
         await _logService.LogAsync(settings, record.StoreId,
-            logType, EConomicLogLevel.Error,
+            failedStep, EConomicLogLevel.Error,
             $"e-conomic upload failed for {GetOrderNumber(order, record)} (attempt {record.Attempts}/{maxAttempts}): {error}",
             details,
             record.OrderId,
@@ -79,9 +79,103 @@ public partial class EConomicService
             DraftInvoiceNumber = record.DraftInvoiceNumber,
             ErrorMessage = error,
             ErrorDetails = details,
-            FailedStep = logType,
+            FailedStep = failedStep,
             Retryable = retryable,
             Sku = sku
+        };
+    }
+
+    /// <summary>
+    /// Takes an order out of the queue because it does not qualify for export (any more).
+    /// </summary>
+    protected virtual async Task<EConomicUploadResult> SkipRecordAsync(EConomicOrderSync record, Order order,
+        EConomicIntegrationSettings settings, string reason)
+    {
+        record.Status = EConomicSyncStatus.Skipped;
+        record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
+        record.NextAttemptOnUtc = null;
+
+        await _orderSyncService.UpdateAsync(record);
+        await _logService.LogAsync(settings, record.StoreId,
+            EConomicLogType.OrderUpload, EConomicLogLevel.Warning,
+            $"Order {GetOrderNumber(order, record)} was not uploaded to e-conomic: {reason}",
+            orderId: record.OrderId);
+
+        return new EConomicUploadResult
+        {
+            Outcome = EConomicUploadResult.UploadOutcome.Skipped,
+            ErrorMessage = reason
+        };
+    }
+
+    /// <summary>
+    /// Skips an order that no longer qualifies after an upload attempt with an unknown outcome:
+    /// a document that the attempt created in e-conomic is linked instead, so it is not lost.
+    /// </summary>
+    protected virtual async Task<EConomicUploadResult> SkipUncertainRecordAsync(EConomicOrderSync record, Order order,
+        EConomicIntegrationSettings settings, EConomicConnection connection, string blocker)
+    {
+        var existing = await FindCreatedInvoiceAsync(record, order, connection, order.CustomOrderNumber, record.InvoiceTotal);
+        if (existing.StopRun)
+            return await PostponeAsync(record, order, settings, existing.Error, existing.RetryAtUtc);
+
+        if (!string.IsNullOrEmpty(existing.Error))
+            return await FailUploadAsync(record, order, settings,
+                $"Order {order.CustomOrderNumber} no longer qualifies ({blocker}), but an earlier upload may have reached e-conomic and could not be checked: {existing.Error}",
+                existing.Details, EConomicLogType.OrderUpload, true);
+
+        if (existing.Booked != null || existing.Draft != null)
+        {
+            var warnings = new List<string> { $"The order no longer qualifies for export: {blocker}" };
+            if (!string.IsNullOrEmpty(existing.Warning))
+                warnings.Add(existing.Warning);
+
+            return await LinkUploadedAsync(record, order, settings, connection, existing.Draft, existing.Booked,
+                warnings, alreadyExisted: true);
+        }
+
+        record.UncertainSinceUtc = null;
+        record.IdempotencyKey = null;
+
+        return await SkipRecordAsync(record, order, settings, blocker);
+    }
+
+    /// <summary>
+    /// Records that the order's draft invoice was deleted in e-conomic without being booked. The order
+    /// is not exported again by itself; a manual export creates a new invoice.
+    /// </summary>
+    protected virtual async Task<EConomicUploadResult> MarkDraftDeletedAsync(EConomicOrderSync record, Order order,
+        EConomicIntegrationSettings settings)
+    {
+        //the draft of a voided order was deleted with the void; nothing is left to record
+        if (record.Status == EConomicSyncStatus.Voided)
+            return new EConomicUploadResult
+            {
+                Outcome = EConomicUploadResult.UploadOutcome.Skipped,
+                ErrorMessage = record.LastError
+            };
+
+        var message = $"Draft invoice {record.DraftInvoiceNumber} of order {GetOrderNumber(order, record)} was deleted in e-conomic without being booked. Export the order again to create a new invoice.";
+
+        record.Status = EConomicSyncStatus.Abandoned;
+        record.InvoiceStatus = EConomicDefaults.StatusDeleted;
+        record.DraftInvoiceNumber = null;
+        record.InvoiceTotal = decimal.Zero;
+        record.DocumentStatus = EConomicDocumentStatus.None;
+        record.IdempotencyKey = null;
+        record.UncertainSinceUtc = null;
+        record.NextAttemptOnUtc = null;
+        record.LastError = message;
+
+        await _orderSyncService.UpdateAsync(record);
+        await _logService.LogAsync(settings, record.StoreId,
+            EConomicLogType.Booking, EConomicLogLevel.Warning, message, orderId: record.OrderId);
+        await AddOrderNoteAsync(record.OrderId, message);
+
+        return new EConomicUploadResult
+        {
+            Outcome = EConomicUploadResult.UploadOutcome.Skipped,
+            ErrorMessage = message
         };
     }
 
@@ -256,7 +350,7 @@ public partial class EConomicService
                 createdFromUtc = settings.ExportFromDateUtc;
             }
 
-            if (settings.ExportTrigger != ExportTrigger.OnOrderPlaced)
+            if (settings.ExportTrigger != ExportTrigger.OrderPlaced)
             {
                 await QueueQualifyingOrdersAsync(store, settings, createdFromUtc, null,
                     UploadSource.Scheduled);
@@ -283,7 +377,7 @@ public partial class EConomicService
                 EConomicUploadResult result;
                 try
                 {
-                    result = await ExportRecordAsync(record, null, settings, source, store, connection);
+                    result = await UploadOrderAsync(record, null, settings, store, connection, source);
                 }
                 catch (Exception exception)
                 {

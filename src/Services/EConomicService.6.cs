@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
 using MelveVo.Plugin.Misc.EConomicIntegration.Logger;
-using MelveVo.Plugin.Misc.EConomicIntegration.Objects.Orders;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Configuration;
@@ -40,7 +39,7 @@ public partial class EConomicService : IEConomicService
                 runResult.Errors.Add($"{store.Name}: {exception.Message}");
                 await _logger.ErrorAsync($"e-conomic integration export failed for store {store.Id} ({store.Name}).", exception);
                 var failedStoreSettings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(store.Id);
-                await _integrationLogService.LogAsync(failedStoreSettings, store.Id, EConomicLogType.Connection,
+                await _logService.LogAsync(failedStoreSettings, store.Id, EConomicLogType.Connection,
                     EConomicLogLevel.Error, $"Export failed for store {store.Name}: {exception.Message}", exception.ToString());
             }
         }
@@ -48,7 +47,7 @@ public partial class EConomicService : IEConomicService
         return runResult;
     }
 
-    public virtual async Task<(int Queued, int Existing)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
+    public virtual async Task<(int Added, int Skipped)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
     {
         var ids = (orderIds ?? new List<int>()).Where(id => id > 0).Distinct().ToArray();
         if (!ids.Any())
@@ -68,7 +67,7 @@ public partial class EConomicService : IEConomicService
             if (!IsEnabledAndConfigured(settings))
                 continue;
 
-            var sync = await _sync.GetByOrderIdAsync(order.Id);
+            var sync = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
             if (sync?.Status == EConomicSyncStatus.Uploaded && sync.HasDocument)
             {
@@ -82,12 +81,12 @@ public partial class EConomicService : IEConomicService
                     sync.Attempts = 0;
                     sync.NextAttemptOnUtc = null;
                     sync.LastSource = source;
-                    await _sync.UpdateAsync(sync);
+                    await _orderSyncService.UpdateAsync(sync);
                     requeued = true;
                 }
 
                 // The document is booked, so failed, abandoned and skipped refunds may be retried.
-                foreach (var refund in await _sync.GetRefundsByOrderIdAsync(order.Id))
+                foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(order.Id))
                 {
                     if (refund.Status is EConomicRefundStatus.Failed or EConomicRefundStatus.Abandoned or
                         EConomicRefundStatus.Skipped)
@@ -95,7 +94,7 @@ public partial class EConomicService : IEConomicService
                         refund.Status = EConomicRefundStatus.Pending;
                         refund.Attempts = 0;
                         refund.NextAttemptOnUtc = null;
-                        await _sync.UpdateRefundAsync(refund);
+                        await _orderSyncService.UpdateRefundAsync(refund);
                         requeued = true;
                     }
                 }
@@ -113,7 +112,7 @@ public partial class EConomicService : IEConomicService
             if (GetExportBlocker(order, settings, source) != null)
                 continue;
 
-            sync ??= await _sync.GetOrCreateAsync(order, EConomicSyncStatus.Pending, source);
+            sync ??= await _orderSyncService.GetOrCreateAsync(order, EConomicSyncStatus.Pending, source);
 
             if (sync.Status == EConomicSyncStatus.Abandoned || sync.Status == EConomicSyncStatus.Skipped)
                 sync.Attempts = 0;
@@ -121,14 +120,14 @@ public partial class EConomicService : IEConomicService
             sync.Status = EConomicSyncStatus.Pending;
             sync.NextAttemptOnUtc = null;
             sync.LastSource = source;
-            await _sync.UpdateAsync(sync);
+            await _orderSyncService.UpdateAsync(sync);
             queued++;
         }
 
         return (queued, ids.Length - queued);
     }
 
-    public virtual async Task<(int Queued, int Existing)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
+    public virtual async Task<(int Added, int Skipped)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
     {
         var queued = 0;
         var existing = 0;
@@ -223,9 +222,9 @@ public partial class EConomicService : IEConomicService
         refund.Status = EConomicRefundStatus.Skipped;
         refund.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         refund.NextAttemptOnUtc = null;
-        await _sync.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _integrationLogService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Warning,
+        await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Warning,
             $"{DescribeRefund(refund, order)} skipped: {reason}", null, refund.OrderId);
     }
 
@@ -238,10 +237,10 @@ public partial class EConomicService : IEConomicService
         var abandoned = RegisterFailedAttempt(refund, settings, error, retryable);
 
         refund.Status = abandoned ? EConomicRefundStatus.Abandoned : EConomicRefundStatus.Failed;
-        await _sync.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         var description = DescribeRefund(refund, order);
-        await _integrationLogService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Error,
             $"{description} failed (attempt {refund.Attempts}/{maxAttempts}): {error}", details, refund.OrderId);
 
         await AddOrderNoteAsync(refund.OrderId,
@@ -257,9 +256,9 @@ public partial class EConomicService : IEConomicService
     {
         refund.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
-        await _sync.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _integrationLogService.LogAsync(settings, refund.StoreId, EConomicLogType.Warning, EConomicLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Error,
             $"Refund export postponed: {error} Rechecking at {refund.NextAttemptOnUtc:yyyy-MM-dd HH:mm:ss} UTC.", null, refund.OrderId);
     }
 
@@ -272,10 +271,10 @@ public partial class EConomicService : IEConomicService
         refund.NextAttemptOnUtc = null;
         refund.UncertainSinceUtc = null;
         refund.CompletedOnUtc ??= DateTime.UtcNow;
-        await _sync.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _integrationLogService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote,
-            level ?? (string.IsNullOrEmpty(warning) ? EConomicLogLevel.Information : EConomicLogLevel.Warning),
+        await _logService.LogAsync(settings, refund.StoreId, EConomicLogType.CreditNote,
+            level ?? (string.IsNullOrEmpty(warning) ? EConomicLogLevel.Success : EConomicLogLevel.Warning),
             message + (string.IsNullOrEmpty(warning) ? string.Empty : $" {warning}"), details, refund.OrderId);
 
         await AddOrderNoteAsync(refund.OrderId,
@@ -287,7 +286,7 @@ public partial class EConomicService : IEConomicService
     /// </summary>
     protected virtual async Task RequeueSkippedRefundsAsync(int orderId)
     {
-        foreach (var refund in await _sync.GetRefundsByOrderIdAsync(orderId))
+        foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(orderId))
         {
             if (refund.Status != EConomicRefundStatus.Skipped || refund.HasCreditNote || refund.DraftDeleted)
                 continue;
@@ -295,7 +294,7 @@ public partial class EConomicService : IEConomicService
             refund.Status = EConomicRefundStatus.Pending;
             refund.Attempts = 0;
             refund.NextAttemptOnUtc = null;
-            await _sync.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
         }
     }
 

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using MelveVo.Plugin.Misc.EConomicIntegration.Api;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
-using MelveVo.Plugin.Misc.EConomicIntegration.Events;
 using MelveVo.Plugin.Misc.EConomicIntegration.Logger;
 using Microsoft.Extensions.Http;
 using Nop.Core;
@@ -44,8 +43,8 @@ public partial class EConomicService : IEConomicService
         if (!drafts.IsSuccess)
             return new DocumentLookup().Fail(drafts);
 
-        var bookedCreditNotes = (booked.Data?.Collection ?? []).Where(invoice => invoice.Reference.IsSameText(reference)).ToList();
-        var draftCreditNotes = (drafts.Data?.Collection ?? []).Where(invoice => invoice.Reference.IsSameText(reference)).ToList();
+        var bookedCreditNotes = (booked.Data?.Collection ?? []).Where(invoice => string.Equals(invoice.References?.Other?.Trim(), reference, StringComparison.OrdinalIgnoreCase)).ToList();
+        var draftCreditNotes = (drafts.Data?.Collection ?? []).Where(invoice => string.Equals(invoice.References?.Other?.Trim(), reference, StringComparison.OrdinalIgnoreCase)).ToList();
 
         var ownershipRequests = await _orderSyncService.GetRefundsByCreditNoteNumbersAsync(
             connection.AgreementNumber,
@@ -53,12 +52,12 @@ public partial class EConomicService : IEConomicService
             bookedCreditNotes.Select(invoice => invoice.BookedInvoiceNumber!.Value).ToArray());
 
         var ownedDrafts = ownershipRequests
-            .Where(item => item.RefundID != refund.RefundID && item.AgreementNumber == connection.AgreementNumber && item.CreditNoteDraftNumber.HasValue)
+            .Where(item => item.Id != refund.Id && item.AgreementNumber == connection.AgreementNumber && item.CreditNoteDraftNumber.HasValue)
             .Select(item => item.CreditNoteDraftNumber.Value)
             .ToHashSet();
 
         var ownedBooked = ownershipRequests
-            .Where(item => item.RefundID != refund.RefundID && item.AgreementNumber == connection.AgreementNumber && item.CreditNoteBookedNumber.HasValue)
+            .Where(item => item.Id != refund.Id && item.AgreementNumber == connection.AgreementNumber && item.CreditNoteBookedNumber.HasValue)
             .Select(item => item.CreditNoteBookedNumber.Value)
             .ToHashSet();
 
@@ -88,68 +87,69 @@ public partial class EConomicService : IEConomicService
     }
 
     /// <summary>
-    /// Books a credit note
+    /// Finds an invoice that may already exist in e-conomic
     /// </summary>
-    /// <param name="refund">Refund document synchronization record</param>
     /// <param name="record">Order synchronization record</param>
     /// <param name="order">Order</param>
-    /// <param name="settings">Settings</param>
     /// <param name="connection">Integration connection</param>
     /// <param name="reference">e-conomic reference</param>
-    /// <param name="details">Error details</param>
-    /// <param name="warning">Warning</param>
+    /// <param name="expectedTotal">Expected gross amount</param>
     /// <returns>Result</returns>
-    protected virtual async Task<(bool? Success, bool StopRun)> BookCreditNoteAsync(EConomicRefundSync refund, EConomicOrderSync record, Order order, EConomicIntegrationSettings settings, EConomicConnection connection, string reference, List<string> details, string warning = null)
+    protected virtual async Task<DocumentLookup> FindCreatedInvoiceAsync(EConomicOrderSync record, Order order, EConomicConnection connection, string reference, decimal expectedTotal)
     {
-        var response = await _apiClient.BookDraftCreditNoteAsync(connection, refund.CreditNoteDraftNumber.Value);
-        if (response.IsNotFound)
+        //the order number is the reference; an order that no longer exists is searched by its identifier
+        if (string.IsNullOrWhiteSpace(reference))
+            reference = order?.Id.ToString() ?? record.OrderId.ToString();
+
+        //search in existing invoices and drafts
+        var booked = await _apiClient.FindBookedByReferenceAsync(connection, reference);
+        if (!booked.IsSuccess)
+            return new DocumentLookup().Fail(booked);
+
+        var drafts = await _apiClient.FindDraftsByReferenceAsync(connection, reference);
+        if (!drafts.IsSuccess)
+            return new DocumentLookup().Fail(drafts);
+
+        var bookedInvoices = (booked.Data?.Collection ?? []).Where(invoice => invoice.BookedInvoiceNumber.HasValue &&
+            string.Equals(invoice.References?.Other?.Trim(), reference, StringComparison.OrdinalIgnoreCase)).ToList();
+        var draftInvoices = (drafts.Data?.Collection ?? []).Where(invoice => invoice.DraftInvoiceNumber.HasValue &&
+            string.Equals(invoice.References?.Other?.Trim(), reference, StringComparison.OrdinalIgnoreCase)).ToList();
+
+        //remove invoices that already belong to another order
+        var ownedDrafts = (await _orderSyncService.GetByDraftNumbersAsync(connection.AgreementNumber,
+                draftInvoices.Select(invoice => invoice.DraftInvoiceNumber!.Value).ToArray()))
+            .Where(item => item.Id != record.Id && item.DraftInvoiceNumber.HasValue)
+            .Select(item => item.DraftInvoiceNumber.Value)
+            .ToHashSet();
+
+        var ownedBooked = (await _orderSyncService.GetByBookedNumbersAsync(connection.AgreementNumber,
+                bookedInvoices.Select(invoice => invoice.BookedInvoiceNumber!.Value).ToArray()))
+            .Where(item => item.Id != record.Id && item.BookedInvoiceNumber.HasValue)
+            .Select(item => item.BookedInvoiceNumber.Value)
+            .ToHashSet();
+
+        bookedInvoices = bookedInvoices.Where(invoice => !ownedBooked.Contains(invoice.BookedInvoiceNumber!.Value)).ToList();
+        draftInvoices = draftInvoices.Where(invoice => !ownedDrafts.Contains(invoice.DraftInvoiceNumber!.Value)).ToList();
+
+        //the reference and total identify the currently searched invoice
+        var result = new DocumentLookup
         {
-            //check whether e-conomic booked the invoice despite an unclear API response
-            var existing = await FindCreatedCreditNoteAsync(refund, connection, reference, refund.CreditNoteTotalAmount);
-            if (existing.StopRun)
-            {
-                await PostponeRefundAsync(refund, settings, existing.Error, existing.RetryAtUtc);
+            Booked = bookedInvoices.FirstOrDefault(invoice => invoice.GrossAmount == expectedTotal)
+        };
+        if (result.Booked == null)
+            result.Draft = draftInvoices.FirstOrDefault(invoice => invoice.GrossAmount == expectedTotal);
 
-                return (null, true);
-            }
-
-            if (!string.IsNullOrEmpty(existing.Error))
-            {
-                await FailRefundAsync(refund, order, settings, $"Draft credit note {refund.CreditNoteDraftNumber} was not found and the created credit note could not be verified: {existing.Error}", existing.Details, true);
-
-                return (false, false);
-            }
-
-            if (existing.Booked != null)
-                ApplyBookedCreditNote(refund, existing.Booked);
-            else
-            {
-                await PostponeRefundAsync(refund, settings, "The created credit note could not be found in e-conomic");
-
-                return (null, true);
-            }
-        }
-        else if (!response.IsSuccess)
+        //if there is only one such document, use it even when the total is different
+        if (result.Booked == null && result.Draft == null && bookedInvoices.Count + draftInvoices.Count == 1)
         {
-            if (response.IsConnectionProblem)
-            {
-                await PostponeRefundAsync(refund, settings, response.Error, response.RetryAtUtc);
+            result.Booked = bookedInvoices.FirstOrDefault();
+            result.Draft = draftInvoices.FirstOrDefault();
 
-                return (null, true);
-            }
-
-            await FailRefundAsync(refund, order, settings, $"Failed to book draft credit note {refund.CreditNoteDraftNumber}: {response.Error}", response.FormatDetails(), !response.IsValidationError);
-
-            return (false, false);
+            var invoice = result.Booked ?? result.Draft;
+            result.Warning = $"The invoice found in e-conomic for reference {reference} has a different gross amount ({invoice.GrossAmount}) from the expected total ({expectedTotal}). It was accepted because it is the only invoice with this reference.";
         }
-        else
-            ApplyBookedCreditNote(refund, response.Data);
 
-        await _orderSyncService.UpdateRefundAsync(refund);
-
-        await CompleteRefundAsync(refund, settings, $"Credit note for order {order.CustomOrderNumber} was booked in e-conomic", detailsMessage: warning, detailsLogLevel: EConomicLogLevel.Warning);
-
-        return (true, false);
+        return result;
     }
 
     /// <summary>
@@ -163,6 +163,38 @@ public partial class EConomicService : IEConomicService
         refund.CreditNoteStatus = !creditNote.Remainder.HasValue || creditNote.Remainder.Value != decimal.Zero
             ? "Unpaid"
             : "Paid";
+    }
+
+    /// <summary>
+    /// Applies a booked invoice: its number, totals and payment state, and queues its document when
+    /// the settings send or attach invoices
+    /// </summary>
+    /// <param name="record">Order synchronization record</param>
+    /// <param name="invoice">Booked invoice</param>
+    /// <param name="settings">Settings</param>
+    protected static void ApplyBookedInvoice(EConomicOrderSync record, EConomicBookedInvoice invoice, EConomicIntegrationSettings settings)
+    {
+        record.BookedInvoiceNumber = invoice.BookedInvoiceNumber ?? record.BookedInvoiceNumber;
+        record.InvoiceStatus = EConomicDefaults.StatusBooked;
+        record.InvoiceTotal = invoice.GrossAmount ?? record.InvoiceTotal;
+        record.Remainder = invoice.Remainder ?? record.Remainder;
+        record.CurrencyCode = invoice.Currency ?? record.CurrencyCode;
+        record.CustomerNumber = invoice.Customer?.CustomerNumber ?? record.CustomerNumber;
+        record.VatZoneNumber = invoice.Recipient?.VatZone?.VatZoneNumber ?? record.VatZoneNumber;
+        record.BookedOnUtc ??= DateTime.UtcNow;
+
+        //a voided order stays voided; otherwise a booked invoice without remainder is paid
+        if (record.PaymentStatus != EConomicPaymentStatus.Voided)
+        {
+            record.PaymentStatus = invoice.Remainder == decimal.Zero
+                ? EConomicPaymentStatus.Paid
+                : EConomicPaymentStatus.Open;
+            if (record.PaymentStatus == EConomicPaymentStatus.Paid)
+                record.PaidOnUtc ??= DateTime.UtcNow;
+        }
+
+        if (record.DocumentStatus == EConomicDocumentStatus.None && (settings.SendInvoiceEmail || settings.AddInvoiceToOrderNotes && record.OrderNoteId == 0))
+            record.DocumentStatus = EConomicDocumentStatus.Pending;
     }
 
     /// <summary>
@@ -241,7 +273,7 @@ public partial class EConomicService : IEConomicService
         }
 
         record.Status = EConomicSyncStatus.Voided;
-        record.InvoiceStatus = "Deleted";
+        record.InvoiceStatus = EConomicDefaults.StatusDeleted;
         record.PaymentStatus = EConomicPaymentStatus.Voided;
         record.DocumentStatus = EConomicDocumentStatus.None;
         record.LastError = null;
@@ -256,166 +288,6 @@ public partial class EConomicService : IEConomicService
     }
 
     /// <summary>
-    /// Sends a credit note
-    /// </summary>
-    /// <param name="refund">Refund document synchronization record</param>
-    /// <param name="record">Order synchronization record</param>
-    /// <param name="order">Order</param>
-    /// <param name="settings">Settings</param>
-    /// <param name="connection">Integration connection</param>
-    /// <param name="orderRefunds">All refunds for an order</param>
-    /// <returns>Result</returns>
-    protected virtual async Task<(bool? Success, bool StopRun)> SendCreditNoteAsync(EConomicRefundSync refund, EConomicOrderSync record, Order order, EConomicIntegrationSettings settings, EConomicConnection connection, IList<EConomicRefundSync> orderRefunds)
-    {
-        //skip if all documents have already been created
-        if (refund.CreditNoteBookedNumber != null && refund.CreditNoteDraftNumber != null)
-            return await CompleteKnownCreditNoteAsync(refund, record, order, settings, connection, orderRefunds);
-
-        //if the draft is known, cancel the booking
-        int draftNumber;
-        if (refund.CreditNoteDraftNumber != null)
-        {
-            _logger.Information($"Known credit note draft number {refund.CreditNoteDraftNumber} found", prefix: $"refund {refund.RefundID}");
-
-            //cancel the booking of the known credit note
-            var response = await _apiClient.UnbookDraftCreditNoteAsync(connection, refund.CreditNoteDraftNumber.Value);
-            if (response.IsSuccess)
-            {
-                refund.CreditNoteBookedNumber = null;
-                await _orderSyncService.UpdateRefundAsync(refund);
-
-                //credit note is booked over, assign the draft number to proceed to the steps for the booked credit note
-                draftNumber = refund.CreditNoteDraftNumber.Value;
-            }
-
-            else if (response.IsNotFound)
-            {
-                _logger.Information($"Draft credit note {refund.CreditNoteDraftNumber} no longer exists", prefix: $"refund {refund.RefundID}");
-
-                //credit note was not found, set sequence to new to find the next available sequence number
-                refund.CreditNoteDraftNumber = null;
-                refund.CreditNoteBookedNumber = null;
-                await _orderSyncService.UpdateRefundAsync(refund);
-
-                return await SendCreditNoteAsync(refund, record, order, settings, connection, orderRefunds);
-            }
-            else if (response.IsAlreadyBooked)
-            {
-                var booked = await _apiClient.GetBookedInvoiceAsync(connection, refund.CreditNoteDraftNumber.Value);
-                if (booked.IsSuccess)
-                {
-                    _logger.Warning($"Draft credit note {refund.CreditNoteDraftNumber} is already booked - credit note number is {booked.Data.BookedInvoiceNumber}", prefix: $"refund {refund.RefundID}");
-                    await CompleteRefundAsync(refund, settings, $"Credit note for order {order.CustomOrderNumber} was already booked", detailsMessage: "The credit note was already exists as booked", detailsLogLevel: EConomicLogLevel.Warning);
-
-                    return (true, false);
-                }
-                else if (booked.IsNotFound)
-                {
-                    _logger.Information($"Booked credit note not found - re-booking draft credit note {refund.CreditNoteDraftNumber}", prefix: $"refund {refund.RefundID}");
-
-                    //draft credit note exists, due to e-conomic in some cases does not return credit notes already booked
-                    return await BookCreditNoteAsync(refund, record, order, settings, connection, reference: EConomicInvoiceBuilder.GetCreditNoteReference(order, GetRefundSequence(refund, orderRefunds)), details: []);
-                }
-                else
-                {
-                    await FailRefundAsync(refund, order, settings, $"Failed to retrieve booked credit note {refund.CreditNoteDraftNumber}: {booked.Error}", booked.FormatDetails(), !booked.IsConnectionProblem && !booked.IsValidationError);
-
-                    return (false, booked.IsConnectionProblem);
-                }
-            }
-            else
-            {
-                await FailRefundAsync(refund, order, settings, $"Failed to cancel booking on credit note {refund.CreditNoteDraftNumber}: {response.Error}", response.FormatDetails(), !response.IsValidationError);
-
-                return (false, response.IsConnectionProblem);
-            }
-        }
-        else
-        {
-            // this is the first time a credit note is sent for this refund
-
-            //get the maximum assigned credit note number for this e-conomic legal entity
-            //this is required as draft credit notes are not sequential, just numbered uniquely
-            var refundsPerDraft = refund.CreditNoteDraftNumber == null && await _orderSyncService.AnyOtherRefundHasCreditNoteDraftAsync(refund.RefundID, refund.AgreementNumber)
-                ? 2  //there is at least one refund with a credit note - reserve two refunds per refund but continue search at next (incomplete) refund
-                : 1; //there is no refund with a credit note - or the current refund has one - use 1 reserved slot per refund
-
-            var maximum = await _orderSyncService.GetMaximumCreditNoteDraftNumberAsync(connection.CreditNoteSequenceStart, connection.AgreementNumber) ?? 0;
-            draftNumber = maximum + (refundsPerDraft * orderRefunds.Count);
-
-            //save the number before going in case the request timeouts, and a subsequent request will continue here
-            refund.CreditNoteDraftNumber = draftNumber;
-            await _orderSyncService.UpdateRefundAsync(refund);
-        }
-
-        _logger.Information($"Creating draft credit note {draftNumber} in e-conomic - cancelled lines: {string.Join(",", refund.RefundedOrderItems.Select(item => item.ReferenceNo))}", prefix: $"refund {refund.RefundID}");
-
-        //temporary fix to link refunds created by an existing plugin with orders provided to the client in advance
-        var negativeOrderNumber = ResolveOrderNumber(record, order);
-
-        //build the credit note
-        var builder = await _orderSyncService.PrepareRefundBuilderAsync(negativeOrderNumber, refund, draftNumber, settings, connection);
-        var request = builder.BuildCreditNoteRequest();
-
-        //validate lines against e-conomic
-        //if there is any mismatch - revert to sum-based handling of credit note
-
-        //retrieve products
-        var skus = request.Lines.Select(x => x.Product.ProductNumber).Where(x => !string.Equals(x, settings.ShippingItemNumber, StringComparison.OrdinalIgnoreCase)).Distinct().ToList();
-        var productResult = await _apiClient.GetProductsFromProductNumbersAsync(connection, skus);
-        if (!productResult.IsSuccess)
-        {
-            await FailRefundAsync(refund, order, settings, $"Failed to retrieve products for {record.NopOrderNumber} {refund.SchemeRefundID} from e-conomic - Products: {string.Join(",", skus)}: {productResult.Error}", productResult.FormatDetails(), !productResult.IsConnectionProblem);
-
-            return (false, productResult.IsConnectionProblem);
-        }
-
-        var productList = productResult.Data?.Collection?.ToList();
-        var missingProducts = skus.Except(productList.Select(x => x.ProductNumber), StringComparer.OrdinalIgnoreCase).ToList();
-
-        if (missingProducts.Any())
-        {
-            await FailRefundAsync(refund, order, settings, $"{missingProducts.Count} product(s) were not found in e-conomic for the order - missing products: {string.Join(",", missingProducts)}", errorType: EConomicIntegrationErrorType.MissingProduct);
-
-            return (false, false);
-        }
-
-        _logger.Information($"Retrieved {productList.Count} products from e-conomic for {string.Join(",", skus)}", prefix: $"refund {refund.RefundID}");
-
-        if (refund.ItemRefundAmount != 0 || refund.ShippingRefundAmount != 0)
-        {
-            foreach (var item in request.Lines)
-            {
-                var product = productList.FirstOrDefault(p => p.ProductNumber == item.Product.ProductNumber);
-                if (product == null && item.Product.ProductNumber != settings.ShippingItemNumber)
-                {
-                    await FailRefundAsync(refund, order, settings, $"The product associated with the refund line is missing in e-conomic for {record.NopOrderNumber} {refund.SchemeRefundID} from e-conomic - Product: {item.Product.ProductNumber}: {productResult.Error}", productResult.FormatDetails(), false);
-
-                    return (false, false);
-                }
-
-                var tolerance = settings.ProductPriceTolerance ?? 0.01m;
-                if (product != null && Math.Abs(product.SalesPrice - item.UnitNetPrice) > tolerance)
-                {
-                    //check whether the line can be corrected by a reversal before the overall safety mechanism
-                    if (refund.AllLinesRefunded && Math.Abs(refund.ItemRefundNetAmount) != decimal.Zero)
-                    {
-                        //the difference was already checked when the refund amount was registered
-                        continue;
-                    }
-
-                    //force sum-based handling
-                    _logger.Warning($"The price of the product associated with the refund line differs in e-conomic for {record.NopOrderNumber} {refund.SchemeRefundID} from e-conomic - Product: {item.Product.ProductNumber} - Price: {item.UnitNetPrice} - e-conomic price: {product.SalesPrice}");
-                    return await SendSumBasedCreditNoteAsync(refund, record, order, settings, connection, draftNumber, forceGeneratedProduct: true, warnings: [$"The price of the product associated with the refund line differs in e-conomic for {record.NopOrderNumber} {refund.SchemeRefundID} from e-conomic - Product: {item.Product.ProductNumber} - Order price: {item.UnitNetPrice} - e-conomic price: {product.SalesPrice}"]);
-                }
-            }
-        }
-
-        //create the credit note in e-conomic
-        return await CreateCreditNoteAsync(refund, record, order, settings, connection, request, product: null);
-    }
-
-    /// <summary>
     /// Completes an already booked or an already handled credit note
     /// </summary>
     /// <param name="refund">Refund document synchronization record</param>
@@ -427,6 +299,6 @@ public partial class EConomicService : IEConomicService
     /// <returns>Result</returns>
     protected virtual async Task<(bool? Success, bool StopRun)> CompleteKnownCreditNoteAsync(EConomicRefundSync refund, EConomicOrderSync record, Order order, EConomicIntegrationSettings settings, EConomicConnection connection, IList<EConomicRefundSync> orderRefunds)
     {
-        return await BookCreditNoteAsync(refund, record, order, settings, connection, reference: EConomicInvoiceBuilder.GetCreditNoteReference(order, GetRefundSequence(refund, orderRefunds)), details: []);
+        return await ProcessRefundAsync(refund, order, settings, record, [], null, connection, EConomicInvoiceBuilder.GetCreditNoteReference(order, GetRefundSequence(refund, orderRefunds)));
     }
 }

@@ -21,15 +21,19 @@ public partial class EConomicService : IEConomicService
     /// </summary>
     private static readonly ConcurrentDictionary<int, SemaphoreSlim> _locks = new();
 
+    /// <summary>
+    /// Reasons a refund document is not sent.
+    /// </summary>
+    protected const string DocumentSkippedPrefix = "Not sent";
+    protected const string VoidedOriginalMessage = "The original invoice has already been voided in e-conomic.";
+    protected const string OriginalVoidedMessage = "The original draft invoice was deleted in e-conomic.";
+    protected const string VoidCancelledOrdersDisabledMessage = "Voiding cancelled orders is turned off in the settings.";
+    protected const string RefundsDisabledMessage = "Sending refunds is turned off in the settings.";
+
     #endregion
 
     #region Fields
 
-    private readonly ZENDATRALogger _zendaTraLogger;
-    private readonly IAddressService _addressService;
-    private readonly IEConomicLogService _eConomicLogService;
-    private readonly IEConomicOrderSyncService _eConomicOrderSyncService;
-    private readonly IOrderService _orderService;
 
     #endregion
 
@@ -55,25 +59,25 @@ public partial class EConomicService : IEConomicService
             return (null, true);
         }
 
-        var row = await _eConomicOrderSyncService.GetByOrderIdAsync(refund.OrderId);
-        var orderRefunds = await _eConomicOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+        var row = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
+        var orderRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
 
         if (row != null && refund.HasCreditNote)
             return await CompleteKnownCreditNoteAsync(refund, row, order, settings, connection, orderRefunds);
 
-        if (row == null || !row.HasDocument || row.Status != EConomicSyncStatus.Uploaded || row.InvoiceStatus == InvoiceStatus.Voided)
+        if (row == null || !row.HasDocument || row.Status != EConomicSyncStatus.Uploaded || row.InvoiceStatus == EConomicDefaults.StatusDeleted)
         {
             if (row is { Status: EConomicSyncStatus.Pending or EConomicSyncStatus.Failed })
             {
                 refund.LastError = "The original order could not be exported yet.";
                 refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(10);
-                await _eConomicOrderSyncService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
                 return (null, false);
             }
 
             await SkipRefundAsync(refund, order, settings,
                 row?.Status == EConomicSyncStatus.Voided ? VoidedOriginalMessage :
-                row?.InvoiceStatus == InvoiceStatus.Voided ? OriginalVoidedMessage :
+                row?.InvoiceStatus == EConomicDefaults.StatusDeleted ? OriginalVoidedMessage :
                 "The original order has not been uploaded to e-conomic.");
             return (null, false);
         }
@@ -103,7 +107,7 @@ public partial class EConomicService : IEConomicService
             return (null, false);
         }
 
-        return await SendCreditNoteAsync(refund, row, order, settings, connection, orderRefunds);
+        return await CreateCreditNoteAsync(refund, row, order, orderRefunds, settings, connection);
     }
 
     /// <summary>
@@ -111,7 +115,7 @@ public partial class EConomicService : IEConomicService
     /// For a cancellation it returns a void of the invoice total unless a void or an unskipped full refund exists;
     /// otherwise it returns the refunded amount not yet covered by the non-void entries.
     /// </summary>
-    protected static (EConomicRefundType Type, decimal Amount, string Reason)? GetMissedRefund(Order order, EConomicOrderSync record,
+    protected static (EConomicRefundType refundType, decimal amount, string reason)? GetMissedRefund(Order order, EConomicOrderSync record,
         IList<EConomicRefundSync> orderRefunds, bool cancellation)
     {
         if (cancellation)
@@ -152,9 +156,9 @@ public partial class EConomicService : IEConomicService
             CreatedOnUtc = now,
             UpdatedOnUtc = now,
         };
-        await _eConomicOrderSyncService.InsertRefundAsync(refund);
+        await _orderSyncService.InsertRefundAsync(refund);
 
-        await _eConomicLogService.LogAsync(settings, order.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Warning,
+        await _logService.LogAsync(settings, order.StoreId, EConomicLogType.CreditNote, EConomicLogLevel.Warning,
             $"{DescribeRefund(refund, order)}. {refund.LastError}", null, order.Id);
         await AddOrderNoteAsync(order.Id, $"{DescribeRefund(refund, order)}. {refund.LastError}", false);
     }

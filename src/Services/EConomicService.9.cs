@@ -46,17 +46,17 @@ public partial class EConomicService : IEConomicService
                     pageSize: 200);
 
                 var orderIds = orders.Select(order => order.Id).ToArray();
-                var records = (await _eConomicOrderSyncService.GetByOrderIdsAsync(orderIds))
+                var records = (await _orderSyncService.GetByOrderIdsAsync(orderIds))
                     .ToDictionary(record => record.OrderId);
 
-                var refunds = (await _eConomicOrderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
+                var refunds = (await _orderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
 
                 foreach (var order in orders)
                 {
                     if (!records.TryGetValue(order.Id, out var record) ||
                         record.Status != EConomicSyncStatus.Uploaded ||
                         !record.HasDocument ||
-                        record.InvoiceStatus == EConomicBookedInvoiceStatus.Deleted)
+                        record.InvoiceStatus == EConomicDefaults.StatusDeleted)
                         continue;
 
                     var cancellation = paymentStatusIds == null;
@@ -71,7 +71,7 @@ public partial class EConomicService : IEConomicService
 
                     //Refunds may have changed in the meantime,
                     //so read them again here.
-                    var eConomicRefunds = await _eConomicOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+                    var eConomicRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                     var refreshed = GetMissedRefund(order, record, eConomicRefunds, cancellation);
                     if (refreshed == null)
                         continue;
@@ -85,113 +85,6 @@ public partial class EConomicService : IEConomicService
                 pageIndex++;
             }
         }
-    }
-
-    /// <summary>
-    /// Queues a refund or a void for sending to e-conomic, bypassing the
-    /// automatic detection and the settings gates. Use for legacy orders
-    /// that have been removed from e-conomic: the draft is recreated from
-    /// the stored invoice data instead of being adopted from e-conomic.
-    /// </summary>
-    public virtual async Task<(EConomicRefundSync record, string error)> SendRefundManuallyAsync(int refundId)
-    {
-        var refund = await _eConomicOrderSyncService.GetRefundByIdAsync(refundId) ?? throw new NopException(string.Empty); //ID not found
-
-        var order = await _orderService.GetOrderByIdAsync(refund.OrderId) ?? throw new NopException(string.Empty); //order has been deleted
-
-        var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(refund.StoreId);
-
-        var syncRecord = await _eConomicOrderSyncService.GetByOrderIdAsync(order.Id) ?? throw new NopException(string.Empty); //order has no e-conomic record
-
-        var gate = EConomicOrderService.GetRefundOrderGate(settings, order, syncRecord);
-
-        if (gate is not (EConomicEligibilityResult.Eligible or EConomicEligibilityResult.EligibleForFallback))
-            return (null, gate.ToString());
-
-        if (refund.Status is EConomicRefundStatus.Uploaded or EConomicRefundStatus.QueuedForSend)
-            return (null, $"{string.Empty} {refund.Status}"); //already handled (concurrency guard)
-
-        //Back at the very start: the webhook, the order-update hook and
-        //the next run may all pick it up again.
-        refund.Status = EConomicRefundStatus.Pending;
-        refund.LastError = null;
-        refund.UpdatedOnUtc = DateTime.UtcNow;
-
-        await _eConomicOrderSyncService.UpdateRefundAsync(refund);
-
-        await _eConomicLogService.LogAsync(settings, refund.StoreId, EConomicLogType.Warning, EConomicLogLevel.Information, $"{string.Empty} {refund.RefundType} {order.CustomOrderNumber}", null, order.Id, refund.Id);
-
-        var eConomicOrderService = new EConomicOrderService(_addressService, _eConomicOrderSyncService, _eConomicLogService, _orderService);
-
-        try
-        {
-            var connection = new EConomicConnection(settings);
-
-            var runResult = new EConomicRunResult();
-
-            if (EConomicOrderSyncService.HasBookedInvoiceData(refund) &&
-                refund.RefundType == EConomicRefundType.Full &&
-                string.IsNullOrEmpty(refund.BookedCreditNoteNumber))
-            {
-                var remoteCreditNote = await ApplyMissingDraftAsync(syncRecord, order, settings, connection, runResult) ??
-                    throw new NopException(string.Empty); //e-conomic refused to recreate the credit note draft
-
-                eConomicOrderService.ApplyBookedCreditNote(refund, remoteCreditNote);
-
-                if (settings.MarkOrdersPaid && refund.Status == EConomicRefundStatus.Uploaded && order.OrderStatus == OrderStatus.Cancelled && order.PaymentStatus == PaymentStatus.Refunded &&
-                    (await _orderService.GetOrderNotesByOrderIdAsync(order.Id)).Any(note => note.Note.Contains(refund.BookedCreditNoteNumber.ToString(), StringComparison.Ordinal)))
-                    refund.OrderNoteAdded = true; //already noted, avoid a duplicate note
-            }
-            else if (EConomicOrderSyncService.HasBookedInvoiceData(refund) &&
-                refund.RefundType == EConomicRefundType.Void &&
-                string.IsNullOrEmpty(refund.BookedVoidInvoiceNumber))
-            {
-                var invoice = eConomicOrderService.BuildInvoice(order, syncRecord.InvoiceNumber,
-                    eConomicOrderService.GetOrderRemark(order, settings, order.VatNumber), settings, null) with
-                {
-                    IsVattable = syncRecord.InvoiceNetAmount != 0
-                };
-
-                runResult.TryConsume(EConomicRunAction.DraftCreated);
-
-                var remoteVoid = await connection.RecreateInvoiceAsync(invoice) ?? throw new NopException(string.Empty); //e-conomic refused to recreate the void invoice draft
-
-                eConomicOrderService.ApplyBookedVoid(refund, remoteVoid);
-
-                if (order.PaymentStatus == PaymentStatus.Pending && order.OrderStatus != OrderStatus.Cancelled)
-                {
-                    await _orderProcessingService.CancelOrderAsync(order, true);
-
-                    if (order.PaymentStatus == PaymentStatus.Refunded && order.OrderStatus == OrderStatus.Cancelled)
-                        refund.OrderNoteAdded = true; //already noted, avoid a duplicate note
-                }
-            }
-            else if (refund.Status != EConomicRefundStatus.Pending ||
-                refund.RefundType == EConomicRefundType.Void &&
-                (!string.IsNullOrEmpty(refund.BookedCreditNoteNumber) || refund.ExternalCreditNoteId != null) ||
-                refund.RefundType == EConomicRefundType.Full &&
-                (!string.IsNullOrEmpty(refund.BookedVoidInvoiceNumber) || refund.ExternalVoidInvoiceId != null))
-            {
-                return (null, string.Empty); //no draft data left, the record was reset above: next sync will treat it as new
-            }
-        }
-        catch (Exception exception)
-        {
-            await _eConomicLogService.LogAsync(settings, refund.StoreId, EConomicLogType.Api, EConomicLogLevel.Error, $"{string.Empty} {order.CustomOrderNumber}: {exception.Message}", exception.ToString(), order.Id, refund.Id);
-        }
-
-        refund.Status = refund.ExternalCreditNoteDate != null || refund.ExternalVoidInvoiceDate != null ? EConomicRefundStatus.Draft :
-            !string.IsNullOrEmpty(refund.BookedCreditNoteNumber) || !string.IsNullOrEmpty(refund.BookedVoidInvoiceNumber) ||
-            refund.ExternalCreditNoteId != null || refund.ExternalVoidInvoiceId != null ? EConomicRefundStatus.Uploaded : EConomicRefundStatus.Failed;
-
-        refund.UpdatedOnUtc = DateTime.UtcNow;
-
-        await _eConomicOrderSyncService.UpdateRefundAsync(refund);
-
-        if (settings.MarkOrdersPaid && refund.Status is EConomicRefundStatus.Uploaded or EConomicRefundStatus.Draft && refund.OrderNoteAdded && !syncRecord.PaymentSettled)
-            await TryMarkOrderPaidAsync(syncRecord, settings);
-
-        return (refund, refund.Status == EConomicRefundStatus.Failed ? refund.LastError ?? string.Empty : null); //successful send
     }
 
     /// <summary>
@@ -212,12 +105,12 @@ public partial class EConomicService : IEConomicService
                 return;
 
             //voids don't count as earlier refunds
-            var existingRefunds = (await _eConomicOrderSyncService.GetRefundsByOrderIdAsync(order.Id)).Where(refund => refund.RefundType != EConomicRefundType.Void).ToList();
+            var existingRefunds = (await _orderSyncService.GetRefundsByOrderIdAsync(order.Id)).Where(refund => refund.RefundType != EConomicRefundType.Void).ToList();
 
             var fullRefund = existingRefunds.Count == 0 && amount >= order.OrderTotal - 0.005M;
 
             var now = DateTime.UtcNow;
-            await _eConomicOrderSyncService.InsertRefundAsync(new EConomicRefundSync
+            await _orderSyncService.InsertRefundAsync(new EConomicRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
@@ -248,18 +141,18 @@ public partial class EConomicService : IEConomicService
             if (!settings.Enabled || !settings.VoidCancelledOrders)
                 return;
 
-            var record = await _eConomicOrderSyncService.GetByOrderIdAsync(order.Id);
-            if (record?.Status != EConomicSyncStatus.Uploaded || !record.HasDocument || record.InvoiceStatus == EConomicBookedInvoiceStatus.Deleted)
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
+            if (record?.Status != EConomicSyncStatus.Uploaded || !record.HasDocument || record.InvoiceStatus == EConomicDefaults.StatusDeleted)
                 return;
 
             //an active void or full refund already covers the invoice
-            var existingRefunds = await _eConomicOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var existingRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             if (existingRefunds.Any(refund => refund.RefundType == EConomicRefundType.Void && refund.Status != EConomicRefundStatus.Skipped) ||
                 existingRefunds.Any(refund => refund.RefundType == EConomicRefundType.Full && refund.Status != EConomicRefundStatus.Skipped))
                 return;
 
             var now = DateTime.UtcNow;
-            await _eConomicOrderSyncService.InsertRefundAsync(new EConomicRefundSync
+            await _orderSyncService.InsertRefundAsync(new EConomicRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
@@ -290,13 +183,13 @@ public partial class EConomicService : IEConomicService
             return false;
 
         //a credit note draft exists: don't mark the order as paid
-        var refunds = await _eConomicOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+        var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
         if (refunds.Any(refund => refund.Status == EConomicRefundStatus.Created && refund.HasCreditNote && !refund.DraftDeleted))
         {
             record.MarkedPaidOnUtc = DateTime.UtcNow;
-            await _eConomicOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
-            await _eConomicLogService.LogAsync(settings, record.StoreId, EConomicLogType.Payment, EConomicLogLevel.Warning, $"{string.Empty} {record.BookedInvoiceNumber} {order.CustomOrderNumber}", null, order.Id, null);
+            await _logService.LogAsync(settings, record.StoreId, EConomicLogType.PaymentStatus, EConomicLogLevel.Warning, $"{string.Empty} {record.BookedInvoiceNumber} {order.CustomOrderNumber}", null, order.Id, null);
 
             return false;
         }
@@ -304,9 +197,9 @@ public partial class EConomicService : IEConomicService
         await _orderProcessingService.MarkOrderAsPaidAsync(order);
 
         record.MarkedPaidOnUtc = DateTime.UtcNow;
-        await _eConomicOrderSyncService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
-        await _eConomicLogService.LogAsync(settings, record.StoreId, EConomicLogType.Payment, EConomicLogLevel.Information, $"{string.Empty} {order.CustomOrderNumber} {record.BookedInvoiceNumber}", null, order.Id, null);
+        await _logService.LogAsync(settings, record.StoreId, EConomicLogType.PaymentStatus, EConomicLogLevel.Success, $"{string.Empty} {order.CustomOrderNumber} {record.BookedInvoiceNumber}", null, order.Id, null);
 
         await AddOrderNoteAsync(order.Id, $"{string.Empty} {record.BookedInvoiceNumber}", false, 0);
 
@@ -321,7 +214,7 @@ public partial class EConomicService : IEConomicService
         var markedPaid = 0;
         var paidSinceUtc = DateTime.UtcNow.AddDays(-7);
 
-        foreach (var record in await _eConomicOrderSyncService.GetPaidNotMarkedAsync(storeId, paidSinceUtc, 20))
+        foreach (var record in await _orderSyncService.GetPaidNotMarkedAsync(storeId, paidSinceUtc, 20))
         {
             if (await TryMarkOrderPaidAsync(record, settings))
                 markedPaid++;
@@ -342,10 +235,10 @@ public partial class EConomicService : IEConomicService
         record.LastError = null;
 
         if (changed || record.PaymentStatus != oldPaymentStatus)
-            await _eConomicOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
         if (record.PaymentStatus == EConomicPaymentStatus.Paid && oldPaymentStatus != EConomicPaymentStatus.Paid)
-            await _eConomicLogService.LogAsync(settings, record.StoreId, EConomicLogType.Payment, EConomicLogLevel.Information, $"{string.Empty} {record.BookedInvoiceNumber} {record.OrderId}", null, record.OrderId, null);
+            await _logService.LogAsync(settings, record.StoreId, EConomicLogType.PaymentStatus, EConomicLogLevel.Success, $"{string.Empty} {record.BookedInvoiceNumber} {record.OrderId}", null, record.OrderId, null);
 
         return record.PaymentStatus == EConomicPaymentStatus.Paid && await TryMarkOrderPaidAsync(record, settings);
     }

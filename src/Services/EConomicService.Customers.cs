@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using FluentMigrator.Infrastructure;
 using MelveVo.Plugin.Misc.EConomicIntegration.Api;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
-using MelveVo.Plugin.Misc.EConomicIntegration.Extensions;
-using MelveVo.Plugin.Misc.EConomicIntegration.Impl;
 using MelveVo.Plugin.Misc.EConomicIntegration.Infrastructure.Cache;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
@@ -38,7 +36,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 		{
 			var outcome = new CustomerOutcome();
 
-			if (settings.CustomerMode == EConomicCustomerMode.SharedCustomer)
+			if (settings.CustomerMode == CustomerMode.SharedCustomer)
 			{
 				outcome.CustomerNumber = settings.SharedCustomerNumber;
 				if (outcome.CustomerNumber > 0)
@@ -81,7 +79,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 					return outcome;
 				}
 
-				var found = await _eConomicHttpClient.FindCustomersByEmailAsync(connection, email);
+				var found = await _apiClient.FindCustomersByEmailAsync(connection, email);
 				if (!found.IsSuccess)
 				{
 					outcome.Error = found.Error;
@@ -106,7 +104,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 				}
 			}
 
-			var response = await _eConomicHttpClient.CreateCustomerAsync(connection, prepared, NewIdempotencyKey("customer", order.Id));
+			var response = await _apiClient.CreateCustomerAsync(connection, prepared, NewIdempotencyKey("customer", order.Id));
 			if (response.IsSuccess && response.Data?.CustomerNumber > 0)
 			{
 				outcome.CustomerNumber = response.Data.CustomerNumber.Value;
@@ -115,7 +113,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 				if (cacheKey != null)
 					await _staticCacheManager.SetAsync(cacheKey, outcome.CustomerNumber.ToString());
 
-				await _eConomicLogService.LogAsync(settings, order.StoreId, EConomicLogType.Customer, EConomicLogLevel.Information,
+				await _logService.LogAsync(settings, order.StoreId, EConomicLogType.Customer, EConomicLogLevel.Success,
 					$"Customer #{outcome.CustomerNumber} '{prepared.Name}' created for order #{order.CustomOrderNumber}",
 					response.FormatDetails(), order.Id, null);
 

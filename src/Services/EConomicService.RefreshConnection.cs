@@ -17,8 +17,6 @@ using Nop.Services.Stores;
 using Nop.Services.Tax;
 using MelveVo.Plugin.Misc.EConomicIntegration.Api;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
-using MelveVo.Plugin.Misc.EConomicIntegration.Extensions;
-using MelveVo.Plugin.Misc.EConomicIntegration.Impl;
 using Nop.Data;
 using FluentMigrator.Infrastructure;
 using Microsoft.AspNetCore.Http;
@@ -31,7 +29,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 		#region Methods
 
 		/// <inheritdoc />
-		public virtual async Task RefreshConnectionAsync(int storeScope = 0, EConomicSelf self = null)
+		public virtual async Task SaveProfileAsync(int storeScope = 0, EConomicSelf self = null)
 		{
             //load settings for a chosen store scope
             var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeScope);

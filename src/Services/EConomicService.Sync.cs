@@ -17,7 +17,7 @@ public partial class EConomicService : IEConomicService
     /// The user's "Send" / "Send again" action from the order page. Creates the document (or picks up
     /// an existing record and retries it) and pushes it to e-conomic now.
     /// </summary>
-    public async Task<(EConomicOrderSync Record, EConomicUploadResult Result)> ExportOrderNowAsync(int orderId)
+    public async Task<(EConomicOrderSync Record, EConomicUploadResult Result)> ExportOrderManuallyAsync(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
         if (order is null || order.Deleted)
@@ -43,10 +43,10 @@ public partial class EConomicService : IEConomicService
             if (order is null || order.Deleted)
                 return (null, ErrorResult($"Order {orderId} was not found."));
 
-            var record = await _syncService.GetOrCreateAsync(order, EConomicSyncStatus.Pending, UploadSource.Manual);
+            var record = await _orderSyncService.GetOrCreateAsync(order, EConomicSyncStatus.Pending, UploadSource.Manual);
 
             // A draft that was never booked: clear the stale reservation and key and start over.
-            if (record.InvoiceStatus == EConomicSyncInvoiceStatus.Draft
+            if (record.InvoiceStatus == EConomicDefaults.StatusDraft
                 && !record.BookedInvoiceNumber.HasValue
                 && record.Status != EConomicSyncStatus.Voided)
             {
@@ -57,7 +57,7 @@ public partial class EConomicService : IEConomicService
                 record.UncertainSinceUtc = null;
                 record.LastError = null;
                 record.Status = EConomicSyncStatus.Pending;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
             }
 
             // Already uploaded: return the existing result.
@@ -71,7 +71,7 @@ public partial class EConomicService : IEConomicService
                 record.Attempts = 0;
 
             record.Status = EConomicSyncStatus.Pending;
-            var result = await ExportRecordAsync(record, order, settings, UploadSource.Manual, null, null);
+            var result = await UploadOrderAsync(record, order, settings, null, null, UploadSource.Manual);
 
             return (record, result);
         }

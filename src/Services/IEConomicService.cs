@@ -35,10 +35,10 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         Task<EConomicAgreementLists> GetListsAsync(EConomicIntegrationSettings settings, int storeId);
         Task<IList<string>> GetMissingProductsAsync(EConomicIntegrationSettings settings, int storeId);
         /// <summary>
-        /// The result splits products three ways: newly created, failed, and already present. Error
+        /// The result splits products three ways: newly created, already present, and failed. Details
         /// carries a message for the run.
         /// </summary>
-        Task<(int Created, int Failed, int Already, string Error)> CreateMissingProductsAsync(int storeScope);
+        Task<(int Created, int Existing, int Failed, string Details)> CreateMissingProductsAsync(int storeScope);
         Task ClearCacheAsync();
 
         /// <summary>
