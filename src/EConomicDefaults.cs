@@ -24,6 +24,82 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration
         public const string ApiBaseUrl = "https://restapi.e-conomic.com/";
 
         /// <summary>
+        /// The base URL every request is sent to. It is the live REST API unless the host's
+        /// configuration points it elsewhere; paths are appended to it directly.
+        /// </summary>
+        public static string RestBase { get; set; } = ApiBaseUrl;
+
+        /// <summary>
+        /// The path of the agreement the tokens grant access to.
+        /// </summary>
+        public const string PathSelf = "self";
+
+        /// <summary>
+        /// The path of the VAT zones.
+        /// </summary>
+        public const string PathVatZones = "vat-zones";
+
+        /// <summary>
+        /// The path of the invoice layouts.
+        /// </summary>
+        public const string PathLayouts = "layouts";
+
+        /// <summary>
+        /// The path of the payment terms.
+        /// </summary>
+        public const string PathPaymentTerms = "payment-terms";
+
+        /// <summary>
+        /// The path of the units.
+        /// </summary>
+        public const string PathUnits = "units";
+
+        /// <summary>
+        /// The path of the product groups.
+        /// </summary>
+        public const string PathProductGroups = "product-groups";
+
+        /// <summary>
+        /// The path of the customer groups.
+        /// </summary>
+        public const string PathCustomerGroups = "customer-groups";
+
+        /// <summary>
+        /// The path of the currencies.
+        /// </summary>
+        public const string PathCurrencies = "currencies";
+
+        /// <summary>
+        /// The path of the customers.
+        /// </summary>
+        public const string PathCustomers = "customers";
+
+        /// <summary>
+        /// The path of the products.
+        /// </summary>
+        public const string PathProducts = "products";
+
+        /// <summary>
+        /// The path of the draft invoices.
+        /// </summary>
+        public const string PathDrafts = "invoices/drafts";
+
+        /// <summary>
+        /// The path of the booked invoices.
+        /// </summary>
+        public const string PathBooked = "invoices/booked";
+
+        /// <summary>
+        /// The path a draft is posted to for booking.
+        /// </summary>
+        public const string PathBook = PathBooked;
+
+        /// <summary>
+        /// The segment appended to an invoice to get its PDF.
+        /// </summary>
+        public const string PdfSegment = "/pdf";
+
+        /// <summary>
         /// The base URL of the e-conomic web application.
         /// </summary>
         public const string AppBaseUrl = "https://secure.e-conomic.com";
@@ -67,6 +143,27 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration
         /// The name of the response header carrying the action-credit cost.
         /// </summary>
         public const string CallCostHeader = "X-CallCost";
+
+        /// <summary>
+        /// The pattern that reads the remaining quota (group 1) and the limit (group 2) from the
+        /// rate-limit header.
+        /// </summary>
+        public const string ExchangeRateRegex = @"(\d+)\D+(\d+)";
+
+        /// <summary>
+        /// The error given when a request is made without tokens.
+        /// </summary>
+        public const string ErrorNoTokens = "The e-conomic connection has no tokens. Connect the store to e-conomic first.";
+
+        /// <summary>
+        /// The error given when the demo agreement is asked to change data.
+        /// </summary>
+        public const string ErrorDemoReadOnly = "The e-conomic demo agreement is read-only: nothing can be created, changed or deleted in it.";
+
+        /// <summary>
+        /// The error given when a failure carries no message of its own.
+        /// </summary>
+        public const string UnknownErrorMessage = "Unknown error from e-conomic.";
 
         /// <summary>
         /// The built-in My API application secret token.
@@ -113,6 +210,31 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration
         /// IANA identifiers.
         /// </summary>
         public const string WindowsTimeZoneId = "Romance Standard Time";
+
+        /// <summary>
+        /// The ISO code of the company's own country.
+        /// </summary>
+        public const string DomesticCountry = "DK";
+
+        /// <summary>
+        /// The language code of Danish documents.
+        /// </summary>
+        public const string DanishLanguage = "da";
+
+        /// <summary>
+        /// The language code of English documents.
+        /// </summary>
+        public const string EnglishLanguage = "en";
+
+        /// <summary>
+        /// The name of the unit used for order lines when none is configured.
+        /// </summary>
+        public const string UnitName = "stk.";
+
+        /// <summary>
+        /// The payment terms type that needs an explicit due date on the invoice.
+        /// </summary>
+        public const string NetCashPaymentTermsType = "net";
 
         /// <summary>
         /// The number of entries requested per page when scanning e-conomic.
@@ -281,6 +403,36 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration
         /// been sent.
         /// </summary>
         public const string InvoiceEmailTemplateName = "MelveVo.EConomicIntegration.InvoiceCustomerNotification";
+
+        /// <summary>
+        /// The system name of the permission to export orders and send invoice documents.
+        /// </summary>
+        public const string ExportInvoicesPermission = "MelveVo.EConomicIntegration.ExportInvoices";
+
+        /// <summary>
+        /// The system name of the permission to manage the integration.
+        /// </summary>
+        public const string ManageIntegrationPermission = "MelveVo.EConomicIntegration.ManageIntegration";
+
+        /// <summary>
+        /// The system name of the permission to view and manage the integration log.
+        /// </summary>
+        public const string ManageLogsPermission = "MelveVo.EConomicIntegration.ManageLogs";
+
+        /// <summary>
+        /// The view of the buttons on the order list.
+        /// </summary>
+        public const string OrderListButtonsViewPath = "~/Plugins/Misc.EConomicIntegration/Views/OrderListButtons.cshtml";
+
+        /// <summary>
+        /// The view of the e-conomic block on the order page.
+        /// </summary>
+        public const string OrderDetailsBlockViewPath = "~/Plugins/Misc.EConomicIntegration/Views/OrderDetailsBlock.cshtml";
+
+        /// <summary>
+        /// The view of the e-conomic buttons on the order page.
+        /// </summary>
+        public const string OrderActionsViewPath = "~/Plugins/Misc.EConomicIntegration/Views/OrderActions.cshtml";
 
         /// <summary>
         /// The folder on the file system that holds the downloaded invoice documents.

@@ -11,6 +11,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
+using Nop.Services.Security;
 using Nop.Services.ScheduleTasks;
 using Nop.Web.Framework.Infrastructure;
 
@@ -28,9 +29,17 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
     private static readonly Dictionary<string, (LicenseStatus Status, DateTime? TrialEnd, string Message)> _answers = new();
 
+    private static readonly (string SystemName, string Name)[] Permissions =
+    [
+        (EConomicDefaults.ExportInvoicesPermission, "e-conomic. Export invoices"),
+        (EConomicDefaults.ManageIntegrationPermission, "e-conomic. Manage integration"),
+        (EConomicDefaults.ManageLogsPermission, "e-conomic. Manage logs")
+    ];
+
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILocalizationService _localizationService;
     private readonly IMessageTemplateService _messageTemplateService;
+    private readonly IPermissionService _permissionService;
     private readonly IScheduleTaskService _scheduleTaskService;
     private readonly ISettingService _settingService;
     private readonly IWebHelper _webHelper;
@@ -44,6 +53,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     public TestDataPlugin(IHttpClientFactory httpClientFactory,
         ILocalizationService localizationService,
         IMessageTemplateService messageTemplateService,
+        IPermissionService permissionService,
         IScheduleTaskService scheduleTaskService,
         ISettingService settingService,
         IWebHelper webHelper)
@@ -51,6 +61,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         _httpClientFactory = httpClientFactory;
         _localizationService = localizationService;
         _messageTemplateService = messageTemplateService;
+        _permissionService = permissionService;
         _scheduleTaskService = scheduleTaskService;
         _settingService = settingService;
         _webHelper = webHelper;
@@ -133,6 +144,9 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             });
         }
 
+        foreach (var (systemName, name) in Permissions)
+            await _permissionService.InsertPermissionsAsync(systemName, name, "e-conomic");
+
         await base.InstallAsync();
     }
 
@@ -148,6 +162,9 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
         foreach (var template in await _messageTemplateService.GetMessageTemplatesByNameAsync(EConomicDefaults.InvoiceEmailTemplateName))
             await _messageTemplateService.DeleteMessageTemplateAsync(template);
+
+        foreach (var (systemName, _) in Permissions)
+            await _permissionService.DeletePermissionAsync(systemName);
 
         await base.UninstallAsync();
     }

@@ -12,6 +12,11 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Logger
         private const long _maxFileSize = 10 * 1024 * 1024;
 
         /// <summary>
+        /// The customer attribute that tells whether the saved data of the log is shown to that admin.
+        /// </summary>
+        public const string ShowDataCustomerAttribute = "MelveVo.EConomicIntegration.ShowLogSaveData";
+
+        /// <summary>
         /// Shared semaphore for file I/O across all ZENDATRALogger instances.
         /// </summary>
         private static readonly SemaphoreSlim _semaphore = new(1, 1);
@@ -75,6 +80,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Logger
                     var fi = new FileInfo(GetLogPath());
                     if (fi.Exists && fi.Length > _maxFileSize)
                         fi.Delete();
+                    Directory.CreateDirectory(fi.DirectoryName!);
 
                     await using var fs = new FileStream(
                         fi.FullName,

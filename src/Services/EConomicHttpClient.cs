@@ -443,12 +443,12 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 try
                 {
                     using var request = new HttpRequestMessage(method, url);
-                    request.Headers.TryAddWithoutValidation(EConomicDefaults.HeaderToken, connection.IsDemo ? "" : connection.AppSecretToken.Trim());
-                    request.Headers.TryAddWithoutValidation(EConomicDefaults.HeaderGrant, connection.IsDemo ? "" : connection.AgreementGrantToken.Trim());
+                    request.Headers.TryAddWithoutValidation(EConomicDefaults.AppSecretTokenHeader, connection.IsDemo ? "" : connection.AppSecretToken.Trim());
+                    request.Headers.TryAddWithoutValidation(EConomicDefaults.AgreementGrantTokenHeader, connection.IsDemo ? "" : connection.AgreementGrantToken.Trim());
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     if (!string.IsNullOrEmpty(idempotencyKey))
-                        request.Headers.TryAddWithoutValidation(EConomicDefaults.HeaderIdempotency, idempotencyKey);
+                        request.Headers.TryAddWithoutValidation(EConomicDefaults.IdempotencyHeader, idempotencyKey);
 
                     if (json != null)
                         request.Content = new StringContent(json, Encoding.UTF8, "application/json");
@@ -571,8 +571,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 try
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, url);
-                    request.Headers.TryAddWithoutValidation(EConomicDefaults.HeaderToken, connection.IsDemo ? "" : connection.AppSecretToken.Trim());
-                    request.Headers.TryAddWithoutValidation(EConomicDefaults.HeaderGrant, connection.IsDemo ? "" : connection.AgreementGrantToken.Trim());
+                    request.Headers.TryAddWithoutValidation(EConomicDefaults.AppSecretTokenHeader, connection.IsDemo ? "" : connection.AppSecretToken.Trim());
+                    request.Headers.TryAddWithoutValidation(EConomicDefaults.AgreementGrantTokenHeader, connection.IsDemo ? "" : connection.AgreementGrantToken.Trim());
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/pdf"));
 
                     using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));

@@ -819,7 +819,7 @@ public class EConomicInvoiceBuilder
         var lines = new List<LineDraft>();
         var productTotal = decimal.Zero;
         var productTotalInclTax = decimal.Zero;
-        var perProduct = settings.ProductMode != ProductMode.OneProduct;
+        var perProduct = settings.ProductMode != ProductMode.GenericProducts;
         var products = new Dictionary<string, EConomicProductCandidate>(StringComparer.InvariantCultureIgnoreCase);
         bool TryAddLine(LineDraft line, string lineName)
         {
