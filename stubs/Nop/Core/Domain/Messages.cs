@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: message templates, e-mail accounts and their settings, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: message templates, e-mail accounts and their settings, queued e-mails, written from the plug-in's calls and the host's needs.
 using Nop.Core.Configuration;
 
 namespace Nop.Core.Domain.Messages;
@@ -33,4 +33,26 @@ public partial class EmailAccountSettings : ISettings
 public static partial class MessageTemplateSystemNames
 {
     public const string OrderCompletedCustomerNotification = "OrderCompleted.CustomerNotification";
+}
+
+/// <summary>
+/// An e-mail waiting to be sent
+/// </summary>
+public partial class QueuedEmail : BaseEntity
+{
+    public string From { get; set; }
+    public string FromName { get; set; }
+    public string To { get; set; }
+    public string ToName { get; set; }
+    public string ReplyTo { get; set; }
+    public string ReplyToName { get; set; }
+    public string Bcc { get; set; }
+    public string Subject { get; set; }
+    public string Body { get; set; }
+    public string AttachmentFilePath { get; set; }
+    public string AttachmentFileName { get; set; }
+    public int AttachedDownloadId { get; set; }
+    public DateTime CreatedOnUtc { get; set; }
+    public DateTime? SentOnUtc { get; set; }
+    public int EmailAccountId { get; set; }
 }

@@ -15,7 +15,7 @@ public static class FluentMigratorExtensions
 {
     /// <summary>
     /// Creates the table of TEntity: an identity Id, the columns its NopEntityBuilder maps, then a column for every
-    /// other public read/write property (value types NOT NULL, reference types NULL)
+    /// other public read/write property (value types NOT NULL, reference types NULL) except enum wrappers
     /// </summary>
     public static void TableFor<TEntity>(this ICreateExpressionRoot expressionRoot) where TEntity : BaseEntity
     {
@@ -39,8 +39,9 @@ public static class FluentMigratorExtensions
                 continue;
 
             var propertyType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            // enum properties wrap an int *Id column and are not stored themselves
             if (propertyType.IsEnum)
-                propertyType = Enum.GetUnderlyingType(propertyType);
+                continue;
 
             var column = table.WithColumn(columnName);
             ICreateTableColumnOptionOrWithColumnSyntax typed;

@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: address and generic attribute services and the misc plug-in marker, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: address and generic attribute services and the misc plug-in marker, written from the plug-in's calls and the host's needs.
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Services.Plugins;
@@ -8,6 +8,10 @@ namespace Nop.Services.Common;
 public partial interface IAddressService
 {
     Task<Address> GetAddressByIdAsync(int addressId);
+
+    // the host's members
+
+    Task InsertAddressAsync(Address address);
 }
 
 /// <summary>

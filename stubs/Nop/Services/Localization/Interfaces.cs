@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: localization and language services, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: localization and language services, written from the plug-in's calls and the host's needs.
 using System.Linq.Expressions;
 using Nop.Core;
 using Nop.Core.Domain.Localization;
@@ -11,6 +11,11 @@ public partial interface ILocalizationService
     /// Gets a locale resource of the current language (the key itself when missing)
     /// </summary>
     Task<string> GetResourceAsync(string resourceKey);
+
+    /// <summary>
+    /// Gets a locale resource of a language (the key itself when missing)
+    /// </summary>
+    Task<string> GetResourceAsync(string resourceKey, int languageId);
 
     /// <summary>
     /// Gets the localized value of an entity's property, or the property's own value

@@ -1,4 +1,7 @@
-// Stand-in for the nopCommerce host: the host's log, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: the host's log, written from the plug-in's calls and the host's needs.
+using Nop.Core;
+using Nop.Core.Domain.Logging;
+
 namespace Nop.Services.Logging;
 
 /// <summary>
@@ -11,4 +14,11 @@ public partial interface ILogger
     Task WarningAsync(string message, Exception exception = null);
 
     Task ErrorAsync(string message, Exception exception = null);
+
+    // the host's members
+
+    /// <summary>
+    /// Gets the log's records, newest first
+    /// </summary>
+    Task<IPagedList<Log>> GetAllLogsAsync(int pageIndex = 0, int pageSize = int.MaxValue);
 }

@@ -1,4 +1,5 @@
-// Stand-in for the nopCommerce host: message templates, tokens, e-mail sending, e-mail accounts and admin notifications, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: message templates, tokens, e-mail sending, e-mail accounts and admin notifications, written from the plug-in's calls and the host's needs.
+using Nop.Core;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
@@ -42,6 +43,25 @@ public partial interface IEmailAccountService
     Task<EmailAccount> GetEmailAccountByIdAsync(int emailAccountId);
 
     Task<IList<EmailAccount>> GetAllEmailAccountsAsync();
+
+    // the host's members
+
+    Task InsertEmailAccountAsync(EmailAccount emailAccount);
+}
+
+/// <summary>
+/// The queued e-mails (the host's own service: it shows them)
+/// </summary>
+public partial interface IQueuedEmailService
+{
+    Task<QueuedEmail> GetQueuedEmailByIdAsync(int queuedEmailId);
+
+    Task InsertQueuedEmailAsync(QueuedEmail queuedEmail);
+
+    /// <summary>
+    /// Gets the queued e-mails, newest first
+    /// </summary>
+    Task<IPagedList<QueuedEmail>> SearchEmailsAsync(int pageIndex = 0, int pageSize = int.MaxValue);
 }
 
 /// <summary>
@@ -56,6 +76,35 @@ public partial interface INotificationService
     void ErrorNotification(string message, bool encode = true);
 
     Task ErrorNotificationAsync(Exception exception, bool logException = true);
+
+    // the host's members
+
+    /// <summary>
+    /// Gets the messages waiting to be shown and forgets them (the layout shows them once)
+    /// </summary>
+    IList<NotifyData> TakeNotifications();
+}
+
+public enum NotifyType
+{
+    Success,
+    Error,
+    Warning
+}
+
+/// <summary>
+/// A message waiting to be shown to the admin
+/// </summary>
+public partial class NotifyData
+{
+    public NotifyType Type { get; set; }
+
+    public string Message { get; set; }
+
+    /// <summary>
+    /// Gets or sets whether the message must be HTML-encoded when shown
+    /// </summary>
+    public bool Encode { get; set; } = true;
 }
 
 /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: scheduled tasks, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: scheduled tasks, written from the plug-in's calls and the host's needs.
 using Nop.Core.Domain.ScheduleTasks;
 
 namespace Nop.Services.ScheduleTasks;
@@ -22,4 +22,8 @@ public partial interface IScheduleTaskService
     Task DeleteTaskAsync(ScheduleTask task);
 
     Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false);
+
+    // the host's members
+
+    Task<ScheduleTask> GetTaskByIdAsync(int taskId);
 }

@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: the shipment service, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: the shipment service, written from the plug-in's calls and the host's needs.
 using Nop.Core.Domain.Shipping;
 
 namespace Nop.Services.Shipping;
@@ -6,4 +6,12 @@ namespace Nop.Services.Shipping;
 public partial interface IShipmentService
 {
     Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null, int vendorId = 0);
+
+    // the host's members
+
+    Task<Shipment> GetShipmentByIdAsync(int shipmentId);
+
+    Task InsertShipmentAsync(Shipment shipment);
+
+    Task UpdateShipmentAsync(Shipment shipment);
 }

@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: the store service, written from the plug-in's calls.
+// Stand-in for the nopCommerce host: the store service, written from the plug-in's calls and the host's needs.
 using Nop.Core.Domain.Stores;
 
 namespace Nop.Services.Stores;
@@ -8,4 +8,10 @@ public partial interface IStoreService
     Task<IList<Store>> GetAllStoresAsync();
 
     Task<Store> GetStoreByIdAsync(int storeId);
+
+    // the host's members
+
+    Task InsertStoreAsync(Store store);
+
+    Task UpdateStoreAsync(Store store);
 }

@@ -1,0 +1,44 @@
+// Stand-in for the nopCommerce host: customers over the Customer table.
+using Nop.Core.Domain.Customers;
+using Nop.Data;
+
+namespace Nop.Services.Customers;
+
+public partial class CustomerService : ICustomerService
+{
+    private readonly IRepository<Customer> _customerRepository;
+
+    public CustomerService(IRepository<Customer> customerRepository)
+    {
+        _customerRepository = customerRepository;
+    }
+
+    public virtual Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
+
+    /// <summary>
+    /// Gets the customers that are not deleted, oldest first
+    /// </summary>
+    public virtual Task<IList<Customer>> GetCustomersAsync() =>
+        _customerRepository.GetAllAsync(query => query.Where(customer => !customer.Deleted).OrderBy(customer => customer.Id));
+
+    public virtual Task InsertCustomerAsync(Customer customer)
+    {
+        ArgumentNullException.ThrowIfNull(customer);
+        if (customer.CustomerGuid == Guid.Empty)
+            customer.CustomerGuid = Guid.NewGuid();
+        if (customer.CreatedOnUtc == default)
+            customer.CreatedOnUtc = DateTime.UtcNow;
+
+        return _customerRepository.InsertAsync(customer);
+    }
+
+    public virtual async Task<Customer> GetCustomerByEmailAsync(string email)
+    {
+        if (string.IsNullOrWhiteSpace(email))
+            return null;
+
+        var lowerEmail = email.Trim().ToLowerInvariant();
+        return (await _customerRepository.GetAllAsync(query => query
+            .Where(customer => !customer.Deleted && customer.Email.ToLower() == lowerEmail).OrderBy(customer => customer.Id))).FirstOrDefault();
+    }
+}
