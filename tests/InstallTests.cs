@@ -1,4 +1,8 @@
 using MelveVo.Plugin.Misc.EConomicIntegration;
+using MelveVo.Plugin.Misc.EConomicIntegration.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Events;
 using Microsoft.Data.Sqlite;
 using Nop.Core.Domain.Configuration;
 using Nop.Data;
@@ -50,6 +54,13 @@ public class InstallTests(HostFixture host)
         Assert.True(installed.Settings > 40);
         Assert.Equal("Enabled", installed.Resource);
         Assert.True(installed.Task && installed.Template && installed.Permission);
+        using (var scope = host.Scope())
+        {
+            // what the startup registers resolves in the running host: the service, the task, the event consumers
+            Assert.NotNull(host.Get<IEConomicService>(scope));
+            Assert.NotNull(host.Get<EConomicTask>(scope));
+            Assert.NotEmpty(scope.ServiceProvider.GetServices<IConsumer<OrderPaidEvent>>());
+        }
 
         await manager.UninstallAsync(PluginLog.SystemName);
         try
