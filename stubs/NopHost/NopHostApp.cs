@@ -68,8 +68,12 @@ public static class NopHostApp
         {
             builder.Services.TryAddScoped(descriptor.PluginType);
             var assembly = descriptor.PluginType.Assembly;
-            if (!mvc.PartManager.ApplicationParts.OfType<AssemblyPart>().Any(part => part.Assembly == assembly))
-                mvc.PartManager.ApplicationParts.Add(new PluginAssemblyPart(assembly));
+            if (mvc.PartManager.ApplicationParts.OfType<AssemblyPart>().Any(part => part.Assembly == assembly))
+                continue;
+
+            // like nopCommerce: the plug-in's settings classes are services, and its controllers and views are the site's
+            builder.Services.AddNopSettings(assembly);
+            mvc.PartManager.ApplicationParts.Add(new PluginAssemblyPart(assembly));
         }
 
         mvc.AddRazorRuntimeCompilation(options =>
