@@ -63,6 +63,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         public const string RefundRounding = nameof(RefundRounding);
         public const string CreditNoteHeadingFull = nameof(CreditNoteHeadingFull);
         public const string CreditNoteHeadingPartial = nameof(CreditNoteHeadingPartial);
+        public const string AttachedToOrder = nameof(AttachedToOrder);
 
         private static readonly Dictionary<string, (string Da, string En)> _texts = new(StringComparer.InvariantCultureIgnoreCase)
         {
@@ -105,6 +106,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             [RefundRounding]            = ("Afrunding", Rounding),
             [CreditNoteHeadingFull]     = ("Kreditnota (annullering) af faktura {0}, ordre {1} ", "Credit note (cancellation) of invoice {0}, order {1} "),
             [CreditNoteHeadingPartial]  = ("Kreditnota af faktura {0}, ordre {1} ", "Credit note of invoice {0}, order {1} "),
+            [AttachedToOrder]           = ("Faktura {0}", "Invoice {0}"),
         };
 
         public static string Get(string language, string key)

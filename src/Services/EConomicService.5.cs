@@ -490,10 +490,13 @@ public partial class EConomicService
             var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (record == null)
             {
-                if (GetExportBlocker(order, settings, UploadSource.Event) == null)
+                // An order that reached the trigger but fails an export rule is kept as skipped, with its reason.
+                var blocker = GetExportBlocker(order, settings, UploadSource.Event);
+                record = await _orderSyncService.GetOrCreateAsync(order,
+                    blocker == null ? EConomicSyncStatus.Pending : EConomicSyncStatus.Skipped, UploadSource.Event);
+                if (blocker != null)
                 {
-                    await _orderSyncService.GetOrCreateAsync(order, EConomicSyncStatus.Pending,
-                        UploadSource.Event);
+                    await SkipRecordAsync(record, order, settings, blocker);
                 }
 
                 return;
