@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             var customerNumber = res.Data.CustomerNumber.Value;
             settings.SharedCustomerNumber = customerNumber;
 
-            var connStoreId = await GetConnectionStoreAsync(settings, storeId);
+            var connStoreId = await EffectiveStoreScopeAsync(settings, storeId);
             await _settingService.SaveSettingAsync(settings, x => x.SharedCustomerNumber,
                 connStoreId, false);
             await _settingService.ClearCacheAsync();

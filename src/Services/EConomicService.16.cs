@@ -27,7 +27,7 @@ public partial class EConomicService : IEConomicService
     public async Task<(bool Success, string Message)> DisconnectAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeScope);
-        var id = await GetConnectionStoreAsync(settings, storeScope);
+        var id = await EffectiveStoreScopeAsync(settings, storeScope);
         if (storeScope > 0 && id == 0)
             return (false, string.Empty);
 

@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 		{
             //load settings for a chosen store scope
             var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeScope);
-		    var connectionStore = await GetConnectionStoreAsync(settings, storeScope);
+		    var connectionStore = await EffectiveStoreScopeAsync(settings, storeScope);
 		    settings.AgreementNumber = self?.AgreementNumber ?? 0;
 		    settings.CompanyName = self?.Company?.Name ?? string.Empty;
 		    settings.BaseCurrency = self?.Settings?.BaseCurrency ?? string.Empty;
