@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             if (!settings.BookCreditNotes || refund.CreditNoteBookedNumber is not null)
             {
                 await FinishRefundAsync(refund, record, settings);
-                await CompleteRefundAsync(refund, settings, $"{refundLabel} {GetCreditNoteName(refund)} {refund.Amount}{(refund.CreditNoteBookedNumber is null ? " (booked)" : string.Empty)} processed", string.Join(Environment.NewLine + Environment.NewLine, details), warning);
+                await CompleteRefundAsync(refund, settings, $"{refundLabel} {GetCreditNoteName(refund)} {refund.Amount}{(refund.CreditNoteBookedNumber is not null ? " (booked)" : string.Empty)} processed", string.Join(Environment.NewLine + Environment.NewLine, details), warning);
                 return (true, false);
             }
             else

@@ -42,7 +42,7 @@ public partial class EConomicService : IEConomicService
         {
             var invoiceTotal = bookedInvoice.GrossAmount ?? record.InvoiceTotal;
             var refundedBefore = orderRefunds
-                .Where(item => item.Id != refund.Id && item.HasCreditNote)
+                .Where(item => item.Id != refund.Id && item.HasCreditNote && item.CreditNoteStatus != "Deleted")
                 .Sum(item => item.Amount);
 
             if (refundedBefore > 0)
