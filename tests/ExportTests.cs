@@ -55,8 +55,8 @@ public class ExportTests(HostFixture host)
             using (var scope = host.Scope())
             {
                 var to = (await host.Get<IAddressService>(scope).GetAddressByIdAsync(order.BillingAddressId)).Email;
-                var email = Assert.Single((await host.Get<IRepository<QueuedEmail>>(scope).GetAllAsync())
-                    .Where(email => email.To == to));
+                var email = Assert.Single(await host.Get<IRepository<QueuedEmail>>(scope).GetAllAsync(),
+                    email => email.To == to);
                 Assert.Equal(pdfName, email.AttachmentFileName);
                 Assert.StartsWith("%PDF", File.ReadAllText(email.AttachmentFilePath));
             }
@@ -131,7 +131,7 @@ public class ExportTests(HostFixture host)
     #region Rules
 
     [Fact]
-    public async Task Triggers_queue_a_placed_order_at_once_a_paid_order_on_payment_and_skip_an_excluded_payment_method_with_its_reason()
+    public async Task Triggers_queue_a_placed_order_at_once_a_paid_order_on_payment_and_skip_an_excluded_payment_method_with_its_reason_and_manual_queues_none()
     {
         var snapshot = await ConnectAsync(settings => settings.ExportTrigger = ExportTrigger.OrderPlaced);
         try
@@ -162,6 +162,13 @@ public class ExportTests(HostFixture host)
                     entry => entry.LogLevel == EConomicLogLevel.Warning && entry.Message.EndsWith("Payments.Manual is excluded."));
             Assert.Null(await BookedAsync(excluded, required: false));
             Assert.NotNull(await BookedAsync(paid));
+
+            // under the manual trigger neither the events nor the scheduled run queue an order
+            await SaveAsync(settings => settings.ExportTrigger = ExportTrigger.Manual);
+            var manual = await PlaceOrderAsync("trigger-manual");
+            await PostAsync($"/Admin/Order/MarkAsPaid/{manual.Id}");
+            await RunAsync();
+            Assert.Null(await RecordAsync(manual.Id));
         }
         finally
         {

@@ -350,7 +350,7 @@ public partial class EConomicService
                 createdFromUtc = settings.ExportFromDateUtc;
             }
 
-            if (settings.ExportTrigger != ExportTrigger.OrderPlaced)
+            if (settings.ExportTrigger != ExportTrigger.Manual)
             {
                 await QueueQualifyingOrdersAsync(store, settings, createdFromUtc, null,
                     UploadSource.Scheduled);
