@@ -47,15 +47,14 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Controllers
         public async Task<IActionResult> ExportOrder(int orderId)
         {
             var (_, result) = await _economicService.ExportOrderManuallyAsync(orderId);
-            var number = result.BookedInvoiceNumber ?? result.DraftInvoiceNumber;
 
             switch (result.Outcome)
             {
                 case EConomicUploadResult.UploadOutcome.Uploaded:
-                    _notificationService.SuccessNotification($"{result.DocumentName} {number} was created in e-conomic.");
+                    _notificationService.SuccessNotification($"{result.DocumentName} was created in e-conomic.");
                     break;
                 case EConomicUploadResult.UploadOutcome.AlreadyUploaded:
-                    _notificationService.WarningNotification($"{result.DocumentName} {number} is already in e-conomic.");
+                    _notificationService.WarningNotification($"{result.DocumentName} is already in e-conomic.");
                     break;
                 case EConomicUploadResult.UploadOutcome.Skipped:
                     _notificationService.WarningNotification(result.ErrorMessage ?? "The order was skipped.");
