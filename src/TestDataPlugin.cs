@@ -29,7 +29,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
     private static readonly Dictionary<string, (LicenseStatus Status, DateTime? TrialEnd, string Message)> _answers = new();
 
-    private static readonly (string SystemName, string Name)[] Permissions =
+    private static readonly (string SystemName, string Name)[] _permissions =
     [
         (EConomicDefaults.ExportInvoicesPermission, "e-conomic. Export invoices"),
         (EConomicDefaults.ManageIntegrationPermission, "e-conomic. Manage integration"),
@@ -139,12 +139,12 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             {
                 Name = EConomicDefaults.InvoiceEmailTemplateName,
                 Subject = "%Store.Name%. Invoice for order #%Order.OrderNumber%",
-                Body = "<p>Hello %Order.CustomerFullName%,</p><p>Thank you for your order #%Order.OrderNumber%. Your invoice %Invoice.Number% of %Invoice.Total% is attached.</p><p>%Store.Name%</p>",
+                Body = "<p>Hello %Order.CustomerFullName%,</p><p>Thank you for your order #%Order.OrderNumber%. Your invoice %EConomic.Invoice.Number% of %EConomic.Invoice.GrossTotal% is attached.</p><p>%Store.Name%</p>",
                 IsActive = true
             });
         }
 
-        foreach (var (systemName, name) in Permissions)
+        foreach (var (systemName, name) in _permissions)
             await _permissionService.InsertPermissionsAsync(systemName, name, "e-conomic");
 
         await base.InstallAsync();
@@ -163,7 +163,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         foreach (var template in await _messageTemplateService.GetMessageTemplatesByNameAsync(EConomicDefaults.InvoiceEmailTemplateName))
             await _messageTemplateService.DeleteMessageTemplateAsync(template);
 
-        foreach (var (systemName, _) in Permissions)
+        foreach (var (systemName, _) in _permissions)
             await _permissionService.DeletePermissionAsync(systemName);
 
         await base.UninstallAsync();

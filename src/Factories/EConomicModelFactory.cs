@@ -105,6 +105,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Factories
         /// </summary>
         public virtual async Task<EConomicRefundModel> PrepareRefundModelAsync(EConomicRefundSync refund, bool canSend)
         {
+            //a draft credit note is gone when the plug-in deleted it or the status check found it deleted in e-conomic
+            var draftGone = refund.DraftDeleted || string.Equals(refund.CreditNoteStatus, EConomicDefaults.StatusDeleted, StringComparison.OrdinalIgnoreCase);
+
             return new EConomicRefundModel
             {
                 Id = refund.Id,
@@ -115,9 +118,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Factories
                 CreditNoteDraftNumber = refund.CreditNoteDraftNumber,
                 CreditNoteBookedNumber = refund.CreditNoteBookedNumber,
                 CreditNoteStatus = refund.CreditNoteStatus,
-                CreditNoteUrl = EConomicDefaults.GetInvoiceUrl(refund.CreditNoteBookedNumber, refund.DraftDeleted ? null : refund.CreditNoteDraftNumber),
+                CreditNoteUrl = EConomicDefaults.GetInvoiceUrl(refund.CreditNoteBookedNumber, draftGone ? null : refund.CreditNoteDraftNumber),
                 DraftDeleted = refund.DraftDeleted,
-                HasPdf = refund.CreditNoteBookedNumber.HasValue || (refund.CreditNoteDraftNumber.HasValue && !refund.DraftDeleted),
+                HasPdf = refund.CreditNoteBookedNumber.HasValue || (refund.CreditNoteDraftNumber.HasValue && !draftGone),
                 Attempts = refund.Attempts,
                 LastError = refund.LastError,
                 NextAttemptOn = await ToUserTimeAsync(refund.NextAttemptOnUtc),

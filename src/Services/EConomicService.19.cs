@@ -51,7 +51,7 @@ public partial class EConomicService : IEConomicService
     /// <param name="record">Upload record</param>
     /// <param name="connection">Connection</param>
     /// <param name="draftInvoice">Draft invoice, if any</param>
-    /// <param name="bookedInvoice">Booked invoice, if any</param>
+    /// <param name="booked">Booked invoice, if any</param>
     /// <param name="alreadyExisted">A value indicating whether the invoice has already existed</param>
     /// <param name="error">Error message, if any</param>
     /// <param name="warnings">Warnings</param>
