@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.EConomicIntegration;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
 using MelveVo.Plugin.Misc.EConomicIntegration.Services;
-using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -13,6 +12,7 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Orders;
 using Nop.Services.ScheduleTasks;
+using static EConomicIntegration.Tests.PluginSteps;
 
 namespace EConomicIntegration.Tests;
 
@@ -31,11 +31,11 @@ public class ExportTests(HostFixture host)
         var snapshot = await ConnectAsync();
         try
         {
-            var order = await PlaceOrderAsync("export", withShipping: true);
-            Assert.Null(await RecordAsync(order.Id));
+            var order = await host.PlaceOrderAsync("export", withShipping: true);
+            Assert.Null(await host.SyncRecordAsync(order.Id));
 
-            await PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
-            Assert.Equal(EConomicSyncStatus.Pending, (await RecordAsync(order.Id)).Status);
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
+            Assert.Equal(EConomicSyncStatus.Pending, (await host.SyncRecordAsync(order.Id)).Status);
 
             var run = await RunNowFromSettingsPageAsync();
             var message = run["message"]!.GetValue<string>();
@@ -44,9 +44,9 @@ public class ExportTests(HostFixture host)
             Assert.All(new[] { "succeeded", "documents sent" }, count =>
                 Assert.True(int.Parse(Regex.Match(message, $"(\\d+) {count}").Groups[1].Value) >= 1, message));
 
-            var record = await RecordAsync(order.Id);
+            var record = await host.SyncRecordAsync(order.Id);
             Assert.Equal((EConomicSyncStatus.Uploaded, EConomicDocumentStatus.Sent), (record.Status, record.DocumentStatus));
-            var invoice = await BookedAsync(order);
+            var invoice = await host.BookedInvoiceAsync(order);
             Assert.Equal(record.BookedInvoiceNumber, invoice["bookedInvoiceNumber"]!.GetValue<int>());
             Assert.Equal(order.OrderTotal, invoice["grossAmount"]!.GetValue<decimal>());
             Assert.Equal(3, invoice["lines"]!.AsArray().Count);
@@ -68,7 +68,7 @@ public class ExportTests(HostFixture host)
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -82,8 +82,8 @@ public class ExportTests(HostFixture host)
         });
         try
         {
-            var order = await PlaceOrderAsync("scheduled", withShipping: true);
-            Assert.Equal(EConomicSyncStatus.Pending, (await RecordAsync(order.Id)).Status);
+            var order = await host.PlaceOrderAsync("scheduled", withShipping: true);
+            Assert.Equal(EConomicSyncStatus.Pending, (await host.SyncRecordAsync(order.Id)).Status);
 
             int taskId, retentionDays;
             using (var scope = host.Scope())
@@ -99,30 +99,28 @@ public class ExportTests(HostFixture host)
                     });
             }
 
-            await PostAsync($"/Admin/ScheduleTask/RunNow/{taskId}");
+            await host.PostAsync($"/Admin/ScheduleTask/RunNow/{taskId}");
 
-            var invoice = await BookedAsync(order);
+            var invoice = await host.BookedInvoiceAsync(order);
             Assert.Equal(order.OrderTotal, invoice["grossAmount"]!.GetValue<decimal>());
             Assert.Equal(order.OrderTotal, invoice["remainder"]!.GetValue<decimal>());
             Assert.Equal(1, invoice["paymentTerms"]!["paymentTermsNumber"]!.GetValue<int>());
-            Assert.Equal(PaymentStatus.Pending, (await OrderAsync(order.Id)).PaymentStatus);
+            Assert.Equal(PaymentStatus.Pending, (await host.OrderAsync(order.Id)).PaymentStatus);
             using (var scope = host.Scope())
                 Assert.Equal(new[] { $"scheduled-test entry {retentionDays - 1} days old" },
                     (await host.Get<IEConomicLogService>(scope).SearchAsync(searchText: "scheduled-test entry")).Select(entry => entry.Message));
 
-            using (var standIn = new HttpClient())
-                (await standIn.PostAsJsonAsync($"{host.EConomicUrl}/stand-in/invoices/booked/{invoice["bookedInvoiceNumber"]}/payments",
-                    new { amount = order.OrderTotal })).EnsureSuccessStatusCode();
-            await PostAsync($"/Admin/ScheduleTask/RunNow/{taskId}");
+            await host.RegisterPaymentInStandInAsync(invoice["bookedInvoiceNumber"]!.GetValue<int>(), order.OrderTotal);
+            await host.PostAsync($"/Admin/ScheduleTask/RunNow/{taskId}");
 
-            Assert.Equal(PaymentStatus.Paid, (await OrderAsync(order.Id)).PaymentStatus);
-            var record = await RecordAsync(order.Id);
+            Assert.Equal(PaymentStatus.Paid, (await host.OrderAsync(order.Id)).PaymentStatus);
+            var record = await host.SyncRecordAsync(order.Id);
             Assert.Equal(EConomicPaymentStatus.Paid, record.PaymentStatus);
             Assert.NotNull(record.MarkedPaidOnUtc);
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -136,43 +134,43 @@ public class ExportTests(HostFixture host)
         var snapshot = await ConnectAsync(settings => settings.ExportTrigger = ExportTrigger.OrderPlaced);
         try
         {
-            var placed = await PlaceOrderAsync("trigger-placed");
-            var queued = await RecordAsync(placed.Id);
+            var placed = await host.PlaceOrderAsync("trigger-placed");
+            var queued = await host.SyncRecordAsync(placed.Id);
             Assert.Equal((EConomicSyncStatus.Pending, UploadSource.Event), (queued.Status, queued.LastSource));
 
-            await SaveAsync(settings =>
+            await host.SaveSettingsAsync(settings =>
             {
                 settings.ExportTrigger = ExportTrigger.OrderPaid;
                 settings.ExcludedPaymentMethods = "Payments.Manual";
             });
-            var paid = await PlaceOrderAsync("trigger-paid");
-            Assert.Null(await RecordAsync(paid.Id));
-            await PostAsync($"/Admin/Order/MarkAsPaid/{paid.Id}");
-            Assert.Equal(EConomicSyncStatus.Pending, (await RecordAsync(paid.Id)).Status);
+            var paid = await host.PlaceOrderAsync("trigger-paid");
+            Assert.Null(await host.SyncRecordAsync(paid.Id));
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{paid.Id}");
+            Assert.Equal(EConomicSyncStatus.Pending, (await host.SyncRecordAsync(paid.Id)).Status);
 
-            var excluded = await PlaceOrderAsync("trigger-excluded", paymentMethod: "Payments.Manual");
-            await PostAsync($"/Admin/Order/MarkAsPaid/{excluded.Id}");
-            await RunAsync();
+            var excluded = await host.PlaceOrderAsync("trigger-excluded", paymentMethod: "Payments.Manual");
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{excluded.Id}");
+            await host.RunExportAsync();
 
-            var record = await RecordAsync(excluded.Id);
+            var record = await host.SyncRecordAsync(excluded.Id);
             Assert.Equal(EConomicSyncStatus.Skipped, record.Status);
             Assert.Equal("Payment method Payments.Manual is excluded.", record.LastError);
             using (var scope = host.Scope())
                 Assert.Contains(await host.Get<IEConomicLogService>(scope).SearchAsync(orderId: excluded.Id),
                     entry => entry.LogLevel == EConomicLogLevel.Warning && entry.Message.EndsWith("Payments.Manual is excluded."));
-            Assert.Null(await BookedAsync(excluded, required: false));
-            Assert.NotNull(await BookedAsync(paid));
+            Assert.Null(await host.BookedInvoiceAsync(excluded, required: false));
+            Assert.NotNull(await host.BookedInvoiceAsync(paid));
 
             // under the manual trigger neither the events nor the scheduled run queue an order
-            await SaveAsync(settings => settings.ExportTrigger = ExportTrigger.Manual);
-            var manual = await PlaceOrderAsync("trigger-manual");
-            await PostAsync($"/Admin/Order/MarkAsPaid/{manual.Id}");
-            await RunAsync();
-            Assert.Null(await RecordAsync(manual.Id));
+            await host.SaveSettingsAsync(settings => settings.ExportTrigger = ExportTrigger.Manual);
+            var manual = await host.PlaceOrderAsync("trigger-manual");
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{manual.Id}");
+            await host.RunExportAsync();
+            Assert.Null(await host.SyncRecordAsync(manual.Id));
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -187,35 +185,35 @@ public class ExportTests(HostFixture host)
         });
         try
         {
-            var order = await PlaceOrderAsync("retry");
-            await PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
+            var order = await host.PlaceOrderAsync("retry");
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
 
             var started = DateTime.UtcNow;
-            await RunAsync();
-            var record = await RecordAsync(order.Id);
+            await host.RunExportAsync();
+            var record = await host.SyncRecordAsync(order.Id);
             Assert.Equal((EConomicSyncStatus.Failed, 1), (record.Status, record.Attempts));
             Assert.InRange(record.NextAttemptOnUtc!.Value, started + EConomicDefaults.RetryDelays[0], DateTime.UtcNow + EConomicDefaults.RetryDelays[0]);
 
             //not due yet: the run leaves it alone
-            await RunAsync();
-            Assert.Equal(1, (await RecordAsync(order.Id)).Attempts);
+            await host.RunExportAsync();
+            Assert.Equal(1, (await host.SyncRecordAsync(order.Id)).Attempts);
 
             record.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(-1);
             using (var scope = host.Scope())
                 await host.Get<IEConomicOrderSyncService>(scope).UpdateAsync(record);
-            await RunAsync();
-            await RunAsync();
+            await host.RunExportAsync();
+            await host.RunExportAsync();
 
-            record = await RecordAsync(order.Id);
+            record = await host.SyncRecordAsync(order.Id);
             Assert.Equal((EConomicSyncStatus.Abandoned, 2, (DateTime?)null), (record.Status, record.Attempts, record.NextAttemptOnUtc));
             var notes = (await NotesAsync(order.Id)).Select(note => note.Note).ToList();
             Assert.Contains(notes, note => note.Contains("(attempt 1/2)") && note.Contains("Next attempt"));
             Assert.Contains(notes, note => note.Contains("(attempt 2/2)") && note.Contains("will not be retried again"));
-            Assert.Null(await BookedAsync(order, required: false));
+            Assert.Null(await host.BookedInvoiceAsync(order, required: false));
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -226,31 +224,31 @@ public class ExportTests(HostFixture host)
         try
         {
             //3 x 9.99 and 7 x 13.33 at 25 %: the lines' net prices in whole cents come to 123.24, the order to 123.28
-            var rounded = await PlaceOrderAsync("rounding", roundingItems: true);
-            await PostAsync($"/Admin/Order/MarkAsPaid/{rounded.Id}");
-            await RunAsync();
+            var rounded = await host.PlaceOrderAsync("rounding", items: RoundingItems);
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{rounded.Id}");
+            await host.RunExportAsync();
 
-            var invoice = await BookedAsync(rounded);
+            var invoice = await host.BookedInvoiceAsync(rounded);
             Assert.Equal(123.28m, rounded.OrderTotal);
             Assert.Equal(rounded.OrderTotal, invoice["grossAmount"]!.GetValue<decimal>());
             var line = invoice["lines"]!.AsArray().Last()!;
             Assert.Equal(("NOP-AFRUNDING", 0.04m), (line["product"]!["productNumber"]!.GetValue<string>(), line["unitNetPrice"]!.GetValue<decimal>()));
 
             //a rounding product with VAT: e-conomic's total is 0.01 off, so the draft's rounding line is corrected
-            await SaveAsync(settings => settings.ProductNumberRounding = "NOP-VARE");
-            var corrected = await PlaceOrderAsync("rounding-vat", roundingItems: true);
-            await PostAsync($"/Admin/Order/MarkAsPaid/{corrected.Id}");
-            await RunAsync();
+            await host.SaveSettingsAsync(settings => settings.ProductNumberRounding = "NOP-VARE");
+            var corrected = await host.PlaceOrderAsync("rounding-vat", items: RoundingItems);
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{corrected.Id}");
+            await host.RunExportAsync();
 
-            invoice = await BookedAsync(corrected);
+            invoice = await host.BookedInvoiceAsync(corrected);
             Assert.Equal(corrected.OrderTotal, invoice["grossAmount"]!.GetValue<decimal>());
             line = invoice["lines"]!.AsArray().Last()!;
             Assert.Equal(("NOP-VARE", 0.03m), (line["product"]!["productNumber"]!.GetValue<string>(), line["unitNetPrice"]!.GetValue<decimal>()));
-            Assert.Equal(EConomicSyncStatus.Uploaded, (await RecordAsync(corrected.Id)).Status);
+            Assert.Equal(EConomicSyncStatus.Uploaded, (await host.SyncRecordAsync(corrected.Id)).Status);
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -259,126 +257,25 @@ public class ExportTests(HostFixture host)
     #region Helpers
 
     /// <summary>
-    /// Connects all stores to the stand-in's agreement through the plug-in (settings, test connection, generic
-    /// products) with the trigger "order paid", invoice e-mail and order note; returns the settings as they were
+    /// Connects all stores to the stand-in's agreement with invoice e-mail and order note and the given changes;
+    /// returns the settings as they were
     /// </summary>
-    private async Task<IDictionary<int, string>> ConnectAsync(Action<EConomicIntegrationSettings> change = null)
-    {
-        IDictionary<int, string> snapshot;
-        using (var scope = host.Scope())
-            snapshot = (await host.Get<IRepository<Setting>>(scope).GetAllAsync())
-                .Where(setting => setting.Name.StartsWith("economicintegrationsettings.")).ToDictionary(setting => setting.Id, setting => setting.Value);
-
-        await SaveAsync(settings =>
+    private Task<IDictionary<int, string>> ConnectAsync(Action<EConomicIntegrationSettings> change = null) =>
+        host.ConnectAsync(settings =>
         {
-            settings.AppSecretToken = HostFixture.Secret;
-            settings.AgreementGrantToken = HostFixture.Grant;
-            settings.UseDemoAgreement = false;
-        });
-        using (var scope = host.Scope())
-            Assert.True(string.IsNullOrEmpty((await host.Get<IEConomicService>(scope).TestConnectionAsync(0)).Error));
-
-        await SaveAsync(settings =>
-        {
-            settings.Enabled = true;
-            settings.ExportTrigger = ExportTrigger.OrderPaid;
-            settings.ExportFromDateUtc = DateTime.UtcNow.AddDays(-1);
-            settings.LayoutNumber = 19;
-            settings.PaidPaymentTermsNumber = 2;
-            settings.UnpaidPaymentTermsNumber = 1;
-            settings.UnitNumber = 1;
-            settings.CustomerMode = CustomerMode.PerCustomer;
-            settings.CustomerGroupNumber = 1;
-            settings.ProductGroupNumberVat = 1;
-            settings.ProductGroupNumberNoVat = 2;
-            settings.BookInvoices = true;
             settings.SendInvoiceEmail = true;
             settings.AddInvoiceToOrderNotes = true;
             change?.Invoke(settings);
         });
-        using (var scope = host.Scope())
-            Assert.Equal(0, (await host.Get<IEConomicService>(scope).CreateMissingProductsAsync(0)).Failed);
-
-        return snapshot;
-    }
 
     /// <summary>
-    /// Changes the settings of all stores
+    /// 3 x 9.99 and 7 x 13.33 at 25 %, whose net prices need a rounding line
     /// </summary>
-    private async Task SaveAsync(Action<EConomicIntegrationSettings> change)
-    {
-        using var scope = host.Scope();
-        var settingService = host.Get<ISettingService>(scope);
-        var settings = await settingService.LoadSettingAsync<EConomicIntegrationSettings>();
-        change(settings);
-        await settingService.SaveSettingAsync(settings, 0);
-        await settingService.ClearCacheAsync();
-    }
-
-    private async Task RestoreAsync(IDictionary<int, string> snapshot)
-    {
-        using var scope = host.Scope();
-        var repository = host.Get<IRepository<Setting>>(scope);
-        foreach (var setting in (await repository.GetAllAsync()).Where(setting => setting.Name.StartsWith("economicintegrationsettings.")))
-        {
-            if (!snapshot.TryGetValue(setting.Id, out var before))
-                await repository.DeleteAsync(setting);
-            else if (before != setting.Value)
-            {
-                setting.Value = before;
-                await repository.UpdateAsync(setting);
-            }
-        }
-        await host.Get<ISettingService>(scope).ClearCacheAsync();
-        await host.Get<IEConomicService>(scope).ClearCacheAsync();
-    }
-
-    /// <summary>
-    /// Places an order in store 1 through the host: two items with 25 % VAT (and shipping), or the items whose
-    /// net prices need a rounding line
-    /// </summary>
-    private async Task<Order> PlaceOrderAsync(string name, bool withShipping = false, bool roundingItems = false,
-        string paymentMethod = "Payments.CheckMoneyOrder")
-    {
-        var email = $"{name}-{Guid.NewGuid():N}@example.dk";
-        var address = new { FirstName = "Karen", LastName = "Hansen", Email = email, CountryCode = "DK", City = "Aarhus", Address1 = "Gade 1", ZipPostalCode = "8000" };
-        var response = await host.Http.PostAsJsonAsync("/Admin/Order/Place", new
-        {
-            StoreId = 1,
-            Customer = new { Email = email, FirstName = "Karen", LastName = "Hansen" },
-            BillingAddress = address,
-            ShippingAddress = withShipping ? address : null,
-            Items = roundingItems
-                ? new[]
-                {
-                    new { Sku = "GLAS", Name = "Glas", Quantity = 3, UnitPriceInclTax = 9.99m, VatRate = 25m },
-                    new { Sku = "SKE", Name = "Ske", Quantity = 7, UnitPriceInclTax = 13.33m, VatRate = 25m }
-                }
-                : new[]
-                {
-                    new { Sku = "KOP", Name = "Kop", Quantity = 2, UnitPriceInclTax = 125m, VatRate = 25m },
-                    new { Sku = "TALLERKEN", Name = "Tallerken", Quantity = 1, UnitPriceInclTax = 99.95m, VatRate = 25m }
-                },
-            ShippingInclTax = withShipping ? 49m : 0m,
-            ShippingExclTax = withShipping ? 39.2m : 0m,
-            ShippingMethod = withShipping ? "GLS" : null,
-            PaymentMethodSystemName = paymentMethod
-        });
-        response.EnsureSuccessStatusCode();
-        var id = (await response.Content.ReadFromJsonAsync<JsonObject>())!["order"]!["id"]!.GetValue<int>();
-        return await OrderAsync(id);
-    }
-
-    private async Task PostAsync(string url)
-    {
-        (await host.Http.PostAsync(url, null)).EnsureSuccessStatusCode();
-    }
-
-    private async Task<EConomicRunResult> RunAsync()
-    {
-        using var scope = host.Scope();
-        return await host.Get<IEConomicService>(scope).ExportOrdersAsync(null, true);
-    }
+    private static readonly PlacedItem[] RoundingItems =
+    [
+        new("GLAS", "Glas", 3, 9.99m, 25m),
+        new("SKE", "Ske", 7, 13.33m, 25m)
+    ];
 
     /// <summary>
     /// Presses "run now" on the settings page: a POST with the page's anti-forgery token, answered with JSON
@@ -386,43 +283,16 @@ public class ExportTests(HostFixture host)
     private async Task<JsonObject> RunNowFromSettingsPageAsync()
     {
         var page = await host.Http.GetStringAsync("/Admin/EConomicSettings/Configure");
-        var token = Regex.Match(page, "name=\"__RequestVerificationToken\"[^>]*value=\"([^\"]+)\"").Groups[1].Value;
         var response = await host.Http.PostAsync("/Admin/EConomicSettings/ManualRunTask",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = token }));
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = AntiForgeryToken(page) }));
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<JsonObject>())!;
-    }
-
-    private async Task<Order> OrderAsync(int id)
-    {
-        using var scope = host.Scope();
-        return await host.Get<IOrderService>(scope).GetOrderByIdAsync(id);
     }
 
     private async Task<IList<OrderNote>> NotesAsync(int orderId)
     {
         using var scope = host.Scope();
         return await host.Get<IOrderService>(scope).GetOrderNotesByOrderIdAsync(orderId);
-    }
-
-    private async Task<EConomicOrderSync> RecordAsync(int orderId)
-    {
-        using var scope = host.Scope();
-        return await host.Get<IEConomicOrderSyncService>(scope).GetByOrderIdAsync(orderId);
-    }
-
-    /// <summary>
-    /// The booked invoice of the order in the stand-in (found by its reference, the order number)
-    /// </summary>
-    private async Task<JsonNode> BookedAsync(Order order, bool required = true)
-    {
-        using var standIn = new HttpClient();
-        var state = (await standIn.GetFromJsonAsync<JsonObject>($"{host.EConomicUrl}/stand-in/state"))!;
-        var invoice = state["booked"]!.AsArray()
-            .SingleOrDefault(item => item!["references"]?["other"]?.GetValue<string>() == order.CustomOrderNumber);
-        if (required)
-            Assert.NotNull(invoice);
-        return invoice;
     }
 
     #endregion

@@ -1,12 +1,9 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.EConomicIntegration;
 using MelveVo.Plugin.Misc.EConomicIntegration.Domain;
 using MelveVo.Plugin.Misc.EConomicIntegration.Services;
-using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
-using Nop.Services.Configuration;
 
 namespace EConomicIntegration.Tests;
 
@@ -27,7 +24,7 @@ public class RefundTests(HostFixture host)
         {
             var order = await PlaceExportedOrderAsync();
 
-            await RefundAsync(order.Id, 250m);
+            await host.RefundAsync(order.Id, 250m);
             var run = await RunAsync();
             Assert.Equal(1, run.RefundsCreated);
 
@@ -38,7 +35,7 @@ public class RefundTests(HostFixture host)
             Assert.Equal(-40m, first["vatAmount"]!.GetValue<decimal>());
             Assert.Equal(new[] { -160m, -50m }, first["lines"]!.AsArray().Select(line => line!["totalNetAmount"]!.GetValue<decimal>()));
 
-            await RefundAsync(order.Id, null);
+            await host.RefundAsync(order.Id, null);
             Assert.Equal(1, (await RunAsync()).RefundsCreated);
 
             var creditNotes = await CreditNotesAsync(order);
@@ -46,14 +43,14 @@ public class RefundTests(HostFixture host)
                 creditNotes.Select(note => note["references"]!["other"]!.GetValue<string>()));
             Assert.Equal(-order.OrderTotal, creditNotes.Sum(note => note["grossAmount"]!.GetValue<decimal>()));
 
-            var refunds = await RefundsAsync(order.Id);
+            var refunds = await host.RefundRecordsAsync(order.Id);
             Assert.All(refunds, refund => Assert.Equal((EConomicRefundType.Partial, EConomicRefundStatus.Created),
                 (refund.RefundType, refund.Status)));
             Assert.All(refunds, refund => Assert.NotNull(refund.CreditNoteBookedNumber));
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -64,32 +61,32 @@ public class RefundTests(HostFixture host)
         try
         {
             var booked = await PlaceExportedOrderAsync();
-            await PostAsync($"/Admin/Order/Cancel/{booked.Id}");
+            await host.PostAsync($"/Admin/Order/Cancel/{booked.Id}");
             await RunAsync();
 
             var voidNote = Assert.Single(await CreditNotesAsync(booked));
             Assert.Equal(-booked.OrderTotal, voidNote["grossAmount"]!.GetValue<decimal>());
             Assert.All(voidNote["lines"]!.AsArray(), line => Assert.Equal(-1m, line!["quantity"]!.GetValue<decimal>()));
-            Assert.Equal(EConomicRefundType.Void, Assert.Single(await RefundsAsync(booked.Id)).RefundType);
-            Assert.Equal(EConomicSyncStatus.Voided, (await RecordAsync(booked.Id)).Status);
+            Assert.Equal(EConomicRefundType.Void, Assert.Single(await host.RefundRecordsAsync(booked.Id)).RefundType);
+            Assert.Equal(EConomicSyncStatus.Voided, (await host.SyncRecordAsync(booked.Id)).Status);
 
-            await SaveAsync(settings => settings.BookInvoices = false);
+            await host.SaveSettingsAsync(settings => settings.BookInvoices = false);
             var draft = await PlaceExportedOrderAsync();
-            var draftNumber = (await RecordAsync(draft.Id)).DraftInvoiceNumber;
-            Assert.Contains(draftNumber, (await StateAsync())["drafts"]!.AsArray().Select(item => item!["draftInvoiceNumber"]!.GetValue<int?>()));
+            var draftNumber = (await host.SyncRecordAsync(draft.Id)).DraftInvoiceNumber;
+            Assert.Contains(draftNumber, (await host.StandInStateAsync())["drafts"]!.AsArray().Select(item => item!["draftInvoiceNumber"]!.GetValue<int?>()));
 
-            await PostAsync($"/Admin/Order/Cancel/{draft.Id}");
+            await host.PostAsync($"/Admin/Order/Cancel/{draft.Id}");
             await RunAsync();
 
-            Assert.DoesNotContain(draftNumber, (await StateAsync())["drafts"]!.AsArray().Select(item => item!["draftInvoiceNumber"]!.GetValue<int?>()));
-            var deleted = Assert.Single(await RefundsAsync(draft.Id));
+            Assert.DoesNotContain(draftNumber, (await host.StandInStateAsync())["drafts"]!.AsArray().Select(item => item!["draftInvoiceNumber"]!.GetValue<int?>()));
+            var deleted = Assert.Single(await host.RefundRecordsAsync(draft.Id));
             Assert.True(deleted.DraftDeleted);
             Assert.Equal(EConomicRefundStatus.Created, deleted.Status);
-            Assert.Equal(EConomicDefaults.StatusDeleted, (await RecordAsync(draft.Id)).InvoiceStatus);
+            Assert.Equal(EConomicDefaults.StatusDeleted, (await host.SyncRecordAsync(draft.Id)).InvoiceStatus);
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -100,17 +97,17 @@ public class RefundTests(HostFixture host)
         try
         {
             //the order is older than the export start, so neither its payment nor the run exports it
-            await SaveAsync(settings => settings.ExportFromDateUtc = DateTime.UtcNow.AddDays(1));
+            await host.SaveSettingsAsync(settings => settings.ExportFromDateUtc = DateTime.UtcNow.AddDays(1));
             var order = await PlaceOrderAsync();
-            await PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
-            await RefundAsync(order.Id, 100m);
+            await host.PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
+            await host.RefundAsync(order.Id, 100m);
             await RunAsync();
 
-            var refund = Assert.Single(await RefundsAsync(order.Id));
+            var refund = Assert.Single(await host.RefundRecordsAsync(order.Id));
             Assert.Equal(EConomicRefundStatus.Skipped, refund.Status);
             Assert.Equal("The original order has not been uploaded to e-conomic.", refund.LastError);
 
-            await SaveAsync(settings => settings.ExportFromDateUtc = DateTime.UtcNow.AddDays(-1));
+            await host.SaveSettingsAsync(settings => settings.ExportFromDateUtc = DateTime.UtcNow.AddDays(-1));
             using var scope = host.Scope();
             var service = host.Get<IEConomicService>(scope);
             Assert.Equal(EConomicUploadResult.UploadOutcome.Uploaded, (await service.ExportOrderManuallyAsync(order.Id)).Result.Outcome);
@@ -127,7 +124,7 @@ public class RefundTests(HostFixture host)
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -142,32 +139,32 @@ public class RefundTests(HostFixture host)
         try
         {
             var full = await PlaceExportedOrderAsync();
-            await RefundAsync(full.Id, null);
+            await host.RefundAsync(full.Id, null);
             await RunAsync();
-            Assert.Equal(EConomicRefundType.Full, Assert.Single(await RefundsAsync(full.Id)).RefundType);
+            Assert.Equal(EConomicRefundType.Full, Assert.Single(await host.RefundRecordsAsync(full.Id)).RefundType);
             var fullNote = Assert.Single(await CreditNotesAsync(full));
             Assert.Equal(new[] { -800m, -250m }, fullNote["lines"]!.AsArray().Select(line => line!["totalNetAmount"]!.GetValue<decimal>()));
 
             //a credit note draft deleted in e-conomic credits nothing, so the void still covers its amount
-            await SaveAsync(settings => settings.BookCreditNotes = false);
+            await host.SaveSettingsAsync(settings => settings.BookCreditNotes = false);
             var order = await PlaceExportedOrderAsync();
-            await RefundAsync(order.Id, 100m);
+            await host.RefundAsync(order.Id, 100m);
             await RunAsync();
-            var deletedDraft = Assert.Single(await RefundsAsync(order.Id)).CreditNoteDraftNumber!.Value;
+            var deletedDraft = Assert.Single(await host.RefundRecordsAsync(order.Id)).CreditNoteDraftNumber!.Value;
             using (var scope = host.Scope())
             {
-                var settings = await host.Get<ISettingService>(scope).LoadSettingAsync<EConomicIntegrationSettings>(order.StoreId);
+                var settings = await host.LoadSettingsAsync(order.StoreId);
                 var connection = host.Get<IEConomicService>(scope).CreateConnection(settings, order.StoreId);
                 Assert.True((await host.Get<EConomicHttpClient>(scope).DeleteDraftInvoiceAsync(connection, deletedDraft)).IsSuccess);
             }
 
-            await SaveAsync(settings => settings.BookCreditNotes = true);
-            await RefundAsync(order.Id, 250m);
+            await host.SaveSettingsAsync(settings => settings.BookCreditNotes = true);
+            await host.RefundAsync(order.Id, 250m);
             await RunAsync();
-            await PostAsync($"/Admin/Order/Cancel/{order.Id}");
+            await host.PostAsync($"/Admin/Order/Cancel/{order.Id}");
             await RunAsync();
 
-            var refunds = await RefundsAsync(order.Id);
+            var refunds = await host.RefundRecordsAsync(order.Id);
             Assert.Equal("Deleted", refunds[0].CreditNoteStatus);
             Assert.Equal(new[] { EConomicRefundType.Partial, EConomicRefundType.Partial, EConomicRefundType.Void }, refunds.Select(refund => refund.RefundType));
             Assert.Equal(new[] { ($"{order.CustomOrderNumber}-2", -250m), ($"{order.CustomOrderNumber}-3", -1000m) },
@@ -175,7 +172,7 @@ public class RefundTests(HostFixture host)
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -186,9 +183,9 @@ public class RefundTests(HostFixture host)
         try
         {
             var order = await PlaceExportedOrderAsync();
-            await RefundAsync(order.Id, 300m);
+            await host.RefundAsync(order.Id, 300m);
             await RunAsync();
-            var refund = Assert.Single(await RefundsAsync(order.Id));
+            var refund = Assert.Single(await host.RefundRecordsAsync(order.Id));
             var bookedNumber = refund.CreditNoteBookedNumber;
 
             //as if the answers never came back: e-conomic holds the credit note, the record does not know it
@@ -203,13 +200,13 @@ public class RefundTests(HostFixture host)
             });
             Assert.Equal(1, (await RunAsync()).RefundsCreated);
 
-            refund = Assert.Single(await RefundsAsync(order.Id));
+            refund = Assert.Single(await host.RefundRecordsAsync(order.Id));
             Assert.Equal((EConomicRefundStatus.Created, bookedNumber), (refund.Status, refund.CreditNoteBookedNumber));
             Assert.Single(await CreditNotesAsync(order));
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -219,7 +216,7 @@ public class RefundTests(HostFixture host)
         var snapshot = await ConnectAsync();
         try
         {
-            await SaveAsync(settings => settings.MaxUploadAttempts = 2);
+            await host.SaveSettingsAsync(settings => settings.MaxUploadAttempts = 2);
             var order = await PlaceExportedOrderAsync();
 
             //the booked invoice can no longer be read from e-conomic
@@ -231,9 +228,9 @@ public class RefundTests(HostFixture host)
                 await syncService.UpdateAsync(record);
             }
 
-            await RefundAsync(order.Id, 100m);
+            await host.RefundAsync(order.Id, 100m);
             Assert.Equal(1, (await RunAsync()).RefundsFailed);
-            var refund = Assert.Single(await RefundsAsync(order.Id));
+            var refund = Assert.Single(await host.RefundRecordsAsync(order.Id));
             Assert.Equal((EConomicRefundStatus.Failed, 1), (refund.Status, refund.Attempts));
             Assert.True(refund.NextAttemptOnUtc > DateTime.UtcNow);
 
@@ -242,13 +239,13 @@ public class RefundTests(HostFixture host)
 
             await UpdateRefundAsync(refund.Id, due => due.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(-1));
             Assert.Equal(1, (await RunAsync()).RefundsFailed);
-            refund = Assert.Single(await RefundsAsync(order.Id));
+            refund = Assert.Single(await host.RefundRecordsAsync(order.Id));
             Assert.Equal((EConomicRefundStatus.Abandoned, 2, (DateTime?)null), (refund.Status, refund.Attempts, refund.NextAttemptOnUtc));
             Assert.Empty(await CreditNotesAsync(order));
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -258,15 +255,15 @@ public class RefundTests(HostFixture host)
         var snapshot = await ConnectAsync();
         try
         {
-            await SaveAsync(settings => settings.SyncRefunds = false);
+            await host.SaveSettingsAsync(settings => settings.SyncRefunds = false);
             var order = await PlaceExportedOrderAsync();
-            await RefundAsync(order.Id, 200m);
-            Assert.Empty(await RefundsAsync(order.Id));
+            await host.RefundAsync(order.Id, 200m);
+            Assert.Empty(await host.RefundRecordsAsync(order.Id));
 
             //the run leaves an order alone while it is being worked on (notes in the last minutes)
-            await SaveAsync(settings => settings.SyncRefunds = true);
+            await host.SaveSettingsAsync(settings => settings.SyncRefunds = true);
             await RunAsync();
-            Assert.Empty(await RefundsAsync(order.Id));
+            Assert.Empty(await host.RefundRecordsAsync(order.Id));
             using (var scope = host.Scope())
             {
                 var notes = host.Get<IRepository<OrderNote>>(scope);
@@ -278,7 +275,7 @@ public class RefundTests(HostFixture host)
             }
             await RunAsync();
 
-            var missed = Assert.Single(await RefundsAsync(order.Id));
+            var missed = Assert.Single(await host.RefundRecordsAsync(order.Id));
             Assert.Equal((EConomicRefundStatus.Abandoned, 200m), (missed.Status, missed.Amount));
             Assert.StartsWith($"nopCommerce refunded {200m:N2} in total", missed.LastError);
             Assert.Empty(await CreditNotesAsync(order));
@@ -287,13 +284,13 @@ public class RefundTests(HostFixture host)
             using (var scope = host.Scope())
                 Assert.Null((await host.Get<IEConomicService>(scope).SendRefundManuallyAsync(missed.Id)).Message);
             var creditNote = Assert.Single(await CreditNotesAsync(order))["bookedInvoiceNumber"]!.GetValue<int>();
-            (await host.Http.PostAsJsonAsync($"{host.EConomicUrl}/stand-in/invoices/booked/{creditNote}/payments", new { amount = -200m })).EnsureSuccessStatusCode();
+            await host.RegisterPaymentInStandInAsync(creditNote, -200m);
             await RunAsync();
-            Assert.Equal("Paid", Assert.Single(await RefundsAsync(order.Id)).CreditNoteStatus);
+            Assert.Equal("Paid", Assert.Single(await host.RefundRecordsAsync(order.Id)).CreditNoteStatus);
         }
         finally
         {
-            await RestoreAsync(snapshot);
+            await host.RestoreSettingsAsync(snapshot);
         }
     }
 
@@ -302,97 +299,20 @@ public class RefundTests(HostFixture host)
     #region Utilities
 
     /// <summary>
-    /// Connects the plug-in to the stand-in with its own connection test and product creation, and makes the
-    /// choices of the settings page; returns the settings as they were.
+    /// Connects all stores to the stand-in's agreement with cancelled orders voided; returns the settings as they were
     /// </summary>
-    private async Task<IDictionary<int, string>> ConnectAsync()
-    {
-        IDictionary<int, string> snapshot;
-        using (var scope = host.Scope())
-            snapshot = (await host.Get<IRepository<Setting>>(scope).GetAllAsync())
-                .Where(setting => setting.Name.StartsWith("economicintegrationsettings.")).ToDictionary(setting => setting.Id, setting => setting.Value);
-
-        await SaveAsync(settings =>
-        {
-            settings.AppSecretToken = HostFixture.Secret;
-            settings.AgreementGrantToken = HostFixture.Grant;
-            settings.UseDemoAgreement = false;
-        });
-        using (var scope = host.Scope())
-            Assert.True(string.IsNullOrEmpty((await host.Get<IEConomicService>(scope).TestConnectionAsync(0)).Error));
-
-        await SaveAsync(settings =>
-        {
-            settings.Enabled = true;
-            settings.LayoutNumber = 19;
-            settings.PaidPaymentTermsNumber = 2;
-            settings.UnpaidPaymentTermsNumber = 1;
-            settings.UnitNumber = 1;
-            settings.CustomerGroupNumber = 1;
-            settings.ProductGroupNumberVat = 1;
-            settings.ProductGroupNumberNoVat = 2;
-            settings.VoidCancelledOrders = true;
-            settings.ExportFromDateUtc = DateTime.UtcNow.AddDays(-1);
-        });
-        using (var scope = host.Scope())
-            Assert.Equal(0, (await host.Get<IEConomicService>(scope).CreateMissingProductsAsync(0)).Failed);
-
-        return snapshot;
-    }
-
-    /// <summary>
-    /// Changes the settings of all stores
-    /// </summary>
-    private async Task SaveAsync(Action<EConomicIntegrationSettings> change)
-    {
-        using var scope = host.Scope();
-        var settingService = host.Get<ISettingService>(scope);
-        var settings = await settingService.LoadSettingAsync<EConomicIntegrationSettings>();
-        change(settings);
-        await settingService.SaveSettingAsync(settings, 0);
-        await settingService.ClearCacheAsync();
-    }
-
-    private async Task RestoreAsync(IDictionary<int, string> snapshot)
-    {
-        using var scope = host.Scope();
-        var repository = host.Get<IRepository<Setting>>(scope);
-        foreach (var setting in (await repository.GetAllAsync()).Where(setting => setting.Name.StartsWith("economicintegrationsettings.")))
-        {
-            if (!snapshot.TryGetValue(setting.Id, out var before))
-                await repository.DeleteAsync(setting);
-            else if (before != setting.Value)
-            {
-                setting.Value = before;
-                await repository.UpdateAsync(setting);
-            }
-        }
-        await host.Get<ISettingService>(scope).ClearCacheAsync();
-        await host.Get<IEConomicService>(scope).ClearCacheAsync();
-    }
+    private Task<IDictionary<int, string>> ConnectAsync() =>
+        host.ConnectAsync(settings => settings.VoidCancelledOrders = true);
 
     /// <summary>
     /// Places an order of 1,250.00: 1,000.00 with 25 % VAT and 250.00 without VAT
     /// </summary>
-    private async Task<Order> PlaceOrderAsync()
-    {
-        var email = $"refund-{Guid.NewGuid():N}@example.dk";
-        var address = new { FirstName = "Karen", LastName = "Hansen", Email = email, CountryCode = "DK", City = "Aarhus", Address1 = "Gade 1", ZipPostalCode = "8000" };
-        var response = await host.Http.PostAsJsonAsync("/Admin/Order/Place", new
-        {
-            StoreId = 1,
-            Customer = new { Email = email, FirstName = "Karen", LastName = "Hansen" },
-            BillingAddress = address,
-            Items = new[]
-            {
-                new { Sku = "VARE-25", Name = "Vare med moms", Quantity = 1, UnitPriceInclTax = 1000m, VatRate = 25m },
-                new { Sku = "VARE-0", Name = "Vare uden moms", Quantity = 1, UnitPriceInclTax = 250m, VatRate = 0m }
-            }
-        });
-        response.EnsureSuccessStatusCode();
-        var id = (await response.Content.ReadFromJsonAsync<JsonObject>())!["order"]!["id"]!.GetValue<int>();
-        return await OrderAsync(id);
-    }
+    private Task<Order> PlaceOrderAsync() =>
+        host.PlaceOrderAsync("refund", items:
+        [
+            new("VARE-25", "Vare med moms", 1, 1000m, 25m),
+            new("VARE-0", "Vare uden moms", 1, 250m, 0m)
+        ]);
 
     /// <summary>
     /// Places and pays an order, and lets the run book its invoice (or leave its draft)
@@ -400,45 +320,20 @@ public class RefundTests(HostFixture host)
     private async Task<Order> PlaceExportedOrderAsync()
     {
         var order = await PlaceOrderAsync();
-        await PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
+        await host.PostAsync($"/Admin/Order/MarkAsPaid/{order.Id}");
         await RunAsync();
-        Assert.Equal(EConomicSyncStatus.Uploaded, (await RecordAsync(order.Id)).Status);
-        return await OrderAsync(order.Id);
+        Assert.Equal(EConomicSyncStatus.Uploaded, (await host.SyncRecordAsync(order.Id)).Status);
+        return await host.OrderAsync(order.Id);
     }
 
-    private async Task PostAsync(string path, object body = null)
-    {
-        var response = body == null ? await host.Http.PostAsync(path, null) : await host.Http.PostAsJsonAsync(path, body);
-        response.EnsureSuccessStatusCode();
-    }
-
-    private Task RefundAsync(int orderId, decimal? amount) =>
-        PostAsync($"/Admin/Order/Refund/{orderId}", amount == null ? null : new { amount });
-
+    /// <summary>
+    /// The export run, which must end without errors
+    /// </summary>
     private async Task<EConomicRunResult> RunAsync()
     {
-        using var scope = host.Scope();
-        var result = await host.Get<IEConomicService>(scope).ExportOrdersAsync(null, true);
+        var result = await host.RunExportAsync();
         Assert.Empty(result.Errors);
         return result;
-    }
-
-    private async Task<Order> OrderAsync(int id)
-    {
-        using var scope = host.Scope();
-        return await host.Get<Nop.Services.Orders.IOrderService>(scope).GetOrderByIdAsync(id);
-    }
-
-    private async Task<EConomicOrderSync> RecordAsync(int orderId)
-    {
-        using var scope = host.Scope();
-        return await host.Get<IEConomicOrderSyncService>(scope).GetByOrderIdAsync(orderId);
-    }
-
-    private async Task<IList<EConomicRefundSync>> RefundsAsync(int orderId)
-    {
-        using var scope = host.Scope();
-        return await host.Get<IEConomicOrderSyncService>(scope).GetRefundsByOrderIdAsync(orderId);
     }
 
     private async Task UpdateRefundAsync(int refundId, Action<EConomicRefundSync> change)
@@ -450,14 +345,11 @@ public class RefundTests(HostFixture host)
         await syncService.UpdateRefundAsync(refund);
     }
 
-    private async Task<JsonObject> StateAsync() =>
-        (await host.Http.GetFromJsonAsync<JsonObject>($"{host.EConomicUrl}/stand-in/state"))!;
-
     /// <summary>
     /// The booked credit notes of an order in the stand-in, by their reference
     /// </summary>
     private async Task<IList<JsonNode>> CreditNotesAsync(Order order) =>
-        (await StateAsync())["booked"]!.AsArray()
+        (await host.StandInStateAsync())["booked"]!.AsArray()
             .Where(invoice => invoice!["references"]?["other"]?.GetValue<string>()?.StartsWith($"{order.CustomOrderNumber}-") == true)
             .OrderBy(invoice => invoice!["bookedInvoiceNumber"]!.GetValue<int>())
             .ToList();

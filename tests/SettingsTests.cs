@@ -3,8 +3,8 @@ using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.EConomicIntegration;
 using Nop.Core.Domain.Configuration;
 using Nop.Data;
-using Nop.Services.Configuration;
 using Nop.Services.Localization;
+using static EConomicIntegration.Tests.PluginSteps;
 
 namespace EConomicIntegration.Tests;
 
@@ -19,15 +19,15 @@ public class SettingsTests(HostFixture host)
     [Fact]
     public async Task Saving_keeps_a_store_override_apart_and_saves_max_upload_attempts_0_as_1()
     {
-        var snapshot = await SettingsSnapshotAsync();
+        var snapshot = await host.SettingsSnapshotAsync();
         try
         {
-            var page = await PostAsync(await ScopeAsync(0), "configure-form", "save",
+            var page = await host.PostFormAsync(await ScopeAsync(0), "configure-form", "save",
                 ("NotesHeading", "Heading for all stores"), ("MaxUploadAttempts", "0"));
             Assert.Equal("Heading for all stores", InputValue(page, "NotesHeading"));
             Assert.Equal("1", InputValue(page, "MaxUploadAttempts"));
 
-            page = await PostAsync(await ScopeAsync(2), "configure-form", "save",
+            page = await host.PostFormAsync(await ScopeAsync(2), "configure-form", "save",
                 ("NotesHeading", "Heading for store 2"), ("NotesHeading_OverrideForStore", "true"));
             Assert.Equal("Heading for store 2", InputValue(page, "NotesHeading"));
             Assert.Equal("1", InputValue(page, "MaxUploadAttempts"));
@@ -49,7 +49,7 @@ public class SettingsTests(HostFixture host)
     [Fact]
     public async Task Extend_trial_and_a_serial_number_end_in_the_licence_servers_refusal()
     {
-        var snapshot = await SettingsSnapshotAsync();
+        var snapshot = await host.SettingsSnapshotAsync();
         try
         {
             await ScopeAsync(0);
@@ -57,7 +57,7 @@ public class SettingsTests(HostFixture host)
             Assert.Contains(Notifications(page, "error"), text => text.Contains("refused the request (trial)"));
             Assert.DoesNotContain(Notifications(page, "success"), text => text.StartsWith("Trial period"));
 
-            page = await PostAsync(await ScopeAsync(0), "configure-form", "save", ("SerialNumber", "TEST-0000-0000"));
+            page = await host.PostFormAsync(await ScopeAsync(0), "configure-form", "save", ("SerialNumber", "TEST-0000-0000"));
             Assert.Contains(Notifications(page, "error"), text => text.Contains("refused the request (register)"));
             using (var scope = host.Scope())
                 Assert.Equal(LicenseStatus.BadSerialNumber, await host.Get<TestDataPlugin>(scope).GetLicenseStatusAsync());
@@ -74,16 +74,16 @@ public class SettingsTests(HostFixture host)
     public async Task Restore_resources_brings_back_an_edited_resource_and_the_debug_log_is_written_downloaded_and_cleared()
     {
         const string key = "Admin.MelveVo.Plugin.Misc.EConomicIntegration.Fields.NotesHeading";
-        var snapshot = await SettingsSnapshotAsync();
+        var snapshot = await host.SettingsSnapshotAsync();
         try
         {
             using (var scope = host.Scope())
                 await host.Get<ILocalizationService>(scope).AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { [key] = "Edited" });
-            var page = await PostAsync(await ScopeAsync(0), "action:/Admin/EConomicSettings/RestoreDefaultResources", null);
+            var page = await host.PostFormAsync(await ScopeAsync(0), "action:/Admin/EConomicSettings/RestoreDefaultResources", null);
             Assert.Contains("<label for=\"NotesHeading\">Notes heading</label>", page);
 
-            page = await PostAsync(page, "configure-form", "save", ("showDebugInfo", "true"));
-            await PostAsync(page, "configure-form", "testconnection", ("AppSecretToken", HostFixture.Secret), ("AgreementGrantToken", HostFixture.Grant));
+            page = await host.PostFormAsync(page, "configure-form", "save", ("showDebugInfo", "true"));
+            await host.PostFormAsync(page, "configure-form", "testconnection", ("AppSecretToken", HostFixture.Secret), ("AgreementGrantToken", HostFixture.Grant));
             var log = await host.Http.GetAsync("/Admin/EConomicSettings/GetLogFile");
             Assert.Equal("text/plain", log.Content.Headers.ContentType?.MediaType);
             Assert.Contains("/self", await log.Content.ReadAsStringAsync());
@@ -100,59 +100,20 @@ public class SettingsTests(HostFixture host)
         }
     }
 
+    /// <summary>
+    /// Puts the plug-in's settings back as they were and the admin's store scope back on all stores.
+    /// </summary>
+    private async Task RestoreAsync(IDictionary<int, string> snapshot)
+    {
+        await ScopeAsync(0);
+        await host.RestoreSettingsAsync(snapshot);
+    }
+
     #region Pages and forms
 
     private async Task<string> ScopeAsync(int storeId)
     {
         return await host.Http.GetStringAsync($"/Admin/Setting/ChangeStoreScopeConfiguration?storeid={storeId}&returnUrl={Uri.EscapeDataString(ConfigureUrl)}");
-    }
-
-    /// <summary>
-    /// Posts a form of the page as a browser would (its fields as they stand, the given changes, the pressed button);
-    /// form is the form's id, or "action:" and its action.
-    /// </summary>
-    private async Task<string> PostAsync(string page, string form, string button, params (string Name, string Value)[] changes)
-    {
-        var match = Regex.Matches(page, "<form\\b([^>]*)>(.*?)</form>", RegexOptions.Singleline)
-            .First(m => form.StartsWith("action:") ? Attribute(m.Groups[1].Value, "action") == form[7..] : Attribute(m.Groups[1].Value, "id") == form);
-        var html = match.Groups[2].Value;
-        var fields = new List<KeyValuePair<string, string>>();
-        foreach (Match input in Regex.Matches(html, "<input\\b([^>]*)>"))
-        {
-            var attributes = input.Groups[1].Value;
-            if (Attribute(attributes, "name") is not { } name)
-                continue;
-            if (Attribute(attributes, "type") is not ("checkbox" or "radio") || attributes.Contains("checked=\"checked\""))
-                fields.Add(new(name, Attribute(attributes, "value") ?? string.Empty));
-        }
-        foreach (Match select in Regex.Matches(html, "<select\\b([^>]*)>(.*?)</select>", RegexOptions.Singleline))
-        {
-            var options = Regex.Matches(select.Groups[2].Value, "<option\\b([^>]*)>").Select(option => option.Groups[1].Value).ToList();
-            var selected = options.Where(option => option.Contains("selected=\"selected\"")).ToList();
-            if (selected.Count == 0 && !select.Groups[1].Value.Contains("multiple") && options.Count > 0)
-                selected.Add(options[0]);
-            fields.AddRange(selected.Select(option => new KeyValuePair<string, string>(Attribute(select.Groups[1].Value, "name"), Attribute(option, "value"))));
-        }
-        foreach (Match textarea in Regex.Matches(html, "<textarea\\b([^>]*)>(.*?)</textarea>", RegexOptions.Singleline))
-            fields.Add(new(Attribute(textarea.Groups[1].Value, "name"), WebUtility.HtmlDecode(textarea.Groups[2].Value.TrimStart('\r', '\n'))));
-
-        foreach (var (name, value) in changes)
-        {
-            fields.RemoveAll(field => field.Key == name);
-            fields.Add(new(name, value));
-        }
-        if (button != null)
-            fields.Add(new(button, button));
-
-        var response = await host.Http.PostAsync(Attribute(match.Groups[1].Value, "action"), new FormUrlEncodedContent(fields));
-        response.EnsureSuccessStatusCode();
-        return await response.Content.ReadAsStringAsync();
-    }
-
-    private static string Attribute(string attributes, string name)
-    {
-        var match = Regex.Match(attributes, $"(?:^|\\s){name}=\"([^\"]*)\"");
-        return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
     }
 
     private static string InputValue(string page, string id)
@@ -170,38 +131,6 @@ public class SettingsTests(HostFixture host)
     private static IList<string> Notifications(string page, string kind)
     {
         return Regex.Matches(page, $"class=\"notification-{kind}\">([^<]*)<").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
-    }
-
-    #endregion
-
-    #region Settings snapshot
-
-    private async Task<IDictionary<int, string>> SettingsSnapshotAsync()
-    {
-        using var scope = host.Scope();
-        return (await host.Get<IRepository<Setting>>(scope).GetAllAsync())
-            .Where(setting => setting.Name.StartsWith("economicintegrationsettings.")).ToDictionary(setting => setting.Id, setting => setting.Value);
-    }
-
-    /// <summary>
-    /// Puts the plug-in's settings back as they were and the admin's store scope back on all stores.
-    /// </summary>
-    private async Task RestoreAsync(IDictionary<int, string> snapshot)
-    {
-        await ScopeAsync(0);
-        using var scope = host.Scope();
-        var repository = host.Get<IRepository<Setting>>(scope);
-        foreach (var setting in (await repository.GetAllAsync()).Where(setting => setting.Name.StartsWith("economicintegrationsettings.")))
-        {
-            if (!snapshot.TryGetValue(setting.Id, out var before))
-                await repository.DeleteAsync(setting);
-            else if (before != setting.Value)
-            {
-                setting.Value = before;
-                await repository.UpdateAsync(setting);
-            }
-        }
-        await host.Get<ISettingService>(scope).ClearCacheAsync();
     }
 
     #endregion
