@@ -63,8 +63,6 @@ public class AgreementStore
         "currencies", "customers", "vat-zones", "products", "layouts", "units"
     };
 
-    public const int DomesticVatZone = 1;
-
     private const string Seed = """
     {
       "self": {
@@ -166,17 +164,6 @@ public class AgreementStore
             return _seed["self"]!.DeepClone().AsObject();
     }
 
-    public JsonArray GetSalesAccounts(int productGroupNumber)
-    {
-        lock (_sync)
-        {
-            if (_salesAccounts[productGroupNumber.ToString(CultureInfo.InvariantCulture)] is not JsonArray accounts)
-                throw NotFound("product group", productGroupNumber.ToString(CultureInfo.InvariantCulture));
-
-            return accounts.DeepClone().AsArray();
-        }
-    }
-
     /// <summary>
     /// The VAT rate of a line: the VAT code of the product group's sales account in the document's VAT zone.
     /// </summary>
@@ -226,12 +213,6 @@ public class AgreementStore
                 "invoices/booked" => new JsonArray(_booked.Values.Select(item => (JsonNode)WithLinks(item, baseUrl, "invoices/booked", "bookedInvoiceNumber")).ToArray()),
                 _ => _seed[name]!.DeepClone().AsArray()
             };
-        }
-
-        if (name == "product-groups")
-        {
-            foreach (var group in items.OfType<JsonObject>())
-                group["salesAccounts"] = $"{baseUrl}product-groups/{Int(group["productGroupNumber"])}/sales-accounts";
         }
 
         var self = baseUrl + name;

@@ -23,7 +23,6 @@
  *
  * Endpoints (paths relative to the base address):
  *   GET  self | layouts | payment-terms | units | product-groups | customer-groups | vat-zones | currencies
- *   GET  product-groups/{n}/sales-accounts      (the accounts and VAT codes the totals use)
  *   GET  customers | customers/{n}              POST customers
  *   GET  products  | products/{number}          POST products
  *   GET  invoices/drafts | invoices/drafts/{n} | invoices/drafts/{n}/pdf
@@ -172,16 +171,6 @@ static IResult Pdf(JsonObject company, JsonObject document, bool booked, string 
 }
 
 app.MapGet("/self", () => store.GetSelf());
-app.MapGet("/product-groups/{number:int}/sales-accounts", (int number, HttpRequest request) =>
-{
-    var accounts = store.GetSalesAccounts(number);
-    return new JsonObject
-    {
-        ["collection"] = accounts,
-        ["pagination"] = new JsonObject { ["results"] = accounts.Count, ["pageSize"] = 1000 },
-        ["self"] = $"{BaseUrl(request)}product-groups/{number}/sales-accounts"
-    };
-});
 
 app.MapGet("/customers/{number:int}", (int number) => store.GetCustomer(number));
 app.MapPost("/customers", async (HttpRequest request) =>

@@ -26,5 +26,4 @@ public partial class GenericAttribute : BaseEntity
     public string Key { get; set; }
     public string Value { get; set; }
     public int StoreId { get; set; }
-    public DateTime? CreatedOrUpdatedDateUTC { get; set; }
 }

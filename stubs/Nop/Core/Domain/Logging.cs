@@ -19,7 +19,6 @@ public partial class Log : BaseEntity
     public string ShortMessage { get; set; }
     public string FullMessage { get; set; }
     public int? CustomerId { get; set; }
-    public string PageUrl { get; set; }
     public DateTime CreatedOnUtc { get; set; }
 
     public LogLevel LogLevel

@@ -10,11 +10,8 @@ public partial class MessageTemplate : BaseEntity
     public string Subject { get; set; }
     public string Body { get; set; }
     public bool IsActive { get; set; }
-    public int? DelayBeforeSend { get; set; }
-    public int DelayPeriodId { get; set; }
     public int AttachedDownloadId { get; set; }
     public int EmailAccountId { get; set; }
-    public bool LimitedToStores { get; set; }
 }
 
 public partial class EmailAccount : BaseEntity

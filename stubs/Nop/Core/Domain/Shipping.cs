@@ -4,7 +4,6 @@ namespace Nop.Core.Domain.Shipping;
 public partial class Shipment : BaseEntity
 {
     public int OrderId { get; set; }
-    public string TrackingNumber { get; set; }
     public DateTime? ShippedDateUtc { get; set; }
     public DateTime? DeliveryDateUtc { get; set; }
     public DateTime CreatedOnUtc { get; set; }

@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: the product service, written from the plug-in's calls and the host's needs.
+// Stand-in for the nopCommerce host: the product service, written from the plug-in's calls.
 using Nop.Core.Domain.Catalog;
 
 namespace Nop.Services.Catalog;
@@ -15,12 +15,4 @@ public partial interface IProductService
     Task<string> FormatMpnAsync(Product product, string attributesXml = null);
 
     Task<string> FormatGtinAsync(Product product, string attributesXml = null);
-
-    // the host's members
-
-    Task InsertProductAsync(Product product);
-
-    Task UpdateProductAsync(Product product);
-
-    Task<IList<Product>> GetAllProductsAsync(bool showHidden = false);
 }

@@ -20,13 +20,4 @@ public partial class ProductService : IProductService
     public virtual Task<string> FormatMpnAsync(Product product, string attributesXml = null) => Task.FromResult(product?.ManufacturerPartNumber);
 
     public virtual Task<string> FormatGtinAsync(Product product, string attributesXml = null) => Task.FromResult(product?.Gtin);
-
-    public virtual Task InsertProductAsync(Product product) => _productRepository.InsertAsync(product);
-
-    public virtual Task UpdateProductAsync(Product product) => _productRepository.UpdateAsync(product);
-
-    public virtual Task<IList<Product>> GetAllProductsAsync(bool showHidden = false) =>
-        _productRepository.GetAllAsync(query => query
-            .Where(product => !product.Deleted && (showHidden || product.Published))
-            .OrderBy(product => product.Name).ThenBy(product => product.Id));
 }

@@ -69,42 +69,4 @@ public partial class GenericAttributeService : IGenericAttributeService
 
         return (TPropType)converter.ConvertFrom(null, CultureInfo.InvariantCulture, attribute.Value);
     }
-
-    public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
-    {
-        ArgumentNullException.ThrowIfNull(entity);
-        ArgumentNullException.ThrowIfNull(key);
-
-        var valueStr = value == null
-            ? string.Empty
-            : TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value) ?? string.Empty;
-
-        var attribute = await GetAttributeRecordAsync(entity, key, storeId);
-        if (attribute != null)
-        {
-            if (string.IsNullOrWhiteSpace(valueStr))
-                await _genericAttributeRepository.DeleteAsync(attribute);
-            else
-            {
-                attribute.Value = valueStr;
-                attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
-                await _genericAttributeRepository.UpdateAsync(attribute);
-            }
-
-            return;
-        }
-
-        if (string.IsNullOrWhiteSpace(valueStr))
-            return;
-
-        await _genericAttributeRepository.InsertAsync(new GenericAttribute
-        {
-            EntityId = entity.Id,
-            KeyGroup = entity.GetType().Name,
-            Key = key,
-            Value = valueStr,
-            StoreId = storeId,
-            CreatedOrUpdatedDateUTC = DateTime.UtcNow
-        });
-    }
 }

@@ -20,8 +20,6 @@ public partial interface IAddressService
 public partial interface IGenericAttributeService
 {
     Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
-
-    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
 }
 
 /// <summary>

@@ -60,11 +60,6 @@ public partial interface ISettingService
     Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
 
     /// <summary>
-    /// Gets every stored setting
-    /// </summary>
-    Task<IList<Setting>> GetAllSettingsAsync();
-
-    /// <summary>
     /// Clears the settings cache
     /// </summary>
     Task ClearCacheAsync();

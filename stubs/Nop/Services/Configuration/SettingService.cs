@@ -229,9 +229,6 @@ public partial class SettingService : ISettingService
         return (T)ConvertFromString(setting.Value, typeof(T));
     }
 
-    public virtual async Task<IList<Setting>> GetAllSettingsAsync() =>
-        await _settingRepository.GetAllAsync(query => query.OrderBy(setting => setting.Name).ThenBy(setting => setting.StoreId));
-
     public virtual async Task ClearCacheAsync() =>
         await _staticCacheManager.RemoveByPrefixAsync(NopSettingsDefaults.NopEntityCacheDefaultsPrefix);
 }

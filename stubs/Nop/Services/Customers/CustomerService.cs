@@ -20,25 +20,4 @@ public partial class CustomerService : ICustomerService
     /// </summary>
     public virtual Task<IList<Customer>> GetCustomersAsync() =>
         _customerRepository.GetAllAsync(query => query.Where(customer => !customer.Deleted).OrderBy(customer => customer.Id));
-
-    public virtual Task InsertCustomerAsync(Customer customer)
-    {
-        ArgumentNullException.ThrowIfNull(customer);
-        if (customer.CustomerGuid == Guid.Empty)
-            customer.CustomerGuid = Guid.NewGuid();
-        if (customer.CreatedOnUtc == default)
-            customer.CreatedOnUtc = DateTime.UtcNow;
-
-        return _customerRepository.InsertAsync(customer);
-    }
-
-    public virtual async Task<Customer> GetCustomerByEmailAsync(string email)
-    {
-        if (string.IsNullOrWhiteSpace(email))
-            return null;
-
-        var lowerEmail = email.Trim().ToLowerInvariant();
-        return (await _customerRepository.GetAllAsync(query => query
-            .Where(customer => !customer.Deleted && customer.Email.ToLower() == lowerEmail).OrderBy(customer => customer.Id))).FirstOrDefault();
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: the customer service, written from the plug-in's calls and the host's needs.
+// Stand-in for the nopCommerce host: the customer service, written from the plug-in's calls.
 using Nop.Core.Domain.Customers;
 
 namespace Nop.Services.Customers;
@@ -8,10 +8,4 @@ public partial interface ICustomerService
     Task<Customer> GetCustomerByIdAsync(int customerId);
 
     Task<IList<Customer>> GetCustomersAsync();
-
-    // the host's members
-
-    Task InsertCustomerAsync(Customer customer);
-
-    Task<Customer> GetCustomerByEmailAsync(string email);
 }

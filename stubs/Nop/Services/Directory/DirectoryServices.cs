@@ -19,17 +19,6 @@ public partial class CountryService : ICountryService
             .OrderBy(country => country.DisplayOrder).ThenBy(country => country.Name));
 
     public virtual Task<Country> GetCountryByIdAsync(int countryId) => _countryRepository.GetByIdAsync(countryId);
-
-    public virtual async Task<Country> GetCountryByTwoLetterIsoCodeAsync(string twoLetterIsoCode)
-    {
-        if (string.IsNullOrEmpty(twoLetterIsoCode))
-            return null;
-
-        var code = twoLetterIsoCode.Trim().ToUpperInvariant();
-        return (await _countryRepository.GetAllAsync(query => query.Where(country => country.TwoLetterIsoCode.ToUpper() == code))).FirstOrDefault();
-    }
-
-    public virtual Task InsertCountryAsync(Country country) => _countryRepository.InsertAsync(country);
 }
 
 public partial class CurrencyService : ICurrencyService
@@ -42,20 +31,4 @@ public partial class CurrencyService : ICurrencyService
     }
 
     public virtual Task<Currency> GetCurrencyByIdAsync(int currencyId) => _currencyRepository.GetByIdAsync(currencyId);
-
-    public virtual Task<IList<Currency>> GetAllCurrenciesAsync(bool showHidden = false) =>
-        _currencyRepository.GetAllAsync(query => query
-            .Where(currency => showHidden || currency.Published)
-            .OrderBy(currency => currency.DisplayOrder).ThenBy(currency => currency.Id));
-
-    public virtual async Task<Currency> GetCurrencyByCodeAsync(string currencyCode)
-    {
-        if (string.IsNullOrEmpty(currencyCode))
-            return null;
-
-        var code = currencyCode.Trim().ToUpperInvariant();
-        return (await _currencyRepository.GetAllAsync(query => query.Where(currency => currency.CurrencyCode.ToUpper() == code))).FirstOrDefault();
-    }
-
-    public virtual Task InsertCurrencyAsync(Currency currency) => _currencyRepository.InsertAsync(currency);
 }

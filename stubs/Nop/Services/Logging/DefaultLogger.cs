@@ -1,5 +1,4 @@
 // Stand-in for the nopCommerce host: the host's log, written to the Log table.
-using Nop.Core;
 using Nop.Core.Domain.Logging;
 using Nop.Data;
 
@@ -25,16 +24,9 @@ public partial class DefaultLogger : ILogger
         });
     }
 
-    public virtual Task InformationAsync(string message, Exception exception = null) =>
-        InsertLogAsync(LogLevel.Information, message, exception);
-
     public virtual Task WarningAsync(string message, Exception exception = null) =>
         InsertLogAsync(LogLevel.Warning, message, exception);
 
     public virtual Task ErrorAsync(string message, Exception exception = null) =>
         InsertLogAsync(LogLevel.Error, message, exception);
-
-    public virtual Task<IPagedList<Log>> GetAllLogsAsync(int pageIndex = 0, int pageSize = int.MaxValue) =>
-        _logRepository.GetAllPagedAsync(query => query.OrderByDescending(log => log.CreatedOnUtc).ThenByDescending(log => log.Id),
-            pageIndex, pageSize);
 }

@@ -13,8 +13,6 @@ public partial class DownloadService : IDownloadService
         _downloadRepository = downloadRepository;
     }
 
-    public virtual Task<Download> GetDownloadByIdAsync(int downloadId) => _downloadRepository.GetByIdAsync(downloadId);
-
     public virtual Task InsertDownloadAsync(Download download)
     {
         ArgumentNullException.ThrowIfNull(download);

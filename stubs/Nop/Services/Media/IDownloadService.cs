@@ -5,7 +5,5 @@ namespace Nop.Services.Media;
 
 public partial interface IDownloadService
 {
-    Task<Download> GetDownloadByIdAsync(int downloadId);
-
     Task InsertDownloadAsync(Download download);
 }

@@ -12,8 +12,6 @@ public partial interface IMessageTemplateService
 
     Task InsertMessageTemplateAsync(MessageTemplate messageTemplate);
 
-    Task UpdateMessageTemplateAsync(MessageTemplate messageTemplate);
-
     Task DeleteMessageTemplateAsync(MessageTemplate messageTemplate);
 }
 
@@ -43,10 +41,6 @@ public partial interface IEmailAccountService
     Task<EmailAccount> GetEmailAccountByIdAsync(int emailAccountId);
 
     Task<IList<EmailAccount>> GetAllEmailAccountsAsync();
-
-    // the host's members
-
-    Task InsertEmailAccountAsync(EmailAccount emailAccount);
 }
 
 /// <summary>
@@ -54,8 +48,6 @@ public partial interface IEmailAccountService
 /// </summary>
 public partial interface IQueuedEmailService
 {
-    Task<QueuedEmail> GetQueuedEmailByIdAsync(int queuedEmailId);
-
     Task InsertQueuedEmailAsync(QueuedEmail queuedEmail);
 
     /// <summary>

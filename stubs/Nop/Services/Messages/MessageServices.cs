@@ -39,8 +39,6 @@ public partial class MessageTemplateService : IMessageTemplateService
 
     public virtual Task InsertMessageTemplateAsync(MessageTemplate messageTemplate) => _messageTemplateRepository.InsertAsync(messageTemplate);
 
-    public virtual Task UpdateMessageTemplateAsync(MessageTemplate messageTemplate) => _messageTemplateRepository.UpdateAsync(messageTemplate);
-
     public virtual Task DeleteMessageTemplateAsync(MessageTemplate messageTemplate) => _messageTemplateRepository.DeleteAsync(messageTemplate);
 }
 
@@ -191,8 +189,6 @@ public partial class QueuedEmailService : IQueuedEmailService
         _queuedEmailRepository = queuedEmailRepository;
     }
 
-    public virtual Task<QueuedEmail> GetQueuedEmailByIdAsync(int queuedEmailId) => _queuedEmailRepository.GetByIdAsync(queuedEmailId);
-
     public virtual Task InsertQueuedEmailAsync(QueuedEmail queuedEmail) => _queuedEmailRepository.InsertAsync(queuedEmail);
 
     public virtual Task<IPagedList<QueuedEmail>> SearchEmailsAsync(int pageIndex = 0, int pageSize = int.MaxValue) =>
@@ -213,8 +209,6 @@ public partial class EmailAccountService : IEmailAccountService
 
     public virtual Task<IList<EmailAccount>> GetAllEmailAccountsAsync() =>
         _emailAccountRepository.GetAllAsync(query => query.OrderBy(account => account.Id));
-
-    public virtual Task InsertEmailAccountAsync(EmailAccount emailAccount) => _emailAccountRepository.InsertAsync(emailAccount);
 }
 
 /// <summary>

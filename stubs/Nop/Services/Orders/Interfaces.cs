@@ -111,8 +111,4 @@ public partial interface IGiftCardService
 public partial interface IRewardPointService
 {
     Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryId);
-
-    // the host's members
-
-    Task InsertRewardPointsHistoryEntryAsync(RewardPointsHistory rewardPointsHistory);
 }

@@ -168,7 +168,4 @@ public partial class RewardPointService : IRewardPointService
 
     public virtual Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryId) =>
         _rewardPointsHistoryRepository.GetByIdAsync(rewardPointsHistoryId);
-
-    public virtual Task InsertRewardPointsHistoryEntryAsync(RewardPointsHistory rewardPointsHistory) =>
-        _rewardPointsHistoryRepository.InsertAsync(rewardPointsHistory);
 }

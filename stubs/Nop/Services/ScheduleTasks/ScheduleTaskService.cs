@@ -23,8 +23,6 @@ public partial class ScheduleTaskService : IScheduleTaskService
             .FirstOrDefault();
     }
 
-    public virtual Task<ScheduleTask> GetTaskByIdAsync(int taskId) => _taskRepository.GetByIdAsync(taskId);
-
     public virtual Task InsertTaskAsync(ScheduleTask task)
     {
         ArgumentNullException.ThrowIfNull(task);

@@ -22,8 +22,4 @@ public partial interface IScheduleTaskService
     Task DeleteTaskAsync(ScheduleTask task);
 
     Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false);
-
-    // the host's members
-
-    Task<ScheduleTask> GetTaskByIdAsync(int taskId);
 }

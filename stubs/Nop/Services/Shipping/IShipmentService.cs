@@ -9,8 +9,6 @@ public partial interface IShipmentService
 
     // the host's members
 
-    Task<Shipment> GetShipmentByIdAsync(int shipmentId);
-
     Task InsertShipmentAsync(Shipment shipment);
 
     Task UpdateShipmentAsync(Shipment shipment);

@@ -22,8 +22,6 @@ public partial class ShipmentService : IShipmentService
             .Where(shipment => shipped == null || (shipped.Value ? shipment.ShippedDateUtc != null : shipment.ShippedDateUtc == null))
             .OrderBy(shipment => shipment.CreatedOnUtc).ThenBy(shipment => shipment.Id));
 
-    public virtual Task<Shipment> GetShipmentByIdAsync(int shipmentId) => _shipmentRepository.GetByIdAsync(shipmentId);
-
     public virtual Task InsertShipmentAsync(Shipment shipment) => _shipmentRepository.InsertAsync(shipment);
 
     public virtual Task UpdateShipmentAsync(Shipment shipment) => _shipmentRepository.UpdateAsync(shipment);

@@ -8,10 +8,4 @@ public partial interface IStoreService
     Task<IList<Store>> GetAllStoresAsync();
 
     Task<Store> GetStoreByIdAsync(int storeId);
-
-    // the host's members
-
-    Task InsertStoreAsync(Store store);
-
-    Task UpdateStoreAsync(Store store);
 }

@@ -17,8 +17,4 @@ public partial class StoreService : IStoreService
         _storeRepository.GetAllAsync(query => query.OrderBy(store => store.DisplayOrder).ThenBy(store => store.Id));
 
     public virtual Task<Store> GetStoreByIdAsync(int storeId) => _storeRepository.GetByIdAsync(storeId);
-
-    public virtual Task InsertStoreAsync(Store store) => _storeRepository.InsertAsync(store);
-
-    public virtual Task UpdateStoreAsync(Store store) => _storeRepository.UpdateAsync(store);
 }

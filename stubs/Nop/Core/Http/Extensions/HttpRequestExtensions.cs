@@ -1,15 +1,6 @@
-// Stand-in for the nopCommerce host: HTTP request helpers (the namespace the plug-in imports), written from the plug-in's calls.
-using Microsoft.AspNetCore.Http;
-
+// Stand-in for the nopCommerce host: the namespace Nop.Core.Http.Extensions, which the plug-in imports but takes no type from.
 namespace Nop.Core.Http.Extensions;
 
-/// <summary>
-/// HTTP request helpers
-/// </summary>
-public static class HttpRequestExtensions
+internal static class NamespacePlaceholder
 {
-    /// <summary>
-    /// Gets whether the request is a POST
-    /// </summary>
-    public static bool IsPostRequest(this HttpRequest request) => HttpMethods.IsPost(request.Method);
 }
