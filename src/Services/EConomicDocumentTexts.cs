@@ -55,12 +55,12 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         public const string GroupProductName = nameof(GroupProductName);
         public const string Sku = nameof(Sku);
         public const string VarianceLine = nameof(VarianceLine);
-        public const string DiscountShare = nameof(DiscountShare);
+        public const string DiscountShare = OrderDiscount;
         public const string RoundingLine = nameof(RoundingLine);
         public const string CorrectionLine = nameof(CorrectionLine);
         public const string DefaultNotesHeading = nameof(DefaultNotesHeading);
         public const string CreditRefund = nameof(CreditRefund);
-        public const string RefundRounding = nameof(RefundRounding);
+        public const string RefundRounding = Rounding;
         public const string CreditNoteHeadingFull = nameof(CreditNoteHeadingFull);
         public const string CreditNoteHeadingPartial = nameof(CreditNoteHeadingPartial);
         public const string AttachedToOrder = nameof(AttachedToOrder);
@@ -98,12 +98,10 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             [GroupProductName]          = ("Varer, varegruppe", "Goods, product group"),
             [Sku]                       = ("Varenr.", "SKU"),
             [VarianceLine]              = ("Tillæg", "Additional charges"),
-            [DiscountShare]             = ("Ordrerabat", "Order discount"),
             [RoundingLine]              = ("Afrunding", Rounding),
             [CorrectionLine]            = ("Korrektion", "Correction"),
             [DefaultNotesHeading]       = ("Ordre {0} af {1}", "Order {0} of {1}"),
             [CreditRefund]              = ("Refusion", Refund),
-            [RefundRounding]            = ("Afrunding", Rounding),
             [CreditNoteHeadingFull]     = ("Kreditnota (annullering) af faktura {0}, ordre {1} ", "Credit note (cancellation) of invoice {0}, order {1} "),
             [CreditNoteHeadingPartial]  = ("Kreditnota af faktura {0}, ordre {1} ", "Credit note of invoice {0}, order {1} "),
             [AttachedToOrder]           = ("Faktura {0}", "Invoice {0}"),
