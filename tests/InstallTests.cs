@@ -56,10 +56,10 @@ public class InstallTests(HostFixture host)
         Assert.True(installed.Task && installed.Template && installed.Permission);
         using (var scope = host.Scope())
         {
-            // what the startup registers resolves in the running host: the service, the task, the event consumers
+            // what the startup registers resolves in the running host: the service, the task; the host registers the event consumer once
             Assert.NotNull(host.Get<IEConomicService>(scope));
             Assert.NotNull(host.Get<EConomicTask>(scope));
-            Assert.NotEmpty(scope.ServiceProvider.GetServices<IConsumer<OrderPaidEvent>>());
+            Assert.Single(scope.ServiceProvider.GetServices<IConsumer<OrderPaidEvent>>());
         }
 
         await manager.UninstallAsync(PluginLog.SystemName);

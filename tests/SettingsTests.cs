@@ -26,6 +26,7 @@ public class SettingsTests(HostFixture host)
                 ("NotesHeading", "Heading for all stores"), ("MaxUploadAttempts", "0"));
             Assert.Equal("Heading for all stores", InputValue(page, "NotesHeading"));
             Assert.Equal("1", InputValue(page, "MaxUploadAttempts"));
+            Assert.Matches(@"e-mail template id [1-9]", page);
 
             page = await host.PostFormAsync(await ScopeAsync(2), "configure-form", "save",
                 ("NotesHeading", "Heading for store 2"), ("NotesHeading_OverrideForStore", "true"));

@@ -5,12 +5,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
-using Nop.Services.Events;
 
 namespace MelveVo.Plugin.Misc.EConomicIntegration.Infrastructure;
 
 /// <summary>
-/// Registers the plug-in's services, controllers' dependencies, the e-conomic HTTP client, event consumers and the task.
+/// Registers the plug-in's services, controllers' dependencies, the e-conomic HTTP client and the task
+/// (the host registers the event consumers, as nopCommerce does).
 /// </summary>
 public class PluginNopStartup : INopStartup
 {
@@ -31,10 +31,6 @@ public class PluginNopStartup : INopStartup
         services.AddScoped<IEConomicLogService, EConomicLogService>();
         services.AddScoped<IEConomicTaxMappingService, EConomicTaxMappingService>();
         services.AddScoped<Factories.EConomicModelFactory>();
-
-        foreach (var consumer in new[] { typeof(OrderEventConsumer), typeof(SystemWarningCreatedEventConsumer) })
-        foreach (var type in consumer.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
-            services.AddScoped(type, consumer);
 
         services.AddScoped<EConomicTask>();
     }

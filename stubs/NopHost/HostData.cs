@@ -1,5 +1,5 @@
 // Stands in for the nopCommerce host: what a nopCommerce database already holds before a plug-in comes
-// (stores, countries, currencies, languages, an admin, an e-mail account, tax settings, products).
+// (stores, countries, currencies, languages, an admin, an e-mail account and its order-completed template, tax settings, products).
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -67,6 +67,14 @@ public static class HostData
 
         var emailAccount = new EmailAccount { Email = "shop@shop.test", DisplayName = "Webshop", Host = "127.0.0.1", Port = 25 };
         await provider.GetRequiredService<IRepository<EmailAccount>>().InsertAsync(emailAccount);
+        await provider.GetRequiredService<IRepository<MessageTemplate>>().InsertAsync(new MessageTemplate
+        {
+            Name = MessageTemplateSystemNames.OrderCompletedCustomerNotification,
+            Subject = "%Store.Name%. Your order completed",
+            Body = "<p>Hello %Order.CustomerFullName%,</p><p>Your order #%Order.OrderNumber% has been completed.</p><p>%Store.Name%</p>",
+            IsActive = true,
+            EmailAccountId = emailAccount.Id
+        });
 
         var products = provider.GetRequiredService<IRepository<Product>>();
         foreach (var (name, sku, price) in new[]

@@ -1,4 +1,4 @@
-// Stands in for the nopCommerce host: builds the example site (Nop services, plug-ins, database, admin area).
+// Stands in for the nopCommerce host: builds the example site (Nop services, plug-ins, their event consumers, database, admin area).
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration.Json;
@@ -7,6 +7,7 @@ using Microsoft.Extensions.FileProviders;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Migrations;
+using Nop.Services.Events;
 using Nop.Services.Plugins;
 
 namespace NopHost;
@@ -74,6 +75,11 @@ public static class NopHostApp
             // like nopCommerce: the plug-in's settings classes are services, and its controllers and views are the site's
             builder.Services.AddNopSettings(assembly);
             mvc.PartManager.ApplicationParts.Add(new PluginAssemblyPart(assembly));
+
+            // like nopCommerce: every IConsumer<T> of the plug-in is registered once, for each event it handles
+            foreach (var consumer in assembly.GetTypes().Where(type => type.IsClass && !type.IsAbstract))
+            foreach (var type in consumer.GetInterfaces().Where(type => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                builder.Services.AddScoped(type, consumer);
         }
 
         mvc.AddRazorRuntimeCompilation(options =>
