@@ -55,6 +55,30 @@ public class OrderPageTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Export_now_again_on_an_uploaded_draft_keeps_that_draft_and_creates_no_second_one()
+    {
+        var snapshot = await host.ConnectAsync(settings => settings.BookInvoices = false);
+        try
+        {
+            var order = await host.PlaceOrderAsync("draft-again");
+            var page = await host.PostFormAsync(await host.Http.GetStringAsync($"/Admin/Order/Edit/{order.Id}"), "economic-export-now");
+            var draft = (await host.SyncRecordAsync(order.Id)).DraftInvoiceNumber;
+            Assert.NotNull(draft);
+
+            page = await host.PostFormAsync(page, "economic-export-now");
+
+            Assert.Contains($"draft #{draft} is already in e-conomic.", page);
+            Assert.Equal(draft, (await host.SyncRecordAsync(order.Id)).DraftInvoiceNumber);
+            Assert.Single((await host.StandInStateAsync())["drafts"]!.AsArray(),
+                item => item!["references"]?["other"]?.GetValue<string>() == order.CustomOrderNumber);
+        }
+        finally
+        {
+            await host.RestoreSettingsAsync(snapshot);
+        }
+    }
+
+    [Fact]
     public async Task Refresh_status_after_a_payment_registered_in_economic_shows_the_invoice_paid()
     {
         var snapshot = await host.ConnectAsync();
@@ -117,6 +141,11 @@ public class OrderPageTests(HostFixture host)
             Assert.DoesNotContain($"economic-refund-send-{refund.Id}", page);
             var pdf = await host.Http.GetAsync(Href(page, $"economic-refund-pdf-{refund.Id}"));
             Assert.Equal($"CreditNote_{refund.CreditNoteBookedNumber}.pdf", pdf.Content.Headers.ContentDisposition!.FileName);
+
+            //the store switched to another agreement: the old agreement's credit note is not fetched from the new one
+            await host.SaveSettingsAsync(settings => settings.AgreementNumber = 7654321);
+            Assert.Contains($"e-conomic agreement #{refund.AgreementNumber} does not match current agreement #7654321.",
+                await host.Http.GetStringAsync(Href(page, $"economic-refund-pdf-{refund.Id}")));
         }
         finally
         {

@@ -1408,7 +1408,7 @@ public class EConomicInvoiceBuilder
 
         var booked = EConomicDocumentTexts.Format(language, noteKey, invoice.BookedInvoiceNumber?.ToString() ?? "?", order.CustomOrderNumber);
         if (sequence > 1)
-            booked += sequence;
+            booked += $"({sequence})";
 
         draft.Notes = new EConomicNotes { Heading = Cut(booked, 250) };
         draft.References = new EConomicReferences { Other = GetCreditNoteReference(order, sequence) };

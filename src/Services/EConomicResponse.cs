@@ -80,6 +80,7 @@ public class EConomicResponse<TResult>
         target.IsResultFromCache = IsResultFromCache;
         target.RateLimiting = RateLimiting;
         target.CallCost = CallCost;
+        target.IsIncomplete = IsIncomplete;
         target.DurationMs = DurationMs;
 
         return target;

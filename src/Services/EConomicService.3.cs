@@ -191,6 +191,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 
             var connection = CreateConnection(settings, refund.StoreId);
 
+            if (refund.AgreementNumber > 0 && connection.AgreementNumber > 0 && refund.AgreementNumber != connection.AgreementNumber)
+                return (null, null, $"e-conomic agreement #{refund.AgreementNumber} does not match current agreement #{connection.AgreementNumber}.");
+
             if (refund.CreditNoteBookedNumber.HasValue)
             {
                 var bookedNumber = refund.CreditNoteBookedNumber.Value;

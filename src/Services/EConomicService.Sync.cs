@@ -45,10 +45,10 @@ public partial class EConomicService : IEConomicService
 
             var record = await _orderSyncService.GetOrCreateAsync(order, EConomicSyncStatus.Pending, UploadSource.Manual);
 
-            // A draft that was never booked: clear the stale reservation and key and start over.
+            // A draft that was never booked and whose upload did not finish: clear the stale reservation and key and start over.
             if (record.InvoiceStatus == EConomicDefaults.StatusDraft
                 && !record.BookedInvoiceNumber.HasValue
-                && record.Status != EConomicSyncStatus.Voided)
+                && record.Status != EConomicSyncStatus.Voided && record.Status != EConomicSyncStatus.Uploaded)
             {
                 record.DraftInvoiceNumber = null;
                 record.InvoiceStatus = null;
