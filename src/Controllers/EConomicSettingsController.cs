@@ -39,7 +39,7 @@ public partial class EConomicSettingsController : BaseAdminController
     private readonly IStoreContext _storeContext;
     private readonly TestDataPlugin _testDataPlugin;
 
-    // The save block (.4.cs) names the setting service this way.
+    // SaveSettingsBlockAsync names the setting service this way.
     private ISettingService settingService => _settingService;
 
     public EConomicSettingsController(EConomicInvoiceBuilder invoiceBuilder,
