@@ -148,7 +148,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration
         /// The pattern that reads the remaining quota (group 1) and the limit (group 2) from the
         /// rate-limit header.
         /// </summary>
-        public const string ExchangeRateRegex = @"(\d+)\D+(\d+)";
+        public const string RateLimitingRegex = @"(\d+)\D+(\d+)";
 
         /// <summary>
         /// The error given when a request is made without tokens.
@@ -234,7 +234,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration
         /// <summary>
         /// The payment terms type that needs an explicit due date on the invoice.
         /// </summary>
-        public const string NetCashPaymentTermsType = "net";
+        public const string NetPaymentTermsType = "net";
 
         /// <summary>
         /// The number of entries requested per page when scanning e-conomic.

@@ -104,8 +104,8 @@ public class EConomicViewComponent : NopViewComponent
 
             if (record != null)
             {
-                var refundStore = await _storeService.GetStoreByIdAsync(record.StoreId);
-                model = await _modelFactory.PrepareSyncModelAsync(record, order, refundStore?.Name, refunds);
+                var store = await _storeService.GetStoreByIdAsync(record.StoreId);
+                model = await _modelFactory.PrepareSyncModelAsync(record, order, store?.Name, refunds);
                 model.HasDocument = HasExportedDocument(record);
             }
             else

@@ -161,8 +161,8 @@ public partial class EConomicSettingsController : BaseAdminController
         EnsureCurrentValueIncluded(model.AvailableProductGroups, settings.ProductGroupNumberVat.ToString());
         EnsureCurrentValueIncluded(model.AvailableProductGroups, settings.ProductGroupNumberNoVat.ToString());
 
-        foreach (var select in new[] { settings.DomesticVatZoneNumber, settings.DomesticExemptVatZoneNumber, settings.EuVatZoneNumber, settings.AbroadVatZoneNumber })
-            EnsureCurrentValueIncluded(model.AvailableVatZones, select.ToString());
+        foreach (var vatZoneNumber in new[] { settings.DomesticVatZoneNumber, settings.DomesticExemptVatZoneNumber, settings.EuVatZoneNumber, settings.AbroadVatZoneNumber })
+            EnsureCurrentValueIncluded(model.AvailableVatZones, vatZoneNumber.ToString());
 
         model.AvailableLayouts.Insert(0, new SelectListItem(notConnectedWarning, "-1"));
         model.AvailablePaymentTerms.Insert(0, new SelectListItem(notConnectedWarning, "-1"));

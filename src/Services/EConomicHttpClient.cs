@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 
             try
             {
-                var match = ExchangeRateRegex.Match(result.RateLimiting);
+                var match = RateLimitingRegex.Match(result.RateLimiting);
                 if (match.Success &&
                     long.TryParse(match.Groups[1].Value, out var remaining) &&
                     long.TryParse(match.Groups[2].Value, out var limit) &&
@@ -500,10 +500,10 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     {
                         stopwatch.Stop();
                         result.Error = "Netværksfejl: " + exception.Message;
-                        var begin = exception.HttpRequestError == HttpRequestError.ConnectionError ||
+                        var connectionFailed = exception.HttpRequestError == HttpRequestError.ConnectionError ||
                                     exception.HttpRequestError == HttpRequestError.NameResolutionError;
-                        retry = canRepeat || begin;
-                        result.IsUncertain = !isGet && !begin;
+                        retry = canRepeat || connectionFailed;
+                        result.IsUncertain = !isGet && !connectionFailed;
                     }
                 }
                 finally
@@ -878,8 +878,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
 
         private static readonly ConcurrentDictionary<string, AgreementGate> AgreementGates = new ConcurrentDictionary<string, AgreementGate>();
 
-        private static readonly Regex ExchangeRateRegex =
-            new Regex(EConomicDefaults.ExchangeRateRegex, RegexOptions.Compiled);
+        private static readonly Regex RateLimitingRegex =
+            new Regex(EConomicDefaults.RateLimitingRegex, RegexOptions.Compiled);
 
         private class AgreementGate
         {

@@ -783,12 +783,12 @@ public class EConomicInvoiceBuilder
         }
 
         var unitNumber = ResolveUnitNumber(settings, lists);
-        var goodsNoVatProduct = Return(settings.ProductNumberGoodsNoVat, "VARE-UDEN-MOMS");
-        var goodsVatProduct = Return(settings.ProductNumberGoods, "VARE");
-        var shippingProduct = Return(settings.ProductNumberShipping, "FRAGT");
-        var paymentProduct = Return(settings.ProductNumberPaymentFee, "BETALING");
-        var giftCardProduct = Return(settings.ProductNumberGiftCard, "GAVEKORT");
-        var roundingProduct = Return(settings.ProductNumberRounding, "AFRUNDING");
+        var goodsNoVatProduct = TextOrDefault(settings.ProductNumberGoodsNoVat, "VARE-UDEN-MOMS");
+        var goodsVatProduct = TextOrDefault(settings.ProductNumberGoods, "VARE");
+        var shippingProduct = TextOrDefault(settings.ProductNumberShipping, "FRAGT");
+        var paymentProduct = TextOrDefault(settings.ProductNumberPaymentFee, "BETALING");
+        var giftCardProduct = TextOrDefault(settings.ProductNumberGiftCard, "GAVEKORT");
+        var roundingProduct = TextOrDefault(settings.ProductNumberRounding, "AFRUNDING");
 
         EConomicProductCandidate groupCandidate = null;
         if (decision.ProductGroupNumber > 0)
@@ -887,22 +887,22 @@ public class EConomicInvoiceBuilder
 
             if (perProduct)
             {
-                var manufacturerPartNumber = await GetProductNumberAsync(settings, product, item.AttributesXml);
-                if (!IsValidProductNumber(manufacturerPartNumber))
+                var productNumber = await GetProductNumberAsync(settings, product, item.AttributesXml);
+                if (!IsValidProductNumber(productNumber))
                 {
-                    draft.Warnings.Add(string.IsNullOrWhiteSpace(manufacturerPartNumber)
+                    draft.Warnings.Add(string.IsNullOrWhiteSpace(productNumber)
                         ? $"Product '{productName}' has no {settings.ProductKey} value - the goods line {line.ProductNumber} is used."
-                        : $"The {settings.ProductKey} '{manufacturerPartNumber}' of product '{productName}' is longer than {25} characters and cannot be used as an e-conomic product number - the goods line {line.ProductNumber} is used.");
+                        : $"The {settings.ProductKey} '{productNumber}' of product '{productName}' is longer than {25} characters and cannot be used as an e-conomic product number - the goods line {line.ProductNumber} is used.");
 
                     continue;
                 }
 
-                manufacturerPartNumber = manufacturerPartNumber.Trim();
-                if (!products.TryGetValue(manufacturerPartNumber, out var candidate))
+                productNumber = productNumber.Trim();
+                if (!products.TryGetValue(productNumber, out var candidate))
                 {
                     candidate = new EConomicProductCandidate
                     {
-                        ProductNumber = manufacturerPartNumber,
+                        ProductNumber = productNumber,
                         Name = Cut(productName, 300),
                         Description = Cut(ToPlainText(product.ShortDescription), 500),
                         ProductGroupNumber = rate == 0 && !decision.IsVatFree
@@ -913,7 +913,7 @@ public class EConomicInvoiceBuilder
                         BarCode = Cut(await _productService.FormatGtinAsync(product, item.AttributesXml), 50)
                     };
 
-                    products[manufacturerPartNumber] = candidate;
+                    products[productNumber] = candidate;
                     draft.ProductCandidates.Add(candidate);
                 }
 
@@ -1096,7 +1096,7 @@ public class EConomicInvoiceBuilder
         draft.Invoice = new EConomicDraftInvoice
         {
             Date = EConomicHttpClient.FormatDate(documentDate),
-            DueDate = string.Equals(paymentTerms.Type, EConomicDefaults.NetCashPaymentTermsType, StringComparison.InvariantCultureIgnoreCase)
+            DueDate = string.Equals(paymentTerms.Type, EConomicDefaults.NetPaymentTermsType, StringComparison.InvariantCultureIgnoreCase)
                 ? EConomicHttpClient.FormatDate(documentDate.AddDays(14))
                 : null,
             Currency = currencyCode,
@@ -1246,7 +1246,7 @@ public class EConomicInvoiceBuilder
     {
         return new EConomicCustomer
         {
-            Name = Cut(Return(settings.SharedCustomerName, "Web shop"), 255),
+            Name = Cut(TextOrDefault(settings.SharedCustomerName, "Web shop"), 255),
             Currency = currencyCode,
             VatZone = new EConomicVatZoneReference { VatZoneNumber = settings.DomesticVatZoneNumber > 0 ? settings.DomesticVatZoneNumber : 1 },
             CustomerGroup = new EConomicCustomerGroupReference { CustomerGroupNumber = ResolveCustomerGroupNumber(settings, lists) },
@@ -1273,7 +1273,7 @@ public class EConomicInvoiceBuilder
         int sequence, decimal? remainingAmount, EConomicAgreementLists lists, string language)
     {
         var unitNumber = ResolveUnitNumber(settings, lists);
-        var roundingProduct = Return(settings.ProductNumberRounding, "AFRUNDING");
+        var roundingProduct = TextOrDefault(settings.ProductNumberRounding, "AFRUNDING");
         var isFull = refund.RefundType != EConomicRefundType.Partial && remainingAmount == null;
         var invoiceLines = (invoice.Lines ?? new List<EConomicInvoiceLine>()).Where(line => line.Product != null).ToList();
         var lines = new List<(EConomicInvoiceLine Line, decimal Rate)>();
@@ -1308,7 +1308,7 @@ public class EConomicInvoiceBuilder
                 .ToList();
 
             if (!groups.Any())
-                groups.Add((0M, amount, Return(settings.ProductNumberGoodsNoVat, "VARE-UDEN-MOMS")));
+                groups.Add((0M, amount, TextOrDefault(settings.ProductNumberGoodsNoVat, "VARE-UDEN-MOMS")));
 
             var basisTotal = groups.Sum(group => group.Total);
             var remaining = amount;
@@ -1337,14 +1337,14 @@ public class EConomicInvoiceBuilder
             {
                 foreach (var line in lines.Where(item => item.Rate > 0))
                 {
-                    var base0 = line.Line.UnitNetPrice ?? 0;
+                    var originalUnitNetPrice = line.Line.UnitNetPrice ?? 0;
                     foreach (var adjustment in new[] { 0.01M, -0.01M })
                     {
-                        line.Line.UnitNetPrice = base0 + adjustment;
+                        line.Line.UnitNetPrice = originalUnitNetPrice + adjustment;
                         if (-amount - SimulateTotal(lines) == 0)
                             break;
 
-                        line.Line.UnitNetPrice = base0;
+                        line.Line.UnitNetPrice = originalUnitNetPrice;
                     }
 
                     difference = -amount - SimulateTotal(lines);
@@ -1383,7 +1383,7 @@ public class EConomicInvoiceBuilder
         var draft = new EConomicDraftInvoice
         {
             Date = EConomicHttpClient.FormatDate(today),
-            DueDate = string.Equals(paymentTerms.Type, EConomicDefaults.NetCashPaymentTermsType, StringComparison.InvariantCultureIgnoreCase)
+            DueDate = string.Equals(paymentTerms.Type, EConomicDefaults.NetPaymentTermsType, StringComparison.InvariantCultureIgnoreCase)
                 ? EConomicHttpClient.FormatDate(today.AddDays(14))
                 : null,
             Currency = invoice.Currency,
@@ -1406,11 +1406,11 @@ public class EConomicInvoiceBuilder
             ? EConomicDocumentTexts.CreditNoteHeadingFull
             : EConomicDocumentTexts.CreditNoteHeadingPartial;
 
-        var booked = EConomicDocumentTexts.Format(language, noteKey, invoice.BookedInvoiceNumber?.ToString() ?? "?", order.CustomOrderNumber);
+        var heading = EConomicDocumentTexts.Format(language, noteKey, invoice.BookedInvoiceNumber?.ToString() ?? "?", order.CustomOrderNumber);
         if (sequence > 1)
-            booked += $"({sequence})";
+            heading += $"({sequence})";
 
-        draft.Notes = new EConomicNotes { Heading = Cut(booked, 250) };
+        draft.Notes = new EConomicNotes { Heading = Cut(heading, 250) };
         draft.References = new EConomicReferences { Other = GetCreditNoteReference(order, sequence) };
         draft.Lines = sharedLines;
 
@@ -1437,7 +1437,7 @@ public class EConomicInvoiceBuilder
         return configured > 0 ? configured : defaultNumber;
     }
 
-    private static string Return(string value, string defaultValue)
+    private static string TextOrDefault(string value, string defaultValue)
     {
         return string.IsNullOrWhiteSpace(value) ? defaultValue : value.Trim();
     }

@@ -16,7 +16,7 @@ public partial class EConomicService : IEConomicService
     /// <c>(false, false)</c> on failure, <c>(null, false)</c> when the refund was skipped, or
     /// <c>(null, true)</c> when the refund was postponed.
     /// </summary>
-    private async Task<(bool? Result, bool Skip)> CreateCreditNoteAsync(EConomicRefundSync refund, EConomicOrderSync record, Order order,
+    private async Task<(bool? Outcome, bool Deferred)> CreateCreditNoteAsync(EConomicRefundSync refund, EConomicOrderSync record, Order order,
         IList<EConomicRefundSync> orderRefunds, EConomicIntegrationSettings settings, EConomicConnection connection)
     {
         var invoiceResult = await _apiClient.GetBookedInvoiceAsync(connection, record.BookedInvoiceNumber!.Value);

@@ -27,8 +27,8 @@ public partial class EConomicService : IEConomicService
     public async Task<(bool Success, string Message)> DisconnectAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<EConomicIntegrationSettings>(storeScope);
-        var id = await EffectiveStoreScopeAsync(settings, storeScope);
-        if (storeScope > 0 && id == 0)
+        var connectionStore = await EffectiveStoreScopeAsync(settings, storeScope);
+        if (storeScope > 0 && connectionStore == 0)
             return (false, string.Empty);
 
         if (storeScope == 0)

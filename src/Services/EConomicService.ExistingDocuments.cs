@@ -46,17 +46,17 @@ public partial class EConomicService : IEConomicService
         var bookedCreditNotes = (booked.Data?.Collection ?? []).Where(invoice => string.Equals(invoice.References?.Other?.Trim(), reference, StringComparison.OrdinalIgnoreCase)).ToList();
         var draftCreditNotes = (drafts.Data?.Collection ?? []).Where(invoice => string.Equals(invoice.References?.Other?.Trim(), reference, StringComparison.OrdinalIgnoreCase)).ToList();
 
-        var ownershipRequests = await _orderSyncService.GetRefundsByCreditNoteNumbersAsync(
+        var owningRefunds = await _orderSyncService.GetRefundsByCreditNoteNumbersAsync(
             connection.AgreementNumber,
             draftCreditNotes.Select(invoice => invoice.DraftInvoiceNumber!.Value).ToArray(),
             bookedCreditNotes.Select(invoice => invoice.BookedInvoiceNumber!.Value).ToArray());
 
-        var ownedDrafts = ownershipRequests
+        var ownedDrafts = owningRefunds
             .Where(item => item.Id != refund.Id && item.AgreementNumber == connection.AgreementNumber && item.CreditNoteDraftNumber.HasValue)
             .Select(item => item.CreditNoteDraftNumber.Value)
             .ToHashSet();
 
-        var ownedBooked = ownershipRequests
+        var ownedBooked = owningRefunds
             .Where(item => item.Id != refund.Id && item.AgreementNumber == connection.AgreementNumber && item.CreditNoteBookedNumber.HasValue)
             .Select(item => item.CreditNoteBookedNumber.Value)
             .ToHashSet();

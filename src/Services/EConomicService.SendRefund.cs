@@ -26,7 +26,7 @@ public partial class EConomicService : IEConomicService
     /// </summary>
     protected const string DocumentSkippedPrefix = "Not sent";
     protected const string VoidedOriginalMessage = "The original invoice has already been voided in e-conomic.";
-    protected const string OriginalVoidedMessage = "The original draft invoice was deleted in e-conomic.";
+    protected const string OriginalDraftDeletedMessage = "The original draft invoice was deleted in e-conomic.";
     protected const string VoidCancelledOrdersDisabledMessage = "Voiding cancelled orders is turned off in the settings.";
     protected const string RefundsDisabledMessage = "Sending refunds is turned off in the settings.";
 
@@ -77,7 +77,7 @@ public partial class EConomicService : IEConomicService
 
             await SkipRefundAsync(refund, order, settings,
                 row?.Status == EConomicSyncStatus.Voided ? VoidedOriginalMessage :
-                row?.InvoiceStatus == EConomicDefaults.StatusDeleted ? OriginalVoidedMessage :
+                row?.InvoiceStatus == EConomicDefaults.StatusDeleted ? OriginalDraftDeletedMessage :
                 "The original order has not been uploaded to e-conomic.");
             return (null, false);
         }

@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
         /// draft is updated.
         /// </summary>
         /// <returns>Whether the totals match, the resulting gross total, a message and response details</returns>
-        private async Task<(bool Match, decimal Gross, string Warning, string Missing)> EnsureTotalMatchAsync(
+        private async Task<(bool Match, decimal Gross, string Warning, string Details)> EnsureTotalMatchAsync(
             EConomicConnection connection, EConomicInvoiceDraft draft, EConomicDraftInvoice created,
             int unitNumber, EConomicIntegrationSettings settings)
         {

@@ -161,10 +161,10 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             var response = await _apiClient.CreateDraftInvoiceAsync(connection, prepared.Invoice, record.IdempotencyKey);
             if (response.IsSuccess && response.Data?.DraftInvoiceNumber > 0)
             {
-                var success = new List<string>(prepared.Warnings);
+                var warnings = new List<string>(prepared.Warnings);
                 var details = new List<string> { response.FormatDetails() };
                 if (response.IsResultFromCache)
-                    success.Add("eConomic returned a result that was already computed for this request");
+                    warnings.Add("eConomic returned a result that was already computed for this request");
                 record.DraftInvoiceNumber = response.Data.DraftInvoiceNumber;
                 record.InvoiceStatus = EConomicDefaults.StatusDraft;
                 record.InvoiceTotal = response.Data.GrossAmount ?? prepared.ExpectedTotal;
@@ -177,9 +177,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 var unitNumber = EConomicInvoiceBuilder.ResolveUnitNumber(settings, lists);
                 var check = await EnsureTotalMatchAsync(connection, prepared, response.Data, unitNumber, settings);
                 if (!string.IsNullOrEmpty(check.Warning))
-                    success.Add(check.Warning);
-                if (!string.IsNullOrEmpty(check.Missing))
-                    details.Add(check.Missing);
+                    warnings.Add(check.Warning);
+                if (!string.IsNullOrEmpty(check.Details))
+                    details.Add(check.Details);
                 response.Data.GrossAmount = check.Gross;
                 if (!check.Match)
                 {
@@ -187,12 +187,12 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                                       $"expected {prepared.ExpectedTotal:0.00} for draft {record.DraftInvoiceNumber} | " +
                                       $"The difference could come from automatically added VAT rates for zone {prepared.VatZoneNumber}.";
                     return await LinkUploadedAsync(record, order, settings, connection, response.Data,
-                        null, success, details, false, messageNote);
+                        null, warnings, details, false, messageNote);
                 }
                 if (!settings.BookInvoices)
                     return await LinkUploadedAsync(record, order, settings, connection, response.Data,
-                        null, success, details, false, null);
-                return await BookDraftAsync(record, order, settings, connection, response.Data, success, details);
+                        null, warnings, details, false, null);
+                return await BookDraftAsync(record, order, settings, connection, response.Data, warnings, details);
             }
             var reachedServer = response.IsUncertain || response.IsSuccess;
             if (!reachedServer)
@@ -207,12 +207,12 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     EConomicCacheKeys.CustomerNumberCacheKey,
                     EConomicHttpClient.GetAgreementKey(connection),
                     customer.CacheKey);
-            var id = !response.IsSuccess ? response.Error ?? "result is unclear" : "no response";
+            var error = !response.IsSuccess ? response.Error ?? "result is unclear" : "no response";
             if (reachedServer)
-                id += " - eConomic might have accepted the request and the plugin does not know the number of the created draft";
-            else if (response.IsValidationError && id.Contains("once", StringComparison.InvariantCultureIgnoreCase))
-                id += " - the plugin will search for the draft before trying again";
-            return await FailUploadAsync(record, order, settings, id,
+                error += " - eConomic might have accepted the request and the plugin does not know the number of the created draft";
+            else if (response.IsValidationError && error.Contains("once", StringComparison.InvariantCultureIgnoreCase))
+                error += " - the plugin will search for the draft before trying again";
+            return await FailUploadAsync(record, order, settings, error,
                 response.FormatDetails(), failedStep: EConomicLogType.OrderUpload, retryable: !response.IsValidationError);
         }
     }

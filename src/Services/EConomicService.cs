@@ -264,14 +264,14 @@ public partial class EConomicService(EmailAccountSettings _emailAccountSettings,
     /// <summary>
     /// Returns generic product definitions from nopCommerce settings.
     /// </summary>
-    public static IList<(string ProductNumber, string Description, bool VatIncluded)> GetGenericProducts(EConomicIntegrationSettings settings)
+    public static IList<(string ProductNumber, string NameKey, bool VatIncluded)> GetGenericProducts(EConomicIntegrationSettings settings)
     {
         static string orDefault(string value, string defaultValue)
         {
             return string.IsNullOrWhiteSpace(value) ? defaultValue : value.Trim();
         }
 
-        var products = new (string ProductNumber, string Description, bool VatIncluded)[]
+        var products = new (string ProductNumber, string NameKey, bool VatIncluded)[]
         {
             (orDefault(settings.ProductNumberGoods, EConomicDefaults.DefaultProductNumberGoods), EConomicDocumentTexts.ProductGoods, true),
             (orDefault(settings.ProductNumberGoodsNoVat, EConomicDefaults.DefaultProductNumberGoodsNoVat), EConomicDocumentTexts.ProductGoodsNoVat, false),
