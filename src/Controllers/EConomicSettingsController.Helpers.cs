@@ -13,9 +13,7 @@ public partial class EConomicSettingsController : BaseAdminController
     [NonAction]
     protected virtual async Task<IList<SelectListItem>> GetEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum
     {
-        var result = (await value.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
-
-        return result;
+        return (await value.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
     }
 
     [NonAction]
@@ -42,12 +40,12 @@ public partial class EConomicSettingsController : BaseAdminController
 
         if (lists.PaymentTerms.Any())
         {
-            var paidTermsType = EConomicInvoiceBuilder.ResolvePaymentTerms(settings.PaidPaymentTermsNumber, lists).Item2;
+            var paidTermsType = EConomicInvoiceBuilder.ResolvePaymentTerms(settings.PaidPaymentTermsNumber, lists).Type;
 
             if (!string.Equals(paidTermsType, "paidInCash", StringComparison.InvariantCultureIgnoreCase) && !string.Equals(paidTermsType, "prepaid", StringComparison.InvariantCultureIgnoreCase))
                 await AddWarningAsync("PaidPaymentTerms");
 
-            if (string.Equals(EConomicInvoiceBuilder.ResolvePaymentTerms(settings.UnpaidPaymentTermsNumber, lists).Item2, "paidInCash", StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(EConomicInvoiceBuilder.ResolvePaymentTerms(settings.UnpaidPaymentTermsNumber, lists).Type, "paidInCash", StringComparison.InvariantCultureIgnoreCase))
                 await AddWarningAsync("UnpaidPaymentTerms");
         }
 

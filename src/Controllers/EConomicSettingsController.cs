@@ -85,14 +85,13 @@ public partial class EConomicSettingsController : BaseAdminController
 
     private static void EnsureCurrentValueIncluded(IList<SelectListItem> items, string? value)
     {
-        var normalizedValue = value;
-        if (string.IsNullOrWhiteSpace(normalizedValue) || normalizedValue == "0" || items.Any(item =>
-                string.Equals(item.Value, normalizedValue, StringComparison.InvariantCultureIgnoreCase)))
+        if (string.IsNullOrWhiteSpace(value) || value == "0" || items.Any(item =>
+                string.Equals(item.Value, value, StringComparison.InvariantCultureIgnoreCase)))
         {
             return;
         }
 
-        items.Add(new SelectListItem($"{normalizedValue} (custom)", normalizedValue));
+        items.Add(new SelectListItem($"{value} (custom)", value));
     }
 
     private static TEnum ParseEnumOrDefault<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum

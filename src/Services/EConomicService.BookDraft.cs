@@ -39,10 +39,9 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             //an unchanged source state must not create a second document, so the same identity is used for retries
             var idempotencyKey = CommonHelper.EnsureMaximumLength($"{record.IdempotencyKey ?? $"booking-key-{record.OrderId}"}:{record.Attempts}", 100);
             var bookResponse = await _apiClient.BookDraftInvoiceAsync(connection, draftInvoiceNumber, idempotencyKey);
-            var bResp = bookResponse;
-            details.Add(bResp.FormatDetails());
+            details.Add(bookResponse.FormatDetails());
 
-            if (bResp.IsSuccess && bookResponse.Data?.BookedInvoiceNumber > 0)
+            if (bookResponse.IsSuccess && bookResponse.Data?.BookedInvoiceNumber > 0)
             {
                 if (bookResponse.IsResultFromCache)
                     warnings.Add("de e-conomic returnerede et tidligere cached booking-svar; kontroller faktura under booket revnr.");
@@ -52,7 +51,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 return await LinkUploadedAsync(record, order, settings, connection, draftInvoice, bookResponse.Data, warnings,
                     details, alreadyExisted: false);
             }
-            else if (bResp.IsNotFound)
+            else if (bookResponse.IsNotFound)
             {
                 //a missing booking response may hide a completed external operation, so booked and draft documents need locating
                 var documentLookup = await FindCreatedInvoiceAsync(record, order, connection, order.CustomOrderNumber, record.InvoiceTotal);
@@ -72,19 +71,19 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             }
 
             //an uncertain transport result stays protected even when the documents could not be confirmed yet
-            if (!bResp.IsUncertain)
+            if (!bookResponse.IsUncertain)
             {
                 record.UncertainSinceUtc = null;
                 record.IdempotencyKey = NewIdempotencyKey("order", record.OrderId);
             }
 
-            if (bResp.IsConnectionProblem)
-                return await PostponeAsync(record, order, settings, bResp.Error, bResp.RetryAtUtc);
+            if (bookResponse.IsConnectionProblem)
+                return await PostponeAsync(record, order, settings, bookResponse.Error, bookResponse.RetryAtUtc);
 
             record.InvoiceStatus = "FAILED";
             return await FailUploadAsync(record, order, settings, $"Draft invoice {draftInvoiceNumber} failed: "
-                    + (bResp.Error ?? "Ukendt fejl") + (bResp.IsUncertain ? " Det kan ikke garanteres, at der ikke stadig findes en faktura i e-conomic." : ""),
-                string.Join($"{Environment.NewLine}{Environment.NewLine}", details), EConomicLogType.Booking, !bResp.IsValidationError);
+                    + (bookResponse.Error ?? "Ukendt fejl") + (bookResponse.IsUncertain ? " Det kan ikke garanteres, at der ikke stadig findes en faktura i e-conomic." : ""),
+                string.Join($"{Environment.NewLine}{Environment.NewLine}", details), EConomicLogType.Booking, !bookResponse.IsValidationError);
         }
     }
 }

@@ -163,8 +163,8 @@ public partial class EConomicService : IEConomicService
         }
 
         var download = await _apiClient.DownloadBookedInvoicePdfAsync(connection, number);
-        var result = download.Item1;
-        var content = download.Item2;
+        var result = download.Result;
+        var content = download.Content;
 
         if (!result.IsSuccess || content is null || content.Length == 0)
             return (null, null, fileName, result.Error ?? "No PDF was returned.", result.IsConnectionProblem, result.RetryAtUtc);

@@ -123,7 +123,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             var emailResult = (Error: (string)null, Retryable: false);
             if (sendEmail)
             {
-                emailResult = await QueueInvoiceEmailAsync(order, record, pdf.Item2, pdf.FileName);
+                emailResult = await QueueInvoiceEmailAsync(order, record, pdf.Path, pdf.FileName);
                 if (string.IsNullOrEmpty(emailResult.Error))
                     messages.Add("e-mailed to customer");
             }

@@ -121,12 +121,10 @@ public partial class EConomicService(EmailAccountSettings _emailAccountSettings,
     protected async Task<int> GetSettingStoreAsync<TPropType>(EConomicIntegrationSettings settings,
         Expression<Func<EConomicIntegrationSettings, TPropType>> keySelector, int storeId)
     {
-        var storeScope = storeId > 0 && await _settingService
+        return storeId > 0 && await _settingService
             .SettingExistsAsync(settings, keySelector, storeId)
                 ? storeId
                 : 0;
-
-        return storeScope;
     }
 
     protected async Task<int> GetConnectionStoreAsync(EConomicIntegrationSettings settings, int storeScope)
