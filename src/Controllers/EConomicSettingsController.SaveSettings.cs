@@ -80,15 +80,15 @@ public partial class EConomicSettingsController : BaseAdminController
 
         settings.NotesHeading = CommonHelper.EnsureMaximumLength(
             model.NotesHeading?.Trim() ?? string.Empty,
-            250);
+            EConomicDefaults.MaxHeadingLength);
 
         settings.NotesTextLine1 = CommonHelper.EnsureMaximumLength(
             model.NotesTextLine1?.Trim() ?? string.Empty,
-            1000);
+            EConomicDefaults.MaxTextLineLength);
 
         settings.NotesTextLine2 = CommonHelper.EnsureMaximumLength(
             model.NotesTextLine2?.Trim() ?? string.Empty,
-            1000);
+            EConomicDefaults.MaxTextLineLength);
 
         // Hardcode the reference behavior.
         settings.AddOrderNumberToReference = true;
@@ -102,7 +102,7 @@ public partial class EConomicSettingsController : BaseAdminController
             string.IsNullOrWhiteSpace(model.SharedCustomerName)
                 ? "Online Customer"
                 : model.SharedCustomerName.Trim(),
-            255);
+            EConomicDefaults.MaxCustomerNameLength);
 
         settings.CustomerGroupNumber = Math.Max(0, model.CustomerGroupNumber);
         settings.UseCompanyAsCustomer = model.UseCompanyAsCustomer;

@@ -103,7 +103,7 @@ public partial class EConomicSettingsController : BaseAdminController
     {
         return string.IsNullOrWhiteSpace(value)
             ? fallback
-            : CommonHelper.EnsureMaximumLength(value.Trim(), 25);
+            : CommonHelper.EnsureMaximumLength(value.Trim(), EConomicDefaults.MaxProductNumberLength);
     }
 
     #endregion

@@ -453,7 +453,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     if (json != null)
                         request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                    using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                    using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(EConomicDefaults.RequestTimeoutSeconds));
                     stopwatch.Start();
                     try
                     {
@@ -491,7 +491,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     catch (OperationCanceledException)
                     {
                         stopwatch.Stop();
-                        result.Error = "Timeout efter " + 60 + " sekunder";
+                        result.Error = "Timeout efter " + EConomicDefaults.RequestTimeoutSeconds + " sekunder";
                         result.IsTimeout = true;
                         result.IsUncertain = !isGet;
                         retry = canRepeat;
@@ -521,7 +521,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 }
                 response?.Dispose();
 
-                if (!retry || attempt >= 4 || delay > EConomicDefaults.MaxRetryDelay)
+                if (!retry || attempt >= EConomicDefaults.MaxAttemptsPerRequest || delay > EConomicDefaults.MaxRetryDelay)
                 {
                     if (result.StatusCode == 429)
                     {
@@ -575,7 +575,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     request.Headers.TryAddWithoutValidation(EConomicDefaults.AgreementGrantTokenHeader, connection.IsDemo ? "" : connection.AgreementGrantToken.Trim());
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/pdf"));
 
-                    using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                    using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(EConomicDefaults.RequestTimeoutSeconds));
                     stopwatch.Start();
                     try
                     {
@@ -610,7 +610,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                     catch (OperationCanceledException)
                     {
                         stopwatch.Stop();
-                        result.Error = "Timeout efter " + 60 + " sekunder";
+                        result.Error = "Timeout efter " + EConomicDefaults.RequestTimeoutSeconds + " sekunder";
                         result.IsTimeout = true;
                         retry = true;
                     }
@@ -636,7 +636,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 }
                 response?.Dispose();
 
-                if (!retry || attempt >= 4 || delay > EConomicDefaults.MaxRetryDelay)
+                if (!retry || attempt >= EConomicDefaults.MaxAttemptsPerRequest || delay > EConomicDefaults.MaxRetryDelay)
                 {
                     if (result.StatusCode == 429)
                     {
@@ -659,8 +659,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             EConomicConnection connection, 
             string path,
             string filter = null, 
-            int pageSize = 1000, 
-            int maxPages = 20)
+            int pageSize = EConomicDefaults.ListPageSize, 
+            int maxPages = EConomicDefaults.MaxListPages)
         {
             var items = new List<T>();
 
@@ -823,8 +823,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 query: new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("filter", "bookedInvoiceNumber$in:" +
-                        string.Join("$", numbers.Take(200).Select(number => number.ToString(CultureInfo.InvariantCulture))) + "$"),
-                    new KeyValuePair<string, string>("pageSize", 200.ToString(CultureInfo.InvariantCulture))
+                        string.Join("$", numbers.Take(EConomicDefaults.InFilterBatchSize).Select(number => number.ToString(CultureInfo.InvariantCulture))) + "$"),
+                    new KeyValuePair<string, string>("pageSize", EConomicDefaults.InFilterBatchSize.ToString(CultureInfo.InvariantCulture))
                 });
         }
 
@@ -835,8 +835,8 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
                 query: new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("filter", "draftInvoiceNumber$in:" +
-                        string.Join("$", numbers.Take(200).Select(number => number.ToString(CultureInfo.InvariantCulture))) + "$"),
-                    new KeyValuePair<string, string>("pageSize", 200.ToString(CultureInfo.InvariantCulture))
+                        string.Join("$", numbers.Take(EConomicDefaults.InFilterBatchSize).Select(number => number.ToString(CultureInfo.InvariantCulture))) + "$"),
+                    new KeyValuePair<string, string>("pageSize", EConomicDefaults.InFilterBatchSize.ToString(CultureInfo.InvariantCulture))
                 });
         }
 

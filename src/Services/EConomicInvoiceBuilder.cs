@@ -141,7 +141,7 @@ public class EConomicInvoiceBuilder
     public static bool IsValidProductNumber(string productNumber)
     {
         return !string.IsNullOrWhiteSpace(productNumber)
-            && productNumber.Trim().Length <= 25
+            && productNumber.Trim().Length <= EConomicDefaults.MaxProductNumberLength
             && ProductNumberPattern.IsMatch(productNumber.Trim());
     }
 
@@ -153,8 +153,8 @@ public class EConomicInvoiceBuilder
     {
         var suffix = $"-{productGroupNumber}";
         var prefix = (baseProductNumber ?? string.Empty).Trim();
-        if (prefix.Length + suffix.Length > 25)
-            prefix = prefix[..(25 - suffix.Length)];
+        if (prefix.Length + suffix.Length > EConomicDefaults.MaxProductNumberLength)
+            prefix = prefix[..(EConomicDefaults.MaxProductNumberLength - suffix.Length)];
 
         return prefix + suffix;
     }
@@ -454,11 +454,11 @@ public class EConomicInvoiceBuilder
                 if (rate == 0)
                     return (0, null);
 
-                if (Math.Abs(rate - 25) <= 0.5M)
-                    return (25, null);
+                if (Math.Abs(rate - EConomicDefaults.DomesticVatRate) <= 0.5M)
+                    return (EConomicDefaults.DomesticVatRate, null);
 
                 return (rate, $"The tax rate {rate:0.##}% of {lineName} does not fit the domestic VAT zone. " +
-                    $"Domestic lines must carry 0% or {25M:0.##}% VAT. " +
+                    $"Domestic lines must carry 0% or {EConomicDefaults.DomesticVatRate:0.##}% VAT. " +
                     "Check the tax category or add a tax mapping.");
             case VatZoneKind.Country:
                 return (rate, null);
@@ -538,7 +538,7 @@ public class EConomicInvoiceBuilder
     /// <returns>Error.</returns>
     protected static string GetDifferenceError(decimal orderTotal, decimal difference, string currencyCode)
     {
-        return $"The invoice total does not match the order total {orderTotal:0.00} {currencyCode}: the difference of {difference:0.00} {currencyCode} exceeds {1.00M:0.00} " +
+        return $"The invoice total does not match the order total {orderTotal:0.00} {currencyCode}: the difference of {difference:0.00} {currencyCode} exceeds {EConomicDefaults.MaxAdjustment:0.00} " +
             "and cannot be booked as a rounding line. Check the taxes and discounts of the order.";
     }
 
@@ -568,7 +568,7 @@ public class EConomicInvoiceBuilder
 
         return new EConomicInvoiceLine
         {
-            Description = Cut(string.IsNullOrWhiteSpace(line.Description) ? "Line" : line.Description, 2500),
+            Description = Cut(string.IsNullOrWhiteSpace(line.Description) ? "Line" : line.Description, EConomicDefaults.MaxLineDescriptionLength),
             Quantity = quantity,
             UnitNetPrice = unitNetPrice,
             DiscountPercentage = 0,
@@ -744,7 +744,7 @@ public class EConomicInvoiceBuilder
     {
         var draft = new EConomicInvoiceDraft();
         draft.Language = await GetDocumentLanguageAsync(order, settings);
-        draft.OtherReference = CommonHelper.EnsureMaximumLength(order.CustomOrderNumber ?? order.Id.ToString(), 250);
+        draft.OtherReference = CommonHelper.EnsureMaximumLength(order.CustomOrderNumber ?? order.Id.ToString(), EConomicDefaults.MaxOtherReferenceLength);
         draft.ExpectedTotal = Round2(order.OrderTotal);
 
         var currencyCode = await GetPrimaryCurrencyCodeAsync();
@@ -892,7 +892,7 @@ public class EConomicInvoiceBuilder
                 {
                     draft.Warnings.Add(string.IsNullOrWhiteSpace(productNumber)
                         ? $"Product '{productName}' has no {settings.ProductKey} value - the goods line {line.ProductNumber} is used."
-                        : $"The {settings.ProductKey} '{productNumber}' of product '{productName}' is longer than {25} characters and cannot be used as an e-conomic product number - the goods line {line.ProductNumber} is used.");
+                        : $"The {settings.ProductKey} '{productNumber}' of product '{productName}' is longer than {EConomicDefaults.MaxProductNumberLength} characters and cannot be used as an e-conomic product number - the goods line {line.ProductNumber} is used.");
 
                     continue;
                 }
@@ -903,8 +903,8 @@ public class EConomicInvoiceBuilder
                     candidate = new EConomicProductCandidate
                     {
                         ProductNumber = productNumber,
-                        Name = Cut(productName, 300),
-                        Description = Cut(ToPlainText(product.ShortDescription), 500),
+                        Name = Cut(productName, EConomicDefaults.MaxProductNameLength),
+                        Description = Cut(ToPlainText(product.ShortDescription), EConomicDefaults.MaxProductDescriptionLength),
                         ProductGroupNumber = rate == 0 && !decision.IsVatFree
                             ? settings.ProductGroupNumberNoVat
                             : ResolveVatProductGroupNumber(settings, lists),
@@ -1035,7 +1035,7 @@ public class EConomicInvoiceBuilder
         }
 
         var variance = draft.ExpectedTotal - SimulateTotal(invoiceLines);
-        if (Math.Abs(variance) > 1.00M)
+        if (Math.Abs(variance) > EConomicDefaults.MaxAdjustment)
         {
             draft.Error = GetDifferenceError(draft.ExpectedTotal, variance, currencyCode);
             draft.FailedStep = EConomicLogType.Tax;
@@ -1045,7 +1045,7 @@ public class EConomicInvoiceBuilder
 
         if (variance != 0)
         {
-            if (Math.Abs(variance) > 0.05M)
+            if (Math.Abs(variance) > EConomicDefaults.RoundingTolerance)
             {
                 draft.Warnings.Add($"The order total {draft.ExpectedTotal} {currencyCode} deviates from the invoice lines by {variance} {currencyCode}: " +
                     "a correcting line is added. The invoice may not reflect the order exactly, for example partial captures or post-order modifications.");
@@ -1053,7 +1053,7 @@ public class EConomicInvoiceBuilder
 
             draft.RoundingLine = ToInvoiceLine(new LineDraft
             {
-                Description = EConomicDocumentTexts.Get(draft.Language, Math.Abs(variance) <= 0.05M ? EConomicDocumentTexts.RoundingLine : EConomicDocumentTexts.CorrectionLine),
+                Description = EConomicDocumentTexts.Get(draft.Language, Math.Abs(variance) <= EConomicDefaults.RoundingTolerance ? EConomicDocumentTexts.RoundingLine : EConomicDocumentTexts.CorrectionLine),
                 AmountExclTax = variance,
                 AmountInclTax = variance,
                 ProductNumber = roundingProduct
@@ -1106,9 +1106,9 @@ public class EConomicInvoiceBuilder
             PaymentTerms = new EConomicPaymentTermsReference { PaymentTermsNumber = paymentTerms.Number },
             Notes = new EConomicNotes
             {
-                Heading = Cut(heading, 250),
-                TextLine1 = Cut(await FormatTemplateAsync(settings.NotesTextLine1, order, store, draft.Language), 1000),
-                TextLine2 = Cut(await FormatTemplateAsync(settings.NotesTextLine2, order, store, draft.Language), 1000)
+                Heading = Cut(heading, EConomicDefaults.MaxHeadingLength),
+                TextLine1 = Cut(await FormatTemplateAsync(settings.NotesTextLine1, order, store, draft.Language), EConomicDefaults.MaxTextLineLength),
+                TextLine2 = Cut(await FormatTemplateAsync(settings.NotesTextLine2, order, store, draft.Language), EConomicDefaults.MaxTextLineLength)
             },
             References = new EConomicReferences { Other = draft.OtherReference },
             Lines = sharedLines
@@ -1215,7 +1215,7 @@ public class EConomicInvoiceBuilder
 
         return (new EConomicCustomer
         {
-            Name = Cut(name, 255),
+            Name = Cut(name, EConomicDefaults.MaxCustomerNameLength),
             Email = Cut(email, 255),
             Address = Cut(string.Join(", ", new[] { billingAddress?.Address1, billingAddress?.Address2 }
                 .Where(part => !string.IsNullOrWhiteSpace(part))
@@ -1232,7 +1232,7 @@ public class EConomicInvoiceBuilder
                 ? Cut(new string(vatNumber.Where(char.IsDigit).ToArray()), 40)
                 : null,
             VatNumber = !isDanish && !string.IsNullOrWhiteSpace(vatNumber)
-                ? Cut(vatNumber.Replace(" ", string.Empty), 20)
+                ? Cut(vatNumber.Replace(" ", string.Empty), EConomicDefaults.MaxVatNumberLength)
                 : null
         }, email);
     }
@@ -1246,7 +1246,7 @@ public class EConomicInvoiceBuilder
     {
         return new EConomicCustomer
         {
-            Name = Cut(TextOrDefault(settings.SharedCustomerName, "Web shop"), 255),
+            Name = Cut(TextOrDefault(settings.SharedCustomerName, "Web shop"), EConomicDefaults.MaxCustomerNameLength),
             Currency = currencyCode,
             VatZone = new EConomicVatZoneReference { VatZoneNumber = settings.DomesticVatZoneNumber > 0 ? settings.DomesticVatZoneNumber : 1 },
             CustomerGroup = new EConomicCustomerGroupReference { CustomerGroupNumber = ResolveCustomerGroupNumber(settings, lists) },
@@ -1410,7 +1410,7 @@ public class EConomicInvoiceBuilder
         if (sequence > 1)
             heading += $"({sequence})";
 
-        draft.Notes = new EConomicNotes { Heading = Cut(heading, 250) };
+        draft.Notes = new EConomicNotes { Heading = Cut(heading, EConomicDefaults.MaxHeadingLength) };
         draft.References = new EConomicReferences { Other = GetCreditNoteReference(order, sequence) };
         draft.Lines = sharedLines;
 
@@ -1423,7 +1423,7 @@ public class EConomicInvoiceBuilder
     /// <returns>Reference.</returns>
     public static string GetCreditNoteReference(Order order, int sequence)
     {
-        return CommonHelper.EnsureMaximumLength($"{order.CustomOrderNumber ?? order.Id.ToString()}-{Math.Max(1, sequence)}", 250);
+        return CommonHelper.EnsureMaximumLength($"{order.CustomOrderNumber ?? order.Id.ToString()}-{Math.Max(1, sequence)}", EConomicDefaults.MaxOtherReferenceLength);
     }
 
     #endregion

@@ -154,12 +154,12 @@ public partial class EConomicService : IEConomicService
 
         var draftGross = createResult.Data.GrossAmount.GetValueOrDefault();
         var difference = expectedGross - draftGross;
-        if (Math.Abs(difference) > 0.05m)
+        if (Math.Abs(difference) > EConomicDefaults.RoundingTolerance)
         {
             string? mismatch = $"{draftGross}{refund.CreditNoteDraftNumber}{expectedGross}";
 
             // Small differences are corrected with a rounding line on the draft.
-            if (Math.Abs(difference) <= 1.00m)
+            if (Math.Abs(difference) <= EConomicDefaults.MaxAdjustment)
             {
                 var unitNumber = EConomicInvoiceBuilder.ResolveUnitNumber(settings, lists);
                 var roundingLine = new EConomicInvoiceLine
@@ -180,7 +180,7 @@ public partial class EConomicService : IEConomicService
                 var updateResult = await _apiClient.UpdateDraftInvoiceAsync(connection, refund.CreditNoteDraftNumber.Value, creditNote);
                 logs.Add(updateResult.FormatDetails());
 
-                if (updateResult.IsSuccess && Math.Abs(expectedGross - (updateResult.Data?.GrossAmount ?? draftGross)) <= 0.05m)
+                if (updateResult.IsSuccess && Math.Abs(expectedGross - (updateResult.Data?.GrossAmount ?? draftGross)) <= EConomicDefaults.RoundingTolerance)
                 {
                     warning = $"{draftGross}{expectedGross}";
                     mismatch = null;

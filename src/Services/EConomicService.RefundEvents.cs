@@ -43,7 +43,7 @@ public partial class EConomicService : IEConomicService
                     osIds: orderStatusIds,
                     psIds: paymentStatusIds,
                     pageIndex: pageIndex,
-                    pageSize: 200);
+                    pageSize: EConomicDefaults.ScanPageSize);
 
                 var orderIds = orders.Select(order => order.Id).ToArray();
                 var records = (await _orderSyncService.GetByOrderIdsAsync(orderIds))
@@ -212,9 +212,9 @@ public partial class EConomicService : IEConomicService
             return 0;
 
         var markedPaid = 0;
-        var paidSinceUtc = DateTime.UtcNow.AddDays(-7);
+        var paidSinceUtc = DateTime.UtcNow.AddDays(-EConomicDefaults.MarkPaidRetryDays);
 
-        foreach (var record in await _orderSyncService.GetPaidNotMarkedAsync(storeId, paidSinceUtc, 20))
+        foreach (var record in await _orderSyncService.GetPaidNotMarkedAsync(storeId, paidSinceUtc, EConomicDefaults.MarkPaidRetryBatchSize))
         {
             if (await TryMarkOrderPaidAsync(record, settings))
                 markedPaid++;

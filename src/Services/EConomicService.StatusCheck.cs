@@ -85,9 +85,9 @@ public partial class EConomicService : IEConomicService
 
         //drafts that have been booked
         var batch = 0;
-        while (batch++ < 20)
+        while (batch++ < EConomicDefaults.MaxStatusBatches)
         {
-            var records = await _orderSyncService.GetDraftsAsync(source, cursors[0], 200);
+            var records = await _orderSyncService.GetDraftsAsync(source, cursors[0], EConomicDefaults.InFilterBatchSize);
             if (!records.Any())
             {
                 cursors[0] = 0;
@@ -131,7 +131,7 @@ public partial class EConomicService : IEConomicService
             }
 
             cursors[0] = records.Last().Id;
-            if (records.Count < 200)
+            if (records.Count < EConomicDefaults.InFilterBatchSize)
             {
                 cursors[0] = 0;
                 break;
@@ -140,9 +140,9 @@ public partial class EConomicService : IEConomicService
 
         //bookings that have been paid
         batch = 0;
-        while (batch++ < 20)
+        while (batch++ < EConomicDefaults.MaxStatusBatches)
         {
-            var records = await _orderSyncService.GetOpenBookedAsync(source, cursors[1], 200);
+            var records = await _orderSyncService.GetOpenBookedAsync(source, cursors[1], EConomicDefaults.InFilterBatchSize);
             if (!records.Any())
             {
                 cursors[1] = 0;
@@ -183,7 +183,7 @@ public partial class EConomicService : IEConomicService
             }
 
             cursors[1] = records.Last().Id;
-            if (records.Count < 200)
+            if (records.Count < EConomicDefaults.InFilterBatchSize)
             {
                 cursors[1] = 0;
                 break;
@@ -192,9 +192,9 @@ public partial class EConomicService : IEConomicService
 
         //credit note drafts and their bookings
         batch = 0;
-        while (batch++ < 20)
+        while (batch++ < EConomicDefaults.MaxStatusBatches)
         {
-            var refunds = await _orderSyncService.GetOpenCreditNotesAsync(source, cursors[2], 200);
+            var refunds = await _orderSyncService.GetOpenCreditNotesAsync(source, cursors[2], EConomicDefaults.InFilterBatchSize);
             if (!refunds.Any())
             {
                 cursors[2] = 0;
@@ -284,7 +284,7 @@ public partial class EConomicService : IEConomicService
             }
 
             cursors[2] = refunds.Last().Id;
-            if (refunds.Count < 200)
+            if (refunds.Count < EConomicDefaults.InFilterBatchSize)
             {
                 cursors[2] = 0;
                 break;

@@ -239,7 +239,7 @@ public partial class EConomicService
                 psIds: paymentStatusIds,
                 ssIds: shippingStatusIds,
                 pageIndex: pageIndex,
-                pageSize: 200);
+                pageSize: EConomicDefaults.ScanPageSize);
 
             var records = (await _orderSyncService.GetByOrderIdsAsync(
                     orders.Select(order => order.Id).ToArray()))
@@ -366,7 +366,7 @@ public partial class EConomicService
 
             var now = DateTime.UtcNow;
 
-            foreach (var record in await _orderSyncService.GetDueAsync(store.Id, now, 50))
+            foreach (var record in await _orderSyncService.GetDueAsync(store.Id, now, EConomicDefaults.QueueBatchSize))
             {
                 runResult.Processed++;
 

@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.EConomicIntegration.Services
             if (diff == 0m)
                 return (true, placed, null, null);
 
-            var canFix = Math.Abs(diff) <= 1.00m
+            var canFix = Math.Abs(diff) <= EConomicDefaults.MaxAdjustment
                 && created.DraftInvoiceNumber != null;
 
             if (!canFix)

@@ -76,7 +76,7 @@ public partial class EConomicService(EmailAccountSettings _emailAccountSettings,
 
     protected static string NewIdempotencyKey(string kind, int id)
     {
-        return CommonHelper.EnsureMaximumLength($"{kind}-{id}-{Guid.NewGuid():N}", 64);
+        return CommonHelper.EnsureMaximumLength($"{kind}-{id}-{Guid.NewGuid():N}", EConomicDefaults.IdempotencyKeyLength);
     }
 
     protected async Task<string?> CheckLicenseAsync()
@@ -160,7 +160,7 @@ public partial class EConomicService(EmailAccountSettings _emailAccountSettings,
     {
         var key = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, EConomicHttpClient.GetAgreementKey(connection));
 
-        key.CacheTime = 60;
+        key.CacheTime = EConomicDefaults.ListCacheMinutes;
 
         var items = await _staticCacheManager.GetAsync<List<T>>(key);
 
